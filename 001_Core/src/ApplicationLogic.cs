@@ -171,7 +171,7 @@ namespace Core
 
         public event TracksUpdatedOnListEventHandler TracksUpdatedOnShortlistEvent;
 
-        public delegate void TrackUpdateProgressEventHandler(double value);
+        public delegate void TrackUpdateProgressEventHandler(double value, JobActionResult jobActionResult);
 
         public event TrackUpdateProgressEventHandler TrackUpdateProgressEvent;
 
@@ -199,11 +199,11 @@ namespace Core
 
         public event TrackUpdatedEventHandler TrackUpdatedEvent;
 
-        public delegate void PreloadProgressEventHandler(double value);
+        public delegate void PreloadProgressEventHandler(double value, string text, JobActionResult jobActionResult, List<PreloadTrack> tracks);
 
         public event PreloadProgressEventHandler PreloadProgressEvent;
 
-        public delegate void PreloadFinishedEventHandler(object sender);
+        public delegate void PreloadFinishedEventHandler();
 
         public event PreloadFinishedEventHandler PreloadFinishedEvent;
 
@@ -211,7 +211,7 @@ namespace Core
 
         public event SendAppReportFinishedEventHandler SendAppReportFinishedEvent;
 
-        public delegate void RecheckPricesProgressEventHandler(double value);
+        public delegate void RecheckPricesProgressEventHandler(double value, JobActionResult jobActionResult);
 
         public event RecheckPricesProgressEventHandler RecheckPricesProgressEvent;
 

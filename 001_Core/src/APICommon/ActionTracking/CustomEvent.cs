@@ -1,0 +1,9 @@
+namespace APICommon.ActionTracking
+{
+    public enum CustomEvent
+    {
+        AppStart,
+        PlaylistListenedTo,
+        NoPlaylistListenedTo
+    }
+}

@@ -1,0 +1,10 @@
+namespace APICommon.ActionTracking
+{
+    public enum SyncUpdateFilterActionType
+    {
+        Insert,
+        Update,
+        Delete,
+        DeleteAll
+    }
+}

@@ -1,0 +1,9 @@
+namespace APICommon.Authentication
+{
+    /// <summary>
+    /// Describes a store whose login the app can keep (a wallet).
+    /// </summary>
+    public class WalletInfo
+    {
+    }
+}

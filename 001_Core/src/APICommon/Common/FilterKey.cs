@@ -1,0 +1,10 @@
+namespace APICommon.Common
+{
+    public enum FilterKey
+    {
+        Artist,
+        Title,
+        Label,
+        Genre
+    }
+}

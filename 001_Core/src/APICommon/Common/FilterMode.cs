@@ -1,0 +1,9 @@
+namespace APICommon.Common
+{
+    public enum FilterMode
+    {
+        Include,
+        Exclude,
+        Both
+    }
+}

@@ -1,0 +1,8 @@
+namespace APICommon.Common
+{
+    public enum FilterType
+    {
+        Contains,
+        Follow
+    }
+}

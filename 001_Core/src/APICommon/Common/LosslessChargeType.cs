@@ -1,0 +1,7 @@
+namespace APICommon.Common
+{
+    public enum LosslessChargeType
+    {
+        Flat
+    }
+}

@@ -1,0 +1,9 @@
+namespace APICommon.TrackDatasourceConfig
+{
+    /// <summary>
+    /// Where each track's values are found on a page of tracks.
+    /// </summary>
+    public class TrackDataScrapeConfig
+    {
+    }
+}

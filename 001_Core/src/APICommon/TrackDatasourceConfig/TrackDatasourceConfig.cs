@@ -1,0 +1,116 @@
+using System.Collections.Generic;
+using APICommon.Common;
+
+namespace APICommon.TrackDatasourceConfig
+{
+    /// <summary>
+    /// Describes one store: its URLs, its genres, its prices and cart, and the path to each
+    /// value on its pages.
+    /// </summary>
+    public class TrackDatasourceConfig
+    {
+        public long ConfigurationVersion { get; set; }
+
+        public string Name { get; set; }
+
+        public string Label { get; set; }
+
+        public string Description { get; set; }
+
+        public Dictionary<string, string> AvailableGenres { get; set; } = new Dictionary<string, string>();
+
+        public List<string> BaseDatasourceURLs { get; set; } = new List<string>();
+
+        public string BaseSearchURL { get; set; }
+
+        public bool IgnoreGenreWhenSearching { get; set; }
+
+        public string BaseDatasourceDomain { get; set; }
+
+        public string PreviewDomain { get; set; }
+
+        public long MaxPreviewBytes { get; set; }
+
+        public bool HasOfflineContentRights { get; set; }
+
+        public bool RelaxPreviewMediaRestrictions { get; set; }
+
+        public string DateFormat { get; set; }
+
+        public double TaxRate { get; set; }
+
+        public double LosslessWeighting { get; set; }
+
+        public LosslessChargeType LosslessChargeType { get; set; }
+
+        public bool CurrencyNeedsSettingOnSession { get; set; }
+
+        public CurrencyDefinitionTypes CurrencyDefinitionType { get; set; }
+
+        public string FixedCurrencyCode { get; set; }
+
+        public bool CartRequiresLogin { get; set; }
+
+        public string CartLoggedInString { get; set; }
+
+        public bool CartIsMultiItemCapable { get; set; }
+
+        public string CartLoginURL { get; set; }
+
+        public string ViewCartURL { get; set; }
+
+        public string AddToCartURL { get; set; }
+
+        public bool AddToCartIsPost { get; set; }
+
+        public string CartPostContentType { get; set; }
+
+        public Dictionary<string, string> AddToCartCustomHeaders { get; set; }
+
+        public bool AddToCartInBrowser { get; set; }
+
+        public string AddToCartClientAccepts { get; set; }
+
+        public string AddToCartReferer { get; set; }
+
+        public bool SupressStampingViewCartURL { get; set; }
+
+        public bool AddToCartSuppressAffiliateTag { get; set; }
+
+        public string AffiliateId { get; set; }
+
+        public string AffiliateTag { get; set; }
+
+        public bool UseAffiliateTag { get; set; }
+
+        public bool UseDifferentURLsPerGenre { get; set; }
+
+        public bool CanSearch { get; set; }
+
+        public bool CanRecheckPrices { get; set; }
+
+        public bool CanGetLatest { get; set; }
+
+        public bool CanGetCharts { get; set; }
+
+        public bool FindFriendly { get; set; }
+
+        public int MaxSearchPagesToFetch { get; set; }
+
+        public string UserAgent { get; set; }
+
+        public bool FollowRequiredForExtraData { get; set; }
+
+        public bool IsAlbumBased { get; set; }
+
+        public TrackDataAlbumScrapeConfig AlbumScrapeConfig { get; set; }
+
+        public TrackDataScrapeConfig HtmlScrapeConfig { get; set; }
+
+        public TrackDataScrapeConfig DrillDownScrapeConfig { get; set; }
+
+        public TrackDataItemConfig DrillDownMatchSource { get; set; }
+
+        public string DrillDownMatchValue { get; set; }
+    }
+}

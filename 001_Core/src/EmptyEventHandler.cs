@@ -1,0 +1,4 @@
+namespace Core
+{
+    public delegate void EmptyEventHandler();
+}

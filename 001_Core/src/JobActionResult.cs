@@ -1,0 +1,9 @@
+namespace Core
+{
+    public enum JobActionResult
+    {
+        Success,
+        Warning,
+        Error
+    }
+}

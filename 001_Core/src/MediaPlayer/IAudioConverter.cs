@@ -1,0 +1,6 @@
+namespace Core.MediaPlayer
+{
+    public interface IAudioConverter
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Core.MediaPlayer
+{
+    public interface IMediaPlayer
+    {
+        event EmptyEventHandler BufferingStartedEvent;
+
+        event EmptyEventHandler BufferingFinishedEvent;
+    }
+}

@@ -1,0 +1,7 @@
+namespace Core.ThirdPartyAPI
+{
+    public interface IThirdPartyAPILoginManager
+    {
+        bool IsConnected { get; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Core
+{
+    public enum TrackListType
+    {
+        Unknown,
+        Playlist,
+        Shortlist
+    }
+}

@@ -1,0 +1,7 @@
+namespace Core.WebClientWrapper
+{
+    public interface IWebClient
+    {
+        string DownloadString(string url);
+    }
+}

@@ -1,0 +1,16 @@
+using System.Net;
+using System.Text;
+
+namespace Core.WebClientWrapper
+{
+    public class WebClientExImpl : IWebClient
+    {
+        public string DownloadString(string url)
+        {
+            using (var client = new WebClient { Encoding = Encoding.UTF8 })
+            {
+                return client.DownloadString(url);
+            }
+        }
+    }
+}

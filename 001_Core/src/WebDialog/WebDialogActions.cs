@@ -1,0 +1,7 @@
+namespace Core.WebDialog
+{
+    public enum WebDialogActions
+    {
+        FacebookShare
+    }
+}
