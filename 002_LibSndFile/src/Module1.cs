@@ -29,7 +29,7 @@ namespace LibSndFile
         }
 
         [DllImport(LibraryName)]
-        public static extern SNDFILE_tag* sf_open_fd(int fd, int mode, ref SF_INFO sfinfo, int close_desc);
+        public static extern SNDFILE_tag* sf_open(string path, int mode, ref SF_INFO sfinfo);
 
         [DllImport(LibraryName)]
         public static extern int sf_error(SNDFILE_tag* sndfile);

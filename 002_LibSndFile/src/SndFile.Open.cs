@@ -8,43 +8,24 @@ namespace LibSndFile
         /// <summary>
         /// Opens the file for reading (the file's format, channels and sample rate are filled
         /// into info) or for writing (a new file in info's format, channels and sample rate).
-        /// The native library works on the descriptor of InnerFileStream. A failed open throws
-        /// SndFileException with sf_error's code.
+        /// A failed open throws SndFileException with sf_error's code. InnerFileStream reads the
+        /// same file.
         /// </summary>
         public unsafe SndFile(string path, FileAccess access, SndFileInfo info)
         {
-            int mode;
-            FileMode fileMode;
-            switch (access)
-            {
-                case FileAccess.Read:
-                    mode = Module1.SFM_READ;
-                    fileMode = FileMode.Open;
-                    break;
-                case FileAccess.Write:
-                    mode = Module1.SFM_WRITE;
-                    fileMode = FileMode.Create;
-                    break;
-                default:
-                    mode = Module1.SFM_RDWR;
-                    fileMode = FileMode.OpenOrCreate;
-                    break;
-            }
-
-            _InnerFileStream = new FileStream(path, fileMode, access, FileShare.Read);
+            var mode = access == FileAccess.Read ? Module1.SFM_READ : access == FileAccess.Write ? Module1.SFM_WRITE : Module1.SFM_RDWR;
             var nativeInfo = new Module1.SF_INFO { samplerate = info.SamplesPerSecond, channels = info.Channels, format = info.Format };
-            sndfileHandle = Module1.sf_open_fd(_InnerFileStream.SafeFileHandle.DangerousGetHandle().ToInt32(), mode, ref nativeInfo, 0);
+            sndfileHandle = Module1.sf_open(path, mode, ref nativeInfo);
             if (sndfileHandle == null)
             {
-                var errorCode = Module1.sf_error(null);
-                _InnerFileStream.Dispose();
-                throw new SndFileException { ErrorCode = errorCode };
+                throw new SndFileException { ErrorCode = Module1.sf_error(null) };
             }
 
             info.SamplesPerSecond = nativeInfo.samplerate;
             info.Channels = nativeInfo.channels;
             info.Format = nativeInfo.format;
             sndFileInfo = info;
+            _InnerFileStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         }
 
         /// <summary>

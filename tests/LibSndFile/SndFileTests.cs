@@ -52,19 +52,29 @@ namespace Tests.LibSndFile
         }
 
         [Fact]
-        public void OpeningAFileThatIsNoSoundFileThrowsSndFileException()
+        public void ReadingIntoAnArrayOfAnotherTypeOrAnUnsupportedTypeThrows()
         {
             var path = Path.GetTempFileName();
             try
             {
-                File.WriteAllText(path, "not a sound file");
-                var error = Assert.Throws<SndFileException>(() => new SndFile(path, FileAccess.Read, new SndFileInfo()));
-                Assert.NotEqual(0, error.ErrorCode);
+                WriteAndReadBack(path, SndFileSubFormat.PCM_16, new short[] { 1, 2 });
+                using (var file = new SndFile(path, FileAccess.Read, new SndFileInfo()))
+                {
+                    Assert.Throws<InvalidCastException>(() => file.Read(new float[2], typeof(short), 2));
+                    Assert.Throws<ArgumentException>(() => file.Read(new long[2], typeof(long), 2));
+                }
             }
             finally
             {
                 File.Delete(path);
             }
+        }
+
+        [Fact]
+        public void OpeningAMissingFileThrowsSndFileException()
+        {
+            var error = Assert.Throws<SndFileException>(() => new SndFile(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".wav"), FileAccess.Read, new SndFileInfo()));
+            Assert.NotEqual(0, error.ErrorCode);
         }
     }
 }
