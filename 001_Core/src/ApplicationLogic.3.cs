@@ -187,7 +187,7 @@ namespace Core
 
         private void SaveApplicationSettings()
         {
-            throw new NotImplementedException();
+            _dataAccessManager.SaveApplicationSettings(_appSettings);
         }
 
         private void RefreshExchangeRates()

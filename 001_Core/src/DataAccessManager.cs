@@ -1,16 +1,39 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Xml;
 using APICommon.Common;
 using Core.DataAccess;
+using log4net;
+using Mono.Data.Sqlite;
 
 namespace Core
 {
     /// <summary>
-    /// The program's SQLite database.
+    /// The program's SQLite database. Filters and the tracks of the lists are rows; what is kept
+    /// whole (settings, login states, fetch times, genre choices) is XML in a key/value table.
+    /// The schema is made on first open.
     /// </summary>
     public class DataAccessManager : IDataAccessManager
     {
+        private static readonly ILog LogWriter = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
+        private const string Schema =
+            "CREATE TABLE IF NOT EXISTS KeyValues (Key TEXT PRIMARY KEY, Value TEXT NOT NULL);" +
+            "CREATE TABLE IF NOT EXISTS Filters (Id INTEGER PRIMARY KEY AUTOINCREMENT, FilterKey TEXT NOT NULL, FilterType TEXT NOT NULL, Value TEXT NOT NULL, Inclusive INTEGER NOT NULL);" +
+            "CREATE TABLE IF NOT EXISTS ListTracks (Id INTEGER PRIMARY KEY AUTOINCREMENT, ListType INTEGER NOT NULL, Data TEXT NOT NULL);";
+
+        private const string ApplicationSettingsKey = "ApplicationSettings";
+        private const string FacebookStateKey = "FacebookState";
+        private const string LastFetchTimesKey = "LastFetchTimes";
+        private const string SupressedGenresKey = "SupressedGenres";
+        private const string DatasourceSettingsKey = "DatasourceSettings";
+
         private readonly string _databasePath;
+        private SqliteConnection _connection;
+        private SqliteException _openError;
 
         public delegate void TracksLoadedToTracklistEventHandler(TrackListType trackListType);
 
@@ -18,79 +41,239 @@ namespace Core
 
         public static bool IsInitialised { get; private set; }
 
+        /// <summary>
+        /// A file that can't be opened as a database is left alone here: LoadApplicationSettings
+        /// then reports it as corrupt, and ResetToNewDatabase replaces it.
+        /// </summary>
         public DataAccessManager(string databasePath)
         {
             _databasePath = databasePath;
+            try
+            {
+                Open();
+            }
+            catch (SqliteException ex)
+            {
+                LogWriter.Error(ErrorHandler.ExtractExceptionInfo(ex, "Failed opening database [" + databasePath + "]"));
+                _openError = ex;
+            }
+        }
+
+        private void Open()
+        {
+            _connection = new SqliteConnection("Data Source=" + _databasePath);
+            try
+            {
+                _connection.Open();
+                Execute(Schema);
+            }
+            catch (SqliteException)
+            {
+                _connection.Dispose();
+                _connection = null;
+                throw;
+            }
+            _openError = null;
+            IsInitialised = true;
+        }
+
+        private SqliteCommand Command(string sql, params object[] namesAndValues)
+        {
+            var command = _connection.CreateCommand();
+            command.CommandText = sql;
+            for (var i = 0; i < namesAndValues.Length; i += 2)
+            {
+                command.Parameters.AddWithValue((string)namesAndValues[i], namesAndValues[i + 1]);
+            }
+            return command;
+        }
+
+        private void Execute(string sql, params object[] namesAndValues)
+        {
+            using (var command = Command(sql, namesAndValues))
+            {
+                command.ExecuteNonQuery();
+            }
+        }
+
+        private static string ToXml<T>(T value)
+        {
+            using (var writer = new StringWriter())
+            {
+                using (var xmlWriter = XmlWriter.Create(writer))
+                {
+                    new DataContractSerializer(typeof(T)).WriteObject(xmlWriter, value);
+                }
+                return writer.ToString();
+            }
+        }
+
+        private static T FromXml<T>(string xml)
+        {
+            using (var reader = XmlReader.Create(new StringReader(xml)))
+            {
+                return (T)new DataContractSerializer(typeof(T)).ReadObject(reader);
+            }
+        }
+
+        private T LoadValue<T>(string key) where T : class
+        {
+            using (var command = Command("SELECT Value FROM KeyValues WHERE Key = @key", "@key", key))
+            {
+                var xml = command.ExecuteScalar() as string;
+                return xml == null ? null : FromXml<T>(xml);
+            }
+        }
+
+        private void SaveValue<T>(string key, T value)
+        {
+            Execute("INSERT OR REPLACE INTO KeyValues (Key, Value) VALUES (@key, @value)", "@key", key, "@value", ToXml(value));
         }
 
         public void OptimiseDatabase()
         {
-            throw new NotImplementedException();
+            Execute("VACUUM");
         }
 
+        /// <summary>
+        /// Puts a new, empty database in place of the file.
+        /// </summary>
         public void ResetToNewDatabase()
         {
-            throw new NotImplementedException();
+            if (_connection != null)
+            {
+                _connection.Dispose();
+                _connection = null;
+            }
+            SqliteConnection.ClearAllPools();
+            File.Delete(_databasePath);
+            Open();
         }
 
+        /// <summary>
+        /// Defaults when none are stored. A database that could not be opened throws a
+        /// SqliteException with the Corrupt code.
+        /// </summary>
         public DLL_Settings LoadApplicationSettings()
         {
-            throw new NotImplementedException();
+            if (_connection == null)
+            {
+                throw new SqliteException((int)SQLiteErrorCode.Corrupt, _openError == null ? "Database is not open" : _openError.Message);
+            }
+            return LoadValue<DLL_Settings>(ApplicationSettingsKey) ?? new DLL_Settings();
         }
 
-        public void UpdateTrackInList(DLL_Track track, TrackListType trackListType, string reason)
+        public void SaveApplicationSettings(DLL_Settings settings)
         {
-            throw new NotImplementedException();
+            SaveValue(ApplicationSettingsKey, settings);
         }
 
+        /// <summary>
+        /// A new state when none is stored or the database could not be opened.
+        /// </summary>
         public FacebookState LoadFacebookState()
         {
-            throw new NotImplementedException();
+            return (_connection == null ? null : LoadValue<FacebookState>(FacebookStateKey)) ?? new FacebookState();
         }
 
         public void SaveFacebookState(FacebookState facebookState)
         {
-            throw new NotImplementedException();
+            SaveValue(FacebookStateKey, facebookState);
         }
 
         public SerializableDictionary<string, DateTime> LoadLastFetchTimes()
         {
-            throw new NotImplementedException();
+            return LoadValue<SerializableDictionary<string, DateTime>>(LastFetchTimesKey) ?? new SerializableDictionary<string, DateTime>();
         }
 
         public void SaveLastFetchTimes(SerializableDictionary<string, DateTime> lastFetchTimes)
         {
-            throw new NotImplementedException();
+            SaveValue(LastFetchTimesKey, lastFetchTimes);
         }
 
         public SerializableDictionary<string, SerializableDictionary<string, bool>> LoadSupressedGenres()
         {
-            throw new NotImplementedException();
+            return LoadValue<SerializableDictionary<string, SerializableDictionary<string, bool>>>(SupressedGenresKey) ?? new SerializableDictionary<string, SerializableDictionary<string, bool>>();
         }
 
         public void SaveSupressedGenres(SerializableDictionary<string, SerializableDictionary<string, bool>> supressedGenres)
         {
-            throw new NotImplementedException();
+            SaveValue(SupressedGenresKey, supressedGenres);
         }
 
         public SerializableDictionary<string, SerializableDictionary<string, bool>> LoadDatasourceSettings()
         {
-            throw new NotImplementedException();
+            return LoadValue<SerializableDictionary<string, SerializableDictionary<string, bool>>>(DatasourceSettingsKey) ?? new SerializableDictionary<string, SerializableDictionary<string, bool>>();
         }
 
         public void SaveDatasourceSettings(SerializableDictionary<string, SerializableDictionary<string, bool>> datasourceSettings)
         {
-            throw new NotImplementedException();
+            SaveValue(DatasourceSettingsKey, datasourceSettings);
         }
 
         public List<TrackFilter> LoadFilters()
         {
-            throw new NotImplementedException();
+            var filters = new List<TrackFilter>();
+            using (var command = Command("SELECT FilterKey, FilterType, Value, Inclusive FROM Filters ORDER BY Id"))
+            using (var reader = command.ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    filters.Add(new TrackFilter(
+                        (FilterKey)Enum.Parse(typeof(FilterKey), reader.GetString(0)),
+                        (FilterType)Enum.Parse(typeof(FilterType), reader.GetString(1)),
+                        reader.GetString(2),
+                        reader.GetInt64(3) != 0));
+                }
+            }
+            return filters;
         }
 
+        /// <summary>
+        /// Replaces the stored rules with these.
+        /// </summary>
         public void SaveFilters(List<TrackFilter> filters)
         {
-            throw new NotImplementedException();
+            using (var transaction = _connection.BeginTransaction())
+            {
+                Execute("DELETE FROM Filters");
+                foreach (var filter in filters)
+                {
+                    Execute("INSERT INTO Filters (FilterKey, FilterType, Value, Inclusive) VALUES (@key, @type, @value, @inclusive)",
+                        "@key", filter.Key.ToString(), "@type", filter.Type.ToString(), "@value", filter.Value, "@inclusive", filter.Inclusive ? 1 : 0);
+                }
+                transaction.Commit();
+            }
+        }
+
+        /// <summary>
+        /// The tracks of a list in the order they were added, each with its Id.
+        /// </summary>
+        public List<DLL_Track> LoadTracksInList(TrackListType trackListType)
+        {
+            var tracks = new List<DLL_Track>();
+            using (var command = Command("SELECT Id, Data FROM ListTracks WHERE ListType = @type ORDER BY Id", "@type", (int)trackListType))
+            using (var reader = command.ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    var track = FromXml<DLL_Track>(reader.GetString(1));
+                    track.Id = reader.GetInt64(0);
+                    tracks.Add(track);
+                }
+            }
+
+            if (TracksLoadedToTracklistEvent != null)
+                TracksLoadedToTracklistEvent(trackListType);
+
+            return tracks;
+        }
+
+        public void UpdateTrackInList(DLL_Track track, TrackListType trackListType, string reason)
+        {
+            LogWriter.Debug($"Updating track [{track.Id}] in [{trackListType}] for [{reason}]");
+            Execute("UPDATE ListTracks SET Data = @data WHERE Id = @id AND ListType = @type",
+                "@data", ToXml(track), "@id", track.Id, "@type", (int)trackListType);
         }
     }
 }

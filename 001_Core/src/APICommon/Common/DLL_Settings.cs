@@ -16,7 +16,7 @@ namespace APICommon.Common
 
         public string ProfileId { get; set; }
 
-        public string ApplicationInstanceId { get; set; }
+        public string ApplicationInstanceId { get; set; } = Guid.NewGuid().ToString();
 
         public string GeoLocationCountryCode { get; set; }
 
@@ -49,27 +49,30 @@ namespace APICommon.Common
         public DateTime LastAutoSync { get; set; }
 
         /// <summary>
-        /// Puts back what a setting must hold for the rest of the program: an instance id, a
-        /// positive fast preview length (the timer refuses 0), a preload batch of zero or more
-        /// and a search to repeat.
+        /// Puts any value out of its range back to its default.
         /// </summary>
         public void ValidateSettings()
         {
+            var defaults = new DLL_Settings();
             if (string.IsNullOrEmpty(ApplicationInstanceId))
             {
-                ApplicationInstanceId = Guid.NewGuid().ToString();
+                ApplicationInstanceId = defaults.ApplicationInstanceId;
             }
             if (iFastPreviewSeconds <= 0)
             {
-                iFastPreviewSeconds = 30;
+                iFastPreviewSeconds = defaults.iFastPreviewSeconds;
             }
             if (batchPreloadAmount < 0)
             {
-                batchPreloadAmount = 0;
+                batchPreloadAmount = defaults.batchPreloadAmount;
+            }
+            if (DefaultFetchTimespan <= TimeSpan.Zero)
+            {
+                DefaultFetchTimespan = defaults.DefaultFetchTimespan;
             }
             if (LastSearch == null)
             {
-                LastSearch = new SearchCriteria();
+                LastSearch = defaults.LastSearch;
             }
         }
     }
