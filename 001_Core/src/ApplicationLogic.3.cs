@@ -24,6 +24,11 @@ namespace Core
             return _trackHistoryManager;
         }
 
+        internal DataAccessManager GetDataAccessManager()
+        {
+            return _dataAccessManager;
+        }
+
         public DLL_Settings GetApplicationSettings()
         {
             return _appSettings;

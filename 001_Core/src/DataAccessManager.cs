@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using System.Xml;
 using APICommon.Common;
+using APICommon.TrackDatasourceConfig;
 using Core.DataAccess;
 using log4net;
 using Mono.Data.Sqlite;
@@ -23,13 +24,15 @@ namespace Core
         private const string Schema =
             "CREATE TABLE IF NOT EXISTS KeyValues (Key TEXT PRIMARY KEY, Value TEXT NOT NULL);" +
             "CREATE TABLE IF NOT EXISTS Filters (Id INTEGER PRIMARY KEY AUTOINCREMENT, FilterKey TEXT NOT NULL, FilterType TEXT NOT NULL, Value TEXT NOT NULL, Inclusive INTEGER NOT NULL);" +
-            "CREATE TABLE IF NOT EXISTS ListTracks (Id INTEGER PRIMARY KEY AUTOINCREMENT, ListType INTEGER NOT NULL, Data TEXT NOT NULL);";
+            "CREATE TABLE IF NOT EXISTS ListTracks (Id INTEGER PRIMARY KEY AUTOINCREMENT, ListType INTEGER NOT NULL, Data TEXT NOT NULL);" +
+            "CREATE TABLE IF NOT EXISTS SyncQueue (Id INTEGER PRIMARY KEY AUTOINCREMENT, ChangeType TEXT NOT NULL, Data TEXT NOT NULL, Sent INTEGER NOT NULL DEFAULT 0);";
 
         private const string ApplicationSettingsKey = "ApplicationSettings";
         private const string FacebookStateKey = "FacebookState";
         private const string LastFetchTimesKey = "LastFetchTimes";
         private const string SupressedGenresKey = "SupressedGenres";
         private const string DatasourceSettingsKey = "DatasourceSettings";
+        private const string DatasourceConfigurationsKey = "DatasourceConfigurations";
 
         private readonly string _databasePath;
         private SqliteConnection _connection;
@@ -211,6 +214,16 @@ namespace Core
             SaveValue(DatasourceSettingsKey, datasourceSettings);
         }
 
+        public List<TrackDatasourceConfig> LoadDatasourceConfigurations()
+        {
+            return LoadValue<List<TrackDatasourceConfig>>(DatasourceConfigurationsKey) ?? new List<TrackDatasourceConfig>();
+        }
+
+        public void SaveDatasourceConfigurations(List<TrackDatasourceConfig> configurations)
+        {
+            SaveValue(DatasourceConfigurationsKey, configurations);
+        }
+
         public List<TrackFilter> LoadFilters()
         {
             var filters = new List<TrackFilter>();
@@ -244,6 +257,31 @@ namespace Core
                 }
                 transaction.Commit();
             }
+        }
+
+        /// <summary>
+        /// Queues a change for sync and returns the length of the queue.
+        /// </summary>
+        public int AddToSyncQueue<T>(string changeType, T change)
+        {
+            Execute("INSERT INTO SyncQueue (ChangeType, Data) VALUES (@type, @data)", "@type", changeType, "@data", ToXml(change));
+            return GetSyncQueueLength();
+        }
+
+        public int GetSyncQueueLength()
+        {
+            using (var command = Command("SELECT COUNT(*) FROM SyncQueue WHERE Sent = 0"))
+            {
+                return Convert.ToInt32(command.ExecuteScalar());
+            }
+        }
+
+        /// <summary>
+        /// Drops the queued changes that were sent.
+        /// </summary>
+        public void RemoveSentFromSyncQueue()
+        {
+            Execute("DELETE FROM SyncQueue WHERE Sent = 1");
         }
 
         /// <summary>

@@ -16,11 +16,6 @@ namespace Core
         {
         }
 
-        /// <summary>
-        /// The genres that the user has not suppressed.
-        /// </summary>
-        protected List<string> ActiveGenres { get; } = new List<string>();
-
         internal override string GetAddTrackToCartURL(APICommon.Common.DLL_Track track, bool lossless)
         {
             throw new NotImplementedException();

@@ -12,6 +12,7 @@ namespace Core
             Genres = new Dictionary<string, string>();
 
             BaseDatasourceURLs.Add("__GenreString__");
+            AffiliateId = "YOUR_AFFILIATE_ID";
             BaseSearchURL = "https://itunes.apple.com/search?term=__SEARCHTERM__&country=US&media=music&entity=musicTrack&attribute=__ATTRIBUTE__&limit=1000&lang=en_us&explicit=Yes&sort=recent&at=" + AffiliateId;
             IgnoreGenreWhenSearching = false;
             BaseDatasourceDomain = "http://itunes.apple.com";
@@ -21,7 +22,6 @@ namespace Core
             DateFormat = "dd'%2f'MM'%2f'yyyy";
             PreviewUrlRequired = false;
             RelaxPreviewMediaRestrictions = true;
-            AffiliateId = "YOUR_AFFILIATE_ID";
             AffiliateTag = "at";
             UseAffiliateTag = true;
             CanGetLatest = false;

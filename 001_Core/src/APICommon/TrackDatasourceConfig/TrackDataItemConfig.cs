@@ -2,7 +2,8 @@ namespace APICommon.TrackDatasourceConfig
 {
     /// <summary>
     /// The path to one value on a store's page: DataType "html" (ElementPath is an XPath, read
-    /// from Attribute or else the node's text) or "json" (a path through objects and arrays).
+    /// from Attribute or else the node's text) or "json" (names and array indexes joined by
+    /// dots). A path that starts with "album:" reads from the album being walked.
     /// </summary>
     public class TrackDataItemConfig
     {
@@ -13,8 +14,8 @@ namespace APICommon.TrackDatasourceConfig
         public string Attribute { get; set; }
 
         /// <summary>
-        /// Set when the value is the answer to a request for this URL (built from the path's
-        /// value) instead of a value on the page itself.
+        /// Set when the value is the answer to a request for this URL, whose __VALUE__ takes the
+        /// value that the path finds.
         /// </summary>
         public string UrlRequest { get; set; }
 

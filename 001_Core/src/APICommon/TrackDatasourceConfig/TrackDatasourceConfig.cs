@@ -9,6 +9,17 @@ namespace APICommon.TrackDatasourceConfig
     /// </summary>
     public class TrackDatasourceConfig
     {
+        /// <summary>
+        /// The datasource class that reads the store: Html, HtmlFromAlbums, HtmlFromJsonBlob,
+        /// Beatport, BeatportStems, WhatPeoplePlay or WhatPeoplePlayStems.
+        /// </summary>
+        public string DatasourceType { get; set; }
+
+        /// <summary>
+        /// The oldest code version that may use this configuration; empty for any.
+        /// </summary>
+        public string MinCodeVersion { get; set; }
+
         public long ConfigurationVersion { get; set; }
 
         public string Name { get; set; }
