@@ -82,6 +82,7 @@ namespace Core
                     IAlbumCollection albumCollection;
 
                     var albumItemsJsonString = string.Empty;
+                    var albumItemsJson = new HtmlAgilityPack.HtmlDocument();
 
                     // GetValueFromConfiguredPath creates a json string from JsonValue objects etc.
                     // So we'll work with the string rather than raw objects..
@@ -122,8 +123,6 @@ namespace Core
                     }
                     else
                     {
-                        var albumItemsJson = new HtmlAgilityPack.HtmlDocument();
-
                         albumItemsJson.LoadHtml(oResponseData);
                         albumCollection = new AlbumCollection(albumItemsJson.DocumentNode.SelectNodes(rootAlbumsArrayPathInfo.ElementPath));
                     }
@@ -182,7 +181,7 @@ namespace Core
                     }
                     else
                     {
-                        nextPageUrlText = GetValueFromConfiguredPath(jsonData, trackFetchConfig, "NextPage");
+                        nextPageUrlText = GetValueFromConfiguredPath(albumItemsJson.DocumentNode, trackFetchConfig, "NextPage");
                     }
                 }
                 else

@@ -109,9 +109,7 @@ namespace Core
 
                     if (rootAlbumsArrayPathInfo.DataType.Equals("json"))
                     {
-                        // Always reads the non-search album path, even when the search path was
-                        // chosen above.
-                        var rootAlbumsText = GetValueFromConfiguredPath(jsonBlob, AlbumScrapeConfig.RootAlbumsArrayPath, "RootAlbums");
+                        var rootAlbumsText = GetValueFromConfiguredPath(jsonBlob, rootAlbumsArrayPathInfo, "RootAlbums");
                         // A missing path result loads as an empty string, which throws; a
                         // non-array result casts to null and leaves zero albums.
                         albumsArray = JsonValue.Load(
@@ -216,9 +214,7 @@ namespace Core
                 }
                 else
                 {
-                    // Non album-based sources get an empty response, so the base scraper extracts
-                    // nothing from this page.
-                    return base.ExtractTrackDataFromResponse(sourceUrl, "", ignoreGenre, isSearch);
+                    return base.ExtractTrackDataFromResponse(sourceUrl, oResponseData, ignoreGenre, isSearch);
                 }
 
                 string nextPageUrlText;
