@@ -1,5 +1,5 @@
-using System;
 using System.Collections.Generic;
+using System.Linq;
 using APICommon.Common;
 using APICommon.TrackDatasourceConfig;
 
@@ -15,9 +15,17 @@ namespace Core
         {
         }
 
+        /// <summary>
+        /// One cart URL for all the tracks: a JSON item list of each track's Beatport catalogue
+        /// number in the wanted format, tracks without one left out.
+        /// </summary>
         internal override string GetAddTracksToCartURL(List<DLL_Track> tracks, bool lossless)
         {
-            throw new NotImplementedException();
+            var items = tracks
+                .Select(track => track.Prices.FirstOrDefault(p => p.Source == Name && !string.IsNullOrEmpty(p.CatNumber) && (p.Format ?? "").ToLower().Contains(lossless ? "wav" : "mp3")))
+                .Where(price => price != null)
+                .Select(price => "{\"type\":\"track\",\"id\":" + price.CatNumber + "}");
+            return AddToCartURL + "?{\"items\":[" + string.Join(",", items) + "]}";
         }
     }
 }

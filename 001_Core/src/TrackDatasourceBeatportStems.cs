@@ -45,14 +45,14 @@ namespace Core
 
                 if (!string.IsNullOrEmpty(catNo))
                 {
-                    tracksArray += "{\"type\":\"stem\",\"id\":" + catNo + "}";
-
-                    // The comma depends on the position in the input list, so a skipped final
-                    // track leaves a trailing comma before the closing bracket.
-                    if (index + 1 < tracks.Count)
+                    // Items after the first are preceded by a comma, so skipped tracks leave none
+                    // behind.
+                    if (!tracksArray.EndsWith("["))
                     {
                         tracksArray += ",";
                     }
+
+                    tracksArray += "{\"type\":\"stem\",\"id\":" + catNo + "}";
                 }
             }
 

@@ -112,6 +112,11 @@ namespace APICommon.TrackDatasourceConfig
 
         public bool FollowRequiredForExtraData { get; set; }
 
+        /// <summary>
+        /// Where a release's own data is fetched from, its catalogue number in place of __CATNO__.
+        /// </summary>
+        public string ReleaseDataURL { get; set; }
+
         public bool IsAlbumBased { get; set; }
 
         public TrackDataAlbumScrapeConfig AlbumScrapeConfig { get; set; }
