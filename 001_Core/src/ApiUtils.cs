@@ -1,17 +1,59 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
+using System.Net;
+using System.Reflection;
+using System.Text;
 using APICommon;
+using log4net;
+using Newtonsoft.Json;
 
 namespace Core
 {
     /// <summary>
-    /// Calls to the app's own server.
+    /// Calls to the app's own server, whose address is the ServerUrl setting of the program's
+    /// configuration file (a caller may set another). Answers are JSON.
     /// </summary>
     public static class ApiUtils
     {
+        private static readonly ILog LogWriter = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
         public const int TracksToReturnDuringGet = 100;
 
         public static event GetAccountDevicesEndedEventHandler GetAccountDevicesEndedEvent;
+
+        public static string ServerUrl { get; set; } = ConfigurationManager.AppSettings["ServerUrl"];
+
+        /// <summary>
+        /// GETs the path from the server, or POSTs the body as JSON when one is given, and reads
+        /// the answer. Failures throw WebException.
+        /// </summary>
+        internal static T Call<T>(string path, object body = null)
+        {
+            if (string.IsNullOrEmpty(ServerUrl))
+            {
+                throw new WebException("No ServerUrl is set");
+            }
+
+            var url = ServerUrl.TrimEnd('/') + "/" + path;
+            LogWriter.Debug("Calling [" + url + "]");
+            using (var client = new WebClient { Encoding = Encoding.UTF8 })
+            {
+                client.Headers[HttpRequestHeader.ContentType] = "application/json";
+                var answer = body == null ? client.DownloadString(url) : client.UploadString(url, JsonConvert.SerializeObject(body));
+                return JsonConvert.DeserializeObject<T>(answer);
+            }
+        }
+
+        internal static TrackhunterAPI.ApplicationProfile GetApplicationProfile(string applicationInstanceId)
+        {
+            return Call<TrackhunterAPI.ApplicationProfile>("profile?instance=" + Uri.EscapeDataString(applicationInstanceId));
+        }
+
+        internal static List<APICommon.TrackDatasourceConfig.TrackDatasourceConfig> GetDatasourceConfigurations()
+        {
+            return Call<List<APICommon.TrackDatasourceConfig.TrackDatasourceConfig>>("configurations");
+        }
 
         public static void GetAccountDevicesData(string profileId, string applicationInstanceId)
         {

@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Timers;
 using APICommon.Common;
 using Core.MediaPlayer;
+using Core.ThirdPartyAPI;
 using Core.OperationResults;
 using Core.WebDialog;
 using log4net;
@@ -16,6 +19,7 @@ namespace Core
         private static readonly ILog LogWriter = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private static string _platformIdentifier;
         private static string _detailedVersionInformation;
+        private int _playlistSkipBuffer;
 
         #region Accessors
 
@@ -114,7 +118,10 @@ namespace Core
 
         private void TracksLoadedToTrackList(TrackListType trackListType)
         {
-            throw new NotImplementedException();
+            if (trackListType == TrackListType.Playlist && UpdatePlaylistUIEvent != null)
+                UpdatePlaylistUIEvent();
+            if (trackListType == TrackListType.Shortlist && UpdateShortlistUIEvent != null)
+                UpdateShortlistUIEvent();
         }
 
         private void MigrateStorageProgressUpdate(string status)
@@ -122,14 +129,21 @@ namespace Core
             FireAppLoadEvent(status);
         }
 
+        /// <summary>
+        /// The buffering notice is shown once, until a preloaded track plays.
+        /// </summary>
         private void MediaPlayerBufferingStartedHandler()
         {
-            throw new NotImplementedException();
+            if (!_bufferingMessageShown)
+            {
+                _bufferingMessageShown = true;
+                RaiseShowNotificationMessageEvent(NotificationMessage.General, "Buffering preview..");
+            }
         }
 
         private void MediaPlayerBufferingFinishedHandler()
         {
-            throw new NotImplementedException();
+            LogWriter.Debug("Buffering finished");
         }
 
         private void HandleAutoSyncPollStartedEvent()
@@ -146,7 +160,7 @@ namespace Core
 
         private void HandleAutoSyncPollErrorEvent(string message)
         {
-            throw new NotImplementedException();
+            RaiseShowNotificationMessageEvent(NotificationMessage.General, "Sync failed: " + message);
         }
 
         private void HandleAutoSyncLocalQueueChanged(int queueLength)
@@ -157,7 +171,7 @@ namespace Core
 
         private void HandleAutoSyncFullResyncStarted()
         {
-            throw new NotImplementedException();
+            RaiseShowNotificationMessageEvent(NotificationMessage.General, "Full sync started");
         }
 
         #endregion
@@ -185,9 +199,13 @@ namespace Core
             _detailedVersionInformation = $"Version [{GetCodeVersion()}] Platform [{_platformIdentifier}] Runtime [{Environment.Version}]";
         }
 
+        /// <summary>
+        /// Web requests go through the system's proxy, with the user's credentials.
+        /// </summary>
         private void SetupProxy()
         {
-            throw new NotImplementedException();
+            WebRequest.DefaultWebProxy = WebRequest.GetSystemWebProxy();
+            WebRequest.DefaultWebProxy.Credentials = CredentialCache.DefaultCredentials;
         }
 
         private void SaveApplicationSettings()
@@ -195,44 +213,123 @@ namespace Core
             _dataAccessManager.SaveApplicationSettings(_appSettings);
         }
 
+        /// <summary>
+        /// Stored rates are used while they are younger than ExchangeRateStaleThesholdDays;
+        /// older ones are fetched again from the server, and kept when that fails.
+        /// </summary>
         private void RefreshExchangeRates()
         {
-            throw new NotImplementedException();
+            var rates = _dataAccessManager.LoadExchangeRates();
+            if (rates.Count == 0 || (DateTime.Now - _dataAccessManager.LoadExchangeRatesTime()).TotalDays >= ExchangeRateStaleThesholdDays)
+            {
+                try
+                {
+                    rates = new SerializableDictionary<string, double>();
+                    foreach (var rate in CurrencyManager.FetchExchangeRates())
+                    {
+                        rates.Add(rate.Key, rate.Value);
+                    }
+                    _dataAccessManager.SaveExchangeRates(rates, DateTime.Now);
+                }
+                catch (Exception ex) when (ex is WebException || ex is Newtonsoft.Json.JsonException)
+                {
+                    LogWriter.Warn(ErrorHandler.ExtractExceptionInfo(ex, "Failed fetching exchange rates, using the stored ones"));
+                    rates = _dataAccessManager.LoadExchangeRates();
+                }
+            }
+            CurrencyManager.SetExchangeRates(rates);
         }
 
         private string MakeUserAgentString()
         {
-            throw new NotImplementedException();
+            return $"Trackhunter/{GetCodeVersion()} ({_platformIdentifier})";
         }
 
         private string MakeRefererString()
         {
-            throw new NotImplementedException();
+            return new Uri(SupportPageURL).GetLeftPart(UriPartial.Authority) + "/";
         }
 
         private void SetupGeoLocation()
         {
-            throw new NotImplementedException();
+            _datasourceManager.SetGeoLocationOnDatasources(_appSettings.GeoLocationCountryCode);
         }
 
+        /// <summary>
+        /// The skip buffer is the number of playlist tracks after the playing one, which
+        /// continuous play can still move on to.
+        /// </summary>
         private void RecalculatePlaylistSkipBuffer()
         {
-            throw new NotImplementedException();
+            var tracks = _playlistManager.GetTrackList();
+            _playlistSkipBuffer = tracks.Count - (tracks.IndexOf(_playlistManager.GetPlayingTrack()) + 1);
         }
 
+        /// <summary>
+        /// Fetches the application profile; when its store configurations are of another version
+        /// than the stored ones, the new ones are fetched and stored for the next start.
+        /// </summary>
         private void UpdateApplicationProfileAndFetchServerData(int callReason)
         {
-            throw new NotImplementedException();
+            try
+            {
+                RemoteAppProfile = ApiUtils.GetApplicationProfile(ApplicationInstanceId);
+                if (RemoteAppProfile.ConfigurationsVersion != _dataAccessManager.LoadDatasourceConfigurationsVersion())
+                {
+                    LogWriter.Info($"Fetching store configurations version [{RemoteAppProfile.ConfigurationsVersion}] CallReason[{callReason}]");
+                    _dataAccessManager.SaveDatasourceConfigurations(ApiUtils.GetDatasourceConfigurations(), RemoteAppProfile.ConfigurationsVersion);
+                }
+            }
+            catch (Exception ex) when (ex is WebException || ex is Newtonsoft.Json.JsonException)
+            {
+                LogWriter.Warn(ErrorHandler.ExtractExceptionInfo(ex, "Failed updating the application profile"));
+            }
         }
 
+        /// <summary>
+        /// Signs in to the app's server with the first connected third-party account; after a
+        /// failure no sign-in is tried for FailedApiLoginThrottleThresholdSeconds.
+        /// </summary>
         private void DoTrackhunterLoginUsingAnyThirdPartyAPI()
         {
-            throw new NotImplementedException();
+            if ((DateTime.Now - _lastApiLoginFailTime).TotalSeconds < FailedApiLoginThrottleThresholdSeconds)
+            {
+                return;
+            }
+
+            foreach (var loginManager in new IThirdPartyAPILoginManager[] { _facebookManager })
+            {
+                if (!loginManager.IsConnected)
+                {
+                    continue;
+                }
+
+                var profileId = TrackhunterApiLoginManager.Login(loginManager, ApplicationInstanceId);
+                if (profileId == null)
+                {
+                    _lastApiLoginFailTime = DateTime.Now;
+                    continue;
+                }
+
+                _appSettings.ProfileId = profileId;
+                SaveApplicationSettings();
+                if (AccountConnectionStateChanged != null)
+                    AccountConnectionStateChanged(true);
+                return;
+            }
         }
 
         private bool IsConnectedToTrackhunterAPI(bool showMessage)
         {
-            throw new NotImplementedException();
+            if (!TrackhunterApiLoginManager.IsLoggedIn)
+            {
+                DoTrackhunterLoginUsingAnyThirdPartyAPI();
+            }
+            if (!TrackhunterApiLoginManager.IsLoggedIn && showMessage)
+            {
+                RaiseShowMessageEvent("Account", "Connect an account to use this feature.", MessageType.Exclamation, MessageButtons.Ok);
+            }
+            return TrackhunterApiLoginManager.IsLoggedIn;
         }
 
         private bool IsConnectedToSpotify(bool showMessage)
@@ -240,28 +337,50 @@ namespace Core
             throw new NotImplementedException();
         }
 
+        /// <summary>
+        /// Drops the preloads whose file is gone.
+        /// </summary>
         private void ValidatePreloads()
         {
-            throw new NotImplementedException();
+            var changed = false;
+            foreach (var list in new[] { _playlistManager, _shortlistManager })
+            {
+                var listType = list == _playlistManager ? TrackListType.Playlist : TrackListType.Shortlist;
+                foreach (var track in list.GetTrackList().Where(t => !string.IsNullOrEmpty(t.PreloadedFile) && !File.Exists(t.PreloadedFile)))
+                {
+                    track.PreloadedFile = null;
+                    _dataAccessManager.UpdateTrackInList(track, listType, "ValidatePreloads");
+                    changed = true;
+                }
+            }
+            if (changed && PreloadsChangedEvent != null)
+                PreloadsChangedEvent();
         }
 
         #endregion
 
         #region Timers and jobs
 
+        /// <summary>
+        /// The fast preview of the playing track is over: the next one plays.
+        /// </summary>
         private void FastListenTimerTick(object sender, ElapsedEventArgs e)
         {
-            throw new NotImplementedException();
+            _fastListenTimer.Enabled = false;
+            PlayNextPlaylistTrack();
         }
 
         private void PlayNextTrackTimerTick(object sender, ElapsedEventArgs e)
         {
-            throw new NotImplementedException();
+            _playNextTrackTimer.Enabled = false;
+            PlayNextPlaylistTrack();
         }
 
         private void ReplayCurrentTrackTimerTick(object sender, ElapsedEventArgs e)
         {
-            throw new NotImplementedException();
+            _replayCurrentTrackTimer.Enabled = false;
+            _playlistManager.PlayNextTrack(IsFastListenEnabled(), true, false, false,
+                (bool)LockedAppSettingManager.GetAppSetting("DontStreamPlayback", _appSettings.DontStreamPlayback), false);
         }
 
         private void AutoSyncTimerElapsed(object sender, ElapsedEventArgs e)
@@ -276,12 +395,15 @@ namespace Core
 
         private void SetAutoSyncTimer(bool enabled)
         {
-            throw new NotImplementedException();
+            _autoSyncTimer.Enabled = enabled;
         }
 
+        /// <summary>
+        /// Sync runs while signed in to the app's server.
+        /// </summary>
         private bool IsAutoSyncActive()
         {
-            throw new NotImplementedException();
+            return TrackhunterApiLoginManager.IsLoggedIn;
         }
 
         private void DoAutoSync()

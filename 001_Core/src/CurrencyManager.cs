@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
 using System.Reflection;
+using APICommon.Common;
 using Core.WebClientWrapper;
+using Newtonsoft.Json;
 using log4net;
 
 namespace Core
@@ -13,6 +16,7 @@ namespace Core
     public static class CurrencyManager
     {
         private static readonly ILog LogWriter = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+        private static readonly HashSet<string> EuroCountries = new HashSet<string> { "AT", "BE", "CY", "DE", "EE", "ES", "FI", "FR", "GR", "HR", "IE", "IT", "LT", "LU", "LV", "MT", "NL", "PT", "SI", "SK" };
         private static readonly Dictionary<string, string> Symbols = new Dictionary<string, string> { { "EUR", "€" }, { "USD", "$" }, { "GBP", "£" } };
         private static IWebClient _webClient;
         private static Dictionary<string, double> _exchangeRates = new Dictionary<string, double>();
@@ -25,14 +29,41 @@ namespace Core
             _webClient = webClient ?? new WebClientExImpl();
         }
 
+        /// <summary>
+        /// The caller's country code as the app's server sees it; null when it can't tell.
+        /// </summary>
         public static string ResolveGeoLocation()
         {
-            throw new NotImplementedException();
+            try
+            {
+                var geoLocation = ApiUtils.Call<GeoLocationInfo>("geolocation");
+                return string.IsNullOrEmpty(geoLocation.CountryCode) ? null : geoLocation.CountryCode;
+            }
+            catch (Exception ex) when (ex is WebException || ex is JsonException)
+            {
+                LogWriter.Warn(ErrorHandler.ExtractExceptionInfo(ex, "Failed resolving geo location"));
+                return null;
+            }
         }
 
+        /// <summary>
+        /// Pounds in the United Kingdom, euros in the euro area, US dollars elsewhere.
+        /// </summary>
         public static string ResolveGeoLocationToCurrency(string countryCode)
         {
-            throw new NotImplementedException();
+            if ("GB".Equals(countryCode, StringComparison.OrdinalIgnoreCase))
+            {
+                return "GBP";
+            }
+            return EuroCountries.Contains(countryCode.ToUpperInvariant()) ? "EUR" : "USD";
+        }
+
+        /// <summary>
+        /// The exchange rates that the app's server gives.
+        /// </summary>
+        public static Dictionary<string, double> FetchExchangeRates()
+        {
+            return ApiUtils.Call<Dictionary<string, double>>("rates");
         }
 
         public static void SetExchangeRates(Dictionary<string, double> exchangeRates)

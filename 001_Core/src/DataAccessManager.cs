@@ -25,6 +25,7 @@ namespace Core
             "CREATE TABLE IF NOT EXISTS KeyValues (Key TEXT PRIMARY KEY, Value TEXT NOT NULL);" +
             "CREATE TABLE IF NOT EXISTS Filters (Id INTEGER PRIMARY KEY AUTOINCREMENT, FilterKey TEXT NOT NULL, FilterType TEXT NOT NULL, Value TEXT NOT NULL, Inclusive INTEGER NOT NULL);" +
             "CREATE TABLE IF NOT EXISTS ListTracks (Id INTEGER PRIMARY KEY AUTOINCREMENT, ListType INTEGER NOT NULL, Data TEXT NOT NULL);" +
+            "CREATE TABLE IF NOT EXISTS Actions (Id INTEGER PRIMARY KEY AUTOINCREMENT, Action TEXT NOT NULL, Time TEXT NOT NULL);" +
             "CREATE TABLE IF NOT EXISTS SyncQueue (Id INTEGER PRIMARY KEY AUTOINCREMENT, ChangeType TEXT NOT NULL, Data TEXT NOT NULL, Sent INTEGER NOT NULL DEFAULT 0);";
 
         private const string ApplicationSettingsKey = "ApplicationSettings";
@@ -33,6 +34,9 @@ namespace Core
         private const string SupressedGenresKey = "SupressedGenres";
         private const string DatasourceSettingsKey = "DatasourceSettings";
         private const string DatasourceConfigurationsKey = "DatasourceConfigurations";
+        private const string DatasourceConfigurationsVersionKey = "DatasourceConfigurationsVersion";
+        private const string ExchangeRatesKey = "ExchangeRates";
+        private const string ExchangeRatesTimeKey = "ExchangeRatesTime";
 
         private readonly string _databasePath;
         private SqliteConnection _connection;
@@ -219,9 +223,55 @@ namespace Core
             return LoadValue<List<TrackDatasourceConfig>>(DatasourceConfigurationsKey) ?? new List<TrackDatasourceConfig>();
         }
 
-        public void SaveDatasourceConfigurations(List<TrackDatasourceConfig> configurations)
+        /// <summary>
+        /// The version of the server's store configurations that are stored; 0 when none are.
+        /// </summary>
+        public long LoadDatasourceConfigurationsVersion()
+        {
+            var version = LoadValue<string>(DatasourceConfigurationsVersionKey);
+            return version == null ? 0 : long.Parse(version);
+        }
+
+        public void SaveDatasourceConfigurations(List<TrackDatasourceConfig> configurations, long version)
         {
             SaveValue(DatasourceConfigurationsKey, configurations);
+            SaveValue(DatasourceConfigurationsVersionKey, version.ToString());
+        }
+
+        public SerializableDictionary<string, double> LoadExchangeRates()
+        {
+            return LoadValue<SerializableDictionary<string, double>>(ExchangeRatesKey) ?? new SerializableDictionary<string, double>();
+        }
+
+        /// <summary>
+        /// When the stored rates were fetched; DateTime.MinValue when none are stored.
+        /// </summary>
+        public DateTime LoadExchangeRatesTime()
+        {
+            var time = LoadValue<string>(ExchangeRatesTimeKey);
+            return time == null ? DateTime.MinValue : DateTime.Parse(time, null, System.Globalization.DateTimeStyles.RoundtripKind);
+        }
+
+        public void SaveExchangeRates(SerializableDictionary<string, double> exchangeRates, DateTime fetched)
+        {
+            SaveValue(ExchangeRatesKey, exchangeRates);
+            SaveValue(ExchangeRatesTimeKey, fetched.ToString("o"));
+        }
+
+        public void SaveAction(string action, DateTime time)
+        {
+            Execute("INSERT INTO Actions (Action, Time) VALUES (@action, @time)", "@action", action, "@time", time.ToString("o"));
+        }
+
+        /// <summary>
+        /// Removes the actions recorded before the time and returns how many there were.
+        /// </summary>
+        public int RemoveActionsBefore(DateTime time)
+        {
+            using (var command = Command("DELETE FROM Actions WHERE Time < @time", "@time", time.ToString("o")))
+            {
+                return command.ExecuteNonQuery();
+            }
         }
 
         public List<TrackFilter> LoadFilters()
@@ -282,6 +332,18 @@ namespace Core
         public void RemoveSentFromSyncQueue()
         {
             Execute("DELETE FROM SyncQueue WHERE Sent = 1");
+        }
+
+        /// <summary>
+        /// Adds the track to the list and gives it its Id.
+        /// </summary>
+        public void AddTrackToList(DLL_Track track, TrackListType trackListType)
+        {
+            Execute("INSERT INTO ListTracks (ListType, Data) VALUES (@type, @data)", "@type", (int)trackListType, "@data", ToXml(track));
+            using (var command = Command("SELECT last_insert_rowid()"))
+            {
+                track.Id = (long)command.ExecuteScalar();
+            }
         }
 
         /// <summary>

@@ -6,8 +6,8 @@ using Core.MediaPlayer;
 namespace Core
 {
     /// <summary>
-    /// One list of tracks (the playlist or the shortlist): what it holds, playing it through the
-    /// media player, and preloading its previews.
+    /// One list of tracks (the playlist or the shortlist), loaded from the database: what it
+    /// holds, playing it through the media player, and preloading its previews.
     /// </summary>
     public class TrackListManager
     {
@@ -19,6 +19,9 @@ namespace Core
         private readonly DatasourceManager _datasourceManager;
         private readonly DataAccessManager _dataAccessManager;
         private readonly string _preloadDirectory;
+        private readonly List<DLL_Track> _tracks;
+        private readonly TrackComparisonIndex _index = new TrackComparisonIndex();
+        private int _playingIndex = -1;
 
         public event ApplicationLogic.ShowNotificationMessageEventHandler NotificationMessageEvent;
 
@@ -32,21 +35,40 @@ namespace Core
             _datasourceManager = datasourceManager;
             _dataAccessManager = dataAccessManager;
             _preloadDirectory = preloadDirectory;
+
+            _tracks = _dataAccessManager.LoadTracksInList(trackListType);
+            _index.AddTracksToIndex(_tracks);
         }
 
+        /// <summary>
+        /// The list itself, in the order the tracks were added.
+        /// </summary>
         public List<DLL_Track> GetTrackList()
         {
-            throw new NotImplementedException();
+            return _tracks;
         }
 
         public bool IsTrackInList(DLL_Track track)
         {
-            throw new NotImplementedException();
+            return _index.TrackInIndex(track);
         }
 
+        /// <summary>
+        /// The list's track that is the same as this one (by comparison key), or null.
+        /// </summary>
         public DLL_Track GetTrackListItemThatMatches(DLL_Track track)
         {
-            throw new NotImplementedException();
+            return _index.GetTrackThatMatches(track);
+        }
+
+        /// <summary>
+        /// Adds the track at the end of the list and stores it.
+        /// </summary>
+        public void AddTrack(DLL_Track track)
+        {
+            _dataAccessManager.AddTrackToList(track, _trackListType);
+            _tracks.Add(track);
+            _index.AddTrackToIndex(track);
         }
 
         public List<DLL_Track> GetNonPreloadedTracks()
@@ -66,7 +88,7 @@ namespace Core
 
         public DLL_Track GetPlayingTrack()
         {
-            throw new NotImplementedException();
+            return _playingIndex >= 0 && _playingIndex < _tracks.Count ? _tracks[_playingIndex] : null;
         }
 
         public void PlayPreviousTrack()

@@ -1,13 +1,17 @@
 using System;
+using System.Reflection;
 using APICommon.ActionTracking;
+using log4net;
 
 namespace Core.ActionTracking
 {
     /// <summary>
-    /// Records what the user did, for the app's server.
+    /// Records in the database what the user did. Actions older than DeadActionDays are dead.
     /// </summary>
     public static class ActionManager
     {
+        private static readonly ILog LogWriter = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+        private const int DeadActionDays = 30;
         private static DataAccessManager _dataAccessManager;
 
         public static void SetDataAccessManager(DataAccessManager dataAccessManager)
@@ -17,57 +21,62 @@ namespace Core.ActionTracking
 
         public static void CleanDeadActions()
         {
-            throw new NotImplementedException();
+            LogWriter.Debug($"Removed [{_dataAccessManager.RemoveActionsBefore(DateTime.Now.AddDays(-DeadActionDays))}] dead actions");
+        }
+
+        private static void SaveAction(string action)
+        {
+            _dataAccessManager.SaveAction(action, DateTime.Now);
         }
 
         public static void SaveCustomEventAction(CustomEvent customEvent)
         {
-            throw new NotImplementedException();
+            SaveAction("CustomEvent:" + customEvent);
         }
 
         public static void SaveGetMoreByArtistAction()
         {
-            throw new NotImplementedException();
+            SaveAction("GetMoreByArtist");
         }
 
         public static void SaveGetMoreByLabelAction()
         {
-            throw new NotImplementedException();
+            SaveAction("GetMoreByLabel");
         }
 
         public static void SaveGetLatestAction()
         {
-            throw new NotImplementedException();
+            SaveAction("GetLatest");
         }
 
         public static void SaveGetLatestFollowedAction()
         {
-            throw new NotImplementedException();
+            SaveAction("GetLatestFollowed");
         }
 
         public static void SaveGetCancelledAction()
         {
-            throw new NotImplementedException();
+            SaveAction("GetCancelled");
         }
 
         public static void SaveGetFinishedAction()
         {
-            throw new NotImplementedException();
+            SaveAction("GetFinished");
         }
 
         public static void SaveGetPopularAction()
         {
-            throw new NotImplementedException();
+            SaveAction("GetPopular");
         }
 
         public static void SaveGetChartPlaylistAction()
         {
-            throw new NotImplementedException();
+            SaveAction("GetChartPlaylist");
         }
 
         public static void SaveRecheckPricesAction()
         {
-            throw new NotImplementedException();
+            SaveAction("RecheckPrices");
         }
     }
 }

@@ -1,4 +1,4 @@
-using System;
+using System.IO;
 using System.Reflection;
 using Core.WebClientWrapper;
 using log4net;
@@ -12,9 +12,14 @@ namespace Core.ThirdPartyAPI
     {
         protected static readonly ILog LogWriter = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
+        /// <summary>
+        /// Saves the avatar at the URL into the target file and returns the file. A failure
+        /// throws WebException.
+        /// </summary>
         protected string CacheAvatar(IWebClient webClient, string url, string targetPath)
         {
-            throw new NotImplementedException();
+            File.WriteAllBytes(targetPath, webClient.DownloadData(url));
+            return targetPath;
         }
     }
 }

@@ -3,5 +3,7 @@ namespace Core.WebClientWrapper
     public interface IWebClient
     {
         string DownloadString(string url);
+
+        byte[] DownloadData(string url);
     }
 }

@@ -12,5 +12,13 @@ namespace Core.WebClientWrapper
                 return client.DownloadString(url);
             }
         }
+
+        public byte[] DownloadData(string url)
+        {
+            using (var client = new WebClient())
+            {
+                return client.DownloadData(url);
+            }
+        }
     }
 }

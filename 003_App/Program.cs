@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Core;
+
+namespace App
+{
+    /// <summary>
+    /// The program's start: App.exe &lt;data folder&gt; sets the core up, prints a line for each
+    /// event it raises, then runs the commands typed on standard input, one a line, until quit
+    /// or the end of input.
+    /// </summary>
+    public static class Program
+    {
+        private static ApplicationLogic _app;
+        private static readonly Dictionary<string, KeyValuePair<string, Action<string[]>>> Commands = new Dictionary<string, KeyValuePair<string, Action<string[]>>>();
+
+        public static int Main(string[] args)
+        {
+            if (args.Length != 1)
+            {
+                Console.Error.WriteLine("Usage: App.exe <data folder>");
+                return 1;
+            }
+
+            SubscribeStaticEvents();
+            _app = new ApplicationLogic((status, helperInitialised) => Console.WriteLine("Loading: " + status), new EnvironmentSettings(args[0]), new ConsoleMediaPlayer(), null);
+            SubscribeEvents();
+            Console.WriteLine("Setup complete");
+
+            AddCommands();
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                var words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                if (words.Length == 0)
+                {
+                    continue;
+                }
+                if (words[0] == "quit")
+                {
+                    break;
+                }
+
+                KeyValuePair<string, Action<string[]>> command;
+                if (Commands.TryGetValue(words[0], out command))
+                {
+                    command.Value(words.Skip(1).ToArray());
+                }
+                else
+                {
+                    Console.WriteLine("Commands:");
+                    Console.WriteLine("  quit");
+                    foreach (var known in Commands.Values)
+                    {
+                        Console.WriteLine("  " + known.Key);
+                    }
+                }
+            }
+            return 0;
+        }
+
+        private static void Add(string name, string usage, Action<string[]> action)
+        {
+            Commands.Add(name, new KeyValuePair<string, Action<string[]>>(usage, action));
+        }
+
+        private static void AddCommands()
+        {
+        }
+
+        private static void SubscribeStaticEvents()
+        {
+            ApplicationLogic.UpdateJobLabelEvent += description => Console.WriteLine("Job: " + description);
+            ApplicationLogic.AutoSyncPollStarted += () => Console.WriteLine("Sync started");
+            ApplicationLogic.AutoSyncPollFinished += () => Console.WriteLine("Sync finished");
+            ApplicationLogic.AutoSyncLocalQueueChanged += length => Console.WriteLine("Sync queue: " + length);
+        }
+
+        private static void SubscribeEvents()
+        {
+            _app.ShowMessageEvent += (title, message, type, buttons) => Console.WriteLine($"Message ({type}): {title}: {message}");
+            _app.ShowNotificationMessageEvent += (title, message) => Console.WriteLine($"Notification: {title}: {message}");
+            _app.TrackUpdateProgressEvent += (value, result) => Console.WriteLine($"Progress: {value}% {result}");
+            _app.RecheckPricesProgressEvent += (value, result) => Console.WriteLine($"Recheck progress: {value}% {result}");
+            _app.SearchTracksProgressEvent += value => Console.WriteLine($"Search progress: {value}%");
+            _app.PreloadProgressEvent += (value, text, result, tracks) => Console.WriteLine($"Preload: {value}% {text} {result}");
+            _app.PreloadFinishedEvent += () => Console.WriteLine("Preload finished");
+            _app.JobFrameUpdateEvent += value => Console.WriteLine($"Job progress: {value}%");
+            _app.CleanupProgressEvent += value => Console.WriteLine($"Cleanup progress: {value}%");
+            _app.TrackLikedEvent += () => Console.WriteLine("Track liked");
+            _app.TracksUpdatedOnShortlistEvent += ids => Console.WriteLine("Shortlist tracks updated: " + string.Join(",", ids));
+            _app.TracksUpdatedOnPlaylistEvent += ids => Console.WriteLine("Playlist tracks updated: " + string.Join(",", ids));
+            _app.TracksAddedToPlaylistEvent += () => Console.WriteLine("Tracks added to playlist");
+            _app.PlayNextTrackEvent += () => Console.WriteLine("Playing next track");
+            _app.PreloadsChangedEvent += () => Console.WriteLine("Preloads changed");
+            _app.OpenWebDialogEvent += spec => Console.WriteLine($"Web dialog: {spec.Title} {spec.Action} {spec.URL}");
+            _app.AccountConnectionStateChanged += connected => Console.WriteLine("Account connected: " + connected);
+            _app.GetAccountDevicesEndedEvent += (code, devices) => Console.WriteLine($"Devices: {devices.Count} (code {code})");
+            _app.FixActionEvent += (code, message) => Console.WriteLine($"Fix {code}: {message}");
+        }
+    }
+}

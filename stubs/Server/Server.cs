@@ -1,0 +1,141 @@
+// Stand-in for the app's own server: a small HTTP server on 127.0.0.1 over a data folder.
+// It answers what the client calls: the application profile, the store configurations
+// (configurations.json), sign-in with a third-party identity (any identity is accepted;
+// premium and extended permissions are always false), the chat-user check (chat-users.json),
+// the caller's country (geolocation.json) and exchange rates (rates.json).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace StubServer
+{
+    public sealed class Server : IDisposable
+    {
+        private readonly HttpListener _listener = new HttpListener();
+        private readonly string _dataFolder;
+        private readonly Thread _thread;
+
+        private Server(int port, string dataFolder)
+        {
+            _dataFolder = dataFolder;
+            Url = "http://127.0.0.1:" + port + "/";
+            _listener.Prefixes.Add(Url);
+            _listener.Start();
+            _thread = new Thread(Serve) { IsBackground = true };
+            _thread.Start();
+        }
+
+        public string Url { get; }
+
+        public static Server Start(int port, string dataFolder)
+        {
+            return new Server(port, dataFolder);
+        }
+
+        public void Dispose()
+        {
+            _listener.Close();
+        }
+
+        private void Serve()
+        {
+            while (_listener.IsListening)
+            {
+                HttpListenerContext context;
+                try
+                {
+                    context = _listener.GetContext();
+                }
+                catch (Exception ex) when (ex is HttpListenerException || ex is ObjectDisposedException || ex is InvalidOperationException)
+                {
+                    return;
+                }
+
+                string body;
+                using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
+                {
+                    body = reader.ReadToEnd();
+                }
+
+                var status = 200;
+                string answer;
+                try
+                {
+                    lock (this)
+                    {
+                        answer = Answer(context.Request.Url.AbsolutePath.Trim('/'), context.Request.QueryString, body);
+                    }
+                    if (answer == null)
+                    {
+                        status = 404;
+                        answer = "{\"error\":\"not found\"}";
+                    }
+                }
+                catch (Exception ex)
+                {
+                    status = 500;
+                    answer = JsonConvert.SerializeObject(new { error = ex.Message });
+                }
+
+                var bytes = Encoding.UTF8.GetBytes(answer);
+                context.Response.StatusCode = status;
+                context.Response.ContentType = "application/json";
+                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                context.Response.Close();
+            }
+        }
+
+        private string DataFile(string name)
+        {
+            var path = Path.Combine(_dataFolder, name);
+            return File.Exists(path) ? File.ReadAllText(path) : null;
+        }
+
+        private string Answer(string path, System.Collections.Specialized.NameValueCollection query, string body)
+        {
+            switch (path)
+            {
+                case "profile":
+                    var configurations = JArray.Parse(DataFile("configurations.json") ?? "[]");
+                    return JsonConvert.SerializeObject(new { ConfigurationsVersion = configurations.Sum(c => (long?)c["ConfigurationVersion"] ?? 0) });
+                case "configurations":
+                    return DataFile("configurations.json") ?? "[]";
+                case "login":
+                    var identity = JObject.Parse(body);
+                    return JsonConvert.SerializeObject(new
+                    {
+                        ProfileId = ProfileId((string)identity["Provider"], (string)identity["ThirdPartyId"]),
+                        IsPremium = false,
+                        HasExtendedPermissions = false
+                    });
+                case "chat/user":
+                    var chatUsers = JsonConvert.DeserializeObject<List<string>>(DataFile("chat-users.json") ?? "[]");
+                    return JsonConvert.SerializeObject(new { Exists = chatUsers.Contains(query["id"]) });
+                case "geolocation":
+                    return DataFile("geolocation.json");
+                case "rates":
+                    return DataFile("rates.json");
+                default:
+                    return null;
+            }
+        }
+
+        /// <summary>
+        /// One profile for each third-party identity.
+        /// </summary>
+        private static string ProfileId(string provider, string thirdPartyId)
+        {
+            if (string.IsNullOrEmpty(provider) || string.IsNullOrEmpty(thirdPartyId))
+            {
+                throw new ArgumentException("An identity needs a provider and an id");
+            }
+            return provider.ToLowerInvariant() + "-" + thirdPartyId;
+        }
+    }
+}
