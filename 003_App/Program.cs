@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using APICommon.Common;
 using Core;
 
 namespace App
@@ -67,6 +69,42 @@ namespace App
 
         private static void AddCommands()
         {
+            Add("latest", "latest [days]", words => RunJob(() => _app.GetLatestTracks(FilterMode.Exclude, Days(words))));
+            Add("followed", "followed [days]", words => RunJob(() => _app.GetLatestTracks(FilterMode.Include, Days(words))));
+            Add("popular", "popular <genre>,...", words => RunJob(() => _app.GetPopularTracks(string.Join(" ", words).Split(',').Select(genre => genre.Trim()).ToList())));
+            Add("chart", "chart <id>", words => RunJob(() => _app.GetChartTracks(words.FirstOrDefault() ?? "")));
+            Add("playlist", "playlist", words => PrintList(TrackListType.Playlist));
+        }
+
+        private static int Days(string[] words)
+        {
+            return words.Length > 0 ? int.Parse(words[0]) : -1;
+        }
+
+        /// <summary>
+        /// Starts a background job and returns when it, and any job it starts, has finished.
+        /// </summary>
+        private static void RunJob(Action start)
+        {
+            start();
+            while (BackgroundJobManager.IsProcessing(false))
+            {
+                Thread.Sleep(100);
+            }
+        }
+
+        private static void PrintList(TrackListType listType)
+        {
+            var settings = _app.GetApplicationSettings();
+            var datasources = _app.GetDatasourceManager();
+            var number = 0;
+            foreach (var track in _app.GetTrackList(listType))
+            {
+                var price = datasources.GetCheapestAccuratePrice(track, settings.bPreferredFormatIsLossless, settings.CurrencyCode, false);
+                var priceText = price == null ? "no price" : datasources.BuildAccuratePriceString(price, settings.bPreferredFormatIsLossless, settings.CurrencyCode);
+                Console.WriteLine($"{++number}. {track.Artist} - {track.Title}  {priceText}  [{string.Join(", ", track.Sources.Select(source => source.Source))}]");
+            }
+            Console.WriteLine($"{number} tracks");
         }
 
         private static void SubscribeStaticEvents()

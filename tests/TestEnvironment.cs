@@ -30,7 +30,7 @@ namespace Tests
         }
 
         public int MaxSearchResults => 50;
-        public int MaxTracklistItems => 100;
+        public int MaxTracklistItems => 1000;
         public int MinDiskSpaceAllowedInMB => 1;
         public int ExchangeRateStaleThesholdDays => 1;
         public int MaxGetLatestDays => 30;

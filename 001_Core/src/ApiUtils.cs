@@ -65,14 +65,20 @@ namespace Core
             throw new NotImplementedException();
         }
 
+        /// <summary>
+        /// A page of the most popular tracks of the genres, from start.
+        /// </summary>
         public static GetTracksResponse GetPopularTracks(List<string> genres, int start, string applicationInstanceId)
         {
-            throw new NotImplementedException();
+            return Call<GetTracksResponse>($"popular?genres={Uri.EscapeDataString(string.Join(",", genres))}&start={start}&count={TracksToReturnDuringGet}&instance={Uri.EscapeDataString(applicationInstanceId)}");
         }
 
+        /// <summary>
+        /// A page of the chart's tracks, from start.
+        /// </summary>
         public static GetTracksResponse GetChartTracks(string chartId, int start, string applicationInstanceId)
         {
-            throw new NotImplementedException();
+            return Call<GetTracksResponse>($"charts/{Uri.EscapeDataString(chartId)}?start={start}&count={TracksToReturnDuringGet}&instance={Uri.EscapeDataString(applicationInstanceId)}");
         }
     }
 }

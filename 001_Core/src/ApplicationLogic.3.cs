@@ -428,36 +428,139 @@ namespace Core
 
         private void FinishBackgroundJob()
         {
-            throw new NotImplementedException();
+            BackgroundJobManager.FinishJob();
+        }
+
+        /// <summary>
+        /// Fetches the latest tracks of every selected genre of every store: with
+        /// FilterMode.Exclude the tracks that no exclude rule drops, with FilterMode.Include
+        /// those that the include (follow) rules keep. Days of -1 fetch since the last fetch.
+        /// </summary>
+        public void GetLatestTracks(FilterMode filterMode, int daysFrom = -1)
+        {
+            if (!BackgroundJobManager.IsProcessing(true))
+            {
+                BackgroundJobManager.StartJob(() => BackgroundGetLatestTracks(filterMode, daysFrom), "GetLatestTracks",
+                    filterMode == FilterMode.Include ? "Getting followed tracks.." : "Getting latest tracks..", true);
+            }
+        }
+
+        public void GetPopularTracks(List<string> genres)
+        {
+            if (!BackgroundJobManager.IsProcessing(true))
+            {
+                BackgroundJobManager.StartJob(() => FetchTracksFromAPI("Popular", FilterMode.Exclude, genres), "GetPopularTracks", "Getting popular tracks..", true);
+            }
+        }
+
+        public void GetChartTracks(string chartId)
+        {
+            if (!BackgroundJobManager.IsProcessing(true))
+            {
+                BackgroundJobManager.StartJob(() => FetchTracksFromAPI("Chart", FilterMode.Exclude, chartId), "GetChartTracks", "Getting chart tracks..", true);
+            }
+        }
+
+        public List<DLL_Track> GetTrackList(TrackListType trackListType)
+        {
+            return (trackListType == TrackListType.Shortlist ? _shortlistManager : _playlistManager).GetTrackList();
         }
 
         #endregion
 
         #region Lists
 
+        /// <summary>
+        /// Drops the tracks of compilations: those whose artist or label is Various (Artists)
+        /// or VA.
+        /// </summary>
         private List<DLL_Track> RemoveTracksOnCompilations(List<DLL_Track> tracks)
         {
-            throw new NotImplementedException();
+            return tracks.Where(track => !new[] { track.Artist, track.Label }.Any(name =>
+                name != null && (name.StartsWith("Various", StringComparison.OrdinalIgnoreCase) || name.Equals("VA", StringComparison.OrdinalIgnoreCase)))).ToList();
         }
 
+        /// <summary>
+        /// Tracks already listened to are dropped (or kept and marked Listened), and counted.
+        /// </summary>
         private ListeningHistoryProcessResult RemoveOrMarkTracksInListeningHistory(List<DLL_Track> tracks, bool remove)
         {
-            throw new NotImplementedException();
+            var result = new ListeningHistoryProcessResult();
+            foreach (var track in tracks)
+            {
+                if (_trackHistoryManager.IsTrackInHistory(track))
+                {
+                    result.NoOfTracksListened++;
+                    track.Listened = true;
+                    if (remove)
+                    {
+                        continue;
+                    }
+                }
+                result.TracksAfterProcessing.Add(track);
+            }
+            return result;
         }
 
+        /// <summary>
+        /// New tracks are added to the playlist and stored, up to MaxTracklistItems; a track it
+        /// already holds takes the new prices, sources and genres and is stored again when any
+        /// of them changed.
+        /// </summary>
         private PushTracksResult PushTracksToPlaylist(List<DLL_Track> tracks)
         {
-            throw new NotImplementedException();
+            var result = new PushTracksResult();
+            foreach (var track in tracks)
+            {
+                var existing = _playlistManager.GetTrackListItemThatMatches(track);
+                if (existing == null)
+                {
+                    if (_playlistManager.GetTrackList().Count < MaxTracklistItems)
+                    {
+                        _playlistManager.AddTrack(track);
+                        result.TracksAdded.Add(track);
+                    }
+                    continue;
+                }
+
+                var before = PricesSourcesAndGenres(existing);
+                foreach (var price in track.Prices)
+                {
+                    existing.AddPrice(price);
+                }
+                foreach (var source in track.Sources)
+                {
+                    existing.AddSource(source.Source, source.URL);
+                }
+                Utils.AddGenresToTrack(existing, track.Genres);
+                if (before != PricesSourcesAndGenres(existing))
+                {
+                    _dataAccessManager.UpdateTrackInList(existing, TrackListType.Playlist, "PushTracksToPlaylist");
+                    result.TracksUpdated.Add(existing);
+                }
+            }
+
+            if (result.TracksAdded.Count > 0 && TracksAddedToPlaylistEvent != null)
+                TracksAddedToPlaylistEvent();
+            if (result.TracksUpdated.Count > 0 && TracksUpdatedOnPlaylistEvent != null)
+                TracksUpdatedOnPlaylistEvent(result.TracksUpdated.Select(track => track.Id).ToArray());
+            return result;
+        }
+
+        private static string PricesSourcesAndGenres(DLL_Track track)
+        {
+            return track.GetPricesString() + "|" + string.Join(",", track.Sources.Select(source => source.Source + source.URL)) + "|" + string.Join(",", track.Genres);
         }
 
         private void ReportMaxTracksLimitReached(TrackListType trackListType)
         {
-            throw new NotImplementedException();
+            RaiseShowMessageEvent("Track limit reached", $"The {trackListType.ToString().ToLower()} holds the most tracks it can ({MaxTracklistItems}); remove some to make room for new ones.", MessageType.Exclamation, MessageButtons.Ok);
         }
 
         private void NotifyUserOfTrackFetchResult(int totalNew, int totalUpdated, int totalListened, int totalFilteredOut, int totalExcluded)
         {
-            throw new NotImplementedException();
+            RaiseShowNotificationMessageEvent(NotificationMessage.General,
+                $"{totalNew} new tracks, {totalUpdated} updated, {totalListened} already listened to, {totalFilteredOut} filtered out, {totalExcluded} on compilations");
         }
 
         #endregion

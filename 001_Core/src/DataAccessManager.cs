@@ -25,6 +25,7 @@ namespace Core
             "CREATE TABLE IF NOT EXISTS KeyValues (Key TEXT PRIMARY KEY, Value TEXT NOT NULL);" +
             "CREATE TABLE IF NOT EXISTS Filters (Id INTEGER PRIMARY KEY AUTOINCREMENT, FilterKey TEXT NOT NULL, FilterType TEXT NOT NULL, Value TEXT NOT NULL, Inclusive INTEGER NOT NULL);" +
             "CREATE TABLE IF NOT EXISTS ListTracks (Id INTEGER PRIMARY KEY AUTOINCREMENT, ListType INTEGER NOT NULL, Data TEXT NOT NULL);" +
+            "CREATE TABLE IF NOT EXISTS History (TrackKey TEXT PRIMARY KEY, ListenedAt TEXT NOT NULL);" +
             "CREATE TABLE IF NOT EXISTS Actions (Id INTEGER PRIMARY KEY AUTOINCREMENT, Action TEXT NOT NULL, Time TEXT NOT NULL);" +
             "CREATE TABLE IF NOT EXISTS SyncQueue (Id INTEGER PRIMARY KEY AUTOINCREMENT, ChangeType TEXT NOT NULL, Data TEXT NOT NULL, Sent INTEGER NOT NULL DEFAULT 0);";
 
@@ -256,6 +257,44 @@ namespace Core
         {
             SaveValue(ExchangeRatesKey, exchangeRates);
             SaveValue(ExchangeRatesTimeKey, fetched.ToString("o"));
+        }
+
+        public void AddToHistory(string trackKey, DateTime listenedAt)
+        {
+            Execute("INSERT OR REPLACE INTO History (TrackKey, ListenedAt) VALUES (@key, @time)", "@key", trackKey, "@time", listenedAt.ToString("o"));
+        }
+
+        public bool IsInHistory(string trackKey)
+        {
+            using (var command = Command("SELECT COUNT(*) FROM History WHERE TrackKey = @key", "@key", trackKey))
+            {
+                return Convert.ToInt32(command.ExecuteScalar()) > 0;
+            }
+        }
+
+        /// <summary>
+        /// How many tracks the history holds, and when the first and the last were listened to
+        /// (DateTime.MinValue for an empty history).
+        /// </summary>
+        public Tuple<int, DateTime, DateTime> GetHistorySummary()
+        {
+            using (var command = Command("SELECT COUNT(*), MIN(ListenedAt), MAX(ListenedAt) FROM History"))
+            using (var reader = command.ExecuteReader())
+            {
+                reader.Read();
+                var count = Convert.ToInt32(reader.GetValue(0));
+                return count == 0
+                    ? Tuple.Create(0, DateTime.MinValue, DateTime.MinValue)
+                    : Tuple.Create(count, DateTime.Parse(reader.GetString(1), null, System.Globalization.DateTimeStyles.RoundtripKind), DateTime.Parse(reader.GetString(2), null, System.Globalization.DateTimeStyles.RoundtripKind));
+            }
+        }
+
+        public int RemoveHistoryBefore(DateTime time)
+        {
+            using (var command = Command("DELETE FROM History WHERE ListenedAt < @time", "@time", time.ToString("o")))
+            {
+                return command.ExecuteNonQuery();
+            }
         }
 
         public void SaveAction(string action, DateTime time)

@@ -2,7 +2,8 @@
 // It answers what the client calls: the application profile, the store configurations
 // (configurations.json), sign-in with a third-party identity (any identity is accepted;
 // premium and extended permissions are always false), the chat-user check (chat-users.json),
-// the caller's country (geolocation.json) and exchange rates (rates.json).
+// the caller's country (geolocation.json), exchange rates (rates.json), and pages of the popular
+// tracks of genres and of a chart's tracks from its catalogue (catalogue.json, charts.json).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -121,9 +122,36 @@ namespace StubServer
                     return DataFile("geolocation.json");
                 case "rates":
                     return DataFile("rates.json");
+                case "popular":
+                    var genres = new HashSet<string>(query["genres"].Split(',').Select(GenreKey));
+                    var popular = JArray.Parse(DataFile("catalogue.json") ?? "[]")
+                        .Where(track => track["Genres"].Any(genre => genres.Contains(GenreKey((string)genre))))
+                        .OrderByDescending(track => (int?)track["Popularity"] ?? 0);
+                    return Page(popular, query);
                 default:
+                    if (path.StartsWith("charts/"))
+                    {
+                        var chart = JObject.Parse(DataFile("charts.json") ?? "{}")[path.Substring("charts/".Length)];
+                        return chart == null ? null : Page(chart, query);
+                    }
                     return null;
             }
+        }
+
+        private static string GenreKey(string genre)
+        {
+            return new string(genre.Replace("&", "and").Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
+        }
+
+        /// <summary>
+        /// The tracks from start, count of them, with the total.
+        /// </summary>
+        private static string Page(IEnumerable<JToken> tracks, System.Collections.Specialized.NameValueCollection query)
+        {
+            var all = tracks.ToList();
+            var start = int.Parse(query["start"] ?? "0");
+            var count = int.Parse(query["count"] ?? "100");
+            return JsonConvert.SerializeObject(new { TotalTracks = all.Count, Offset = start, Tracks = all.Skip(start).Take(count) });
         }
 
         /// <summary>

@@ -55,6 +55,11 @@ namespace APICommon.Common
         /// </summary>
         public string PreloadedFile { get; set; }
 
+        /// <summary>
+        /// Set on a track that the listening history holds, where such tracks are kept.
+        /// </summary>
+        public bool Listened { get; set; }
+
         public List<DLL_TrackPrice> Prices { get; set; } = new List<DLL_TrackPrice>();
 
         public List<DLL_TrackSource> Sources { get; set; } = new List<DLL_TrackSource>();

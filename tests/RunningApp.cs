@@ -1,0 +1,57 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using APICommon.TrackDatasourceConfig;
+using App;
+using Core;
+
+namespace Tests
+{
+    /// <summary>
+    /// The program as the start builds it: ApplicationLogic on a temp data folder, against a
+    /// stub server over another temp folder, with the given store configurations already kept.
+    /// The notifications it raises are collected.
+    /// </summary>
+    internal sealed class RunningApp : IDisposable
+    {
+        private readonly StubServer.Server _server;
+
+        public RunningApp(Action<TempFolder> writeServerData, params TrackDatasourceConfig[] stores)
+        {
+            writeServerData?.Invoke(ServerData);
+            _server = StubServer.Server.Start(TestEnvironment.FreePort(), ServerData.Path);
+            ApiUtils.ServerUrl = _server.Url;
+            new DataAccessManager(AppData.File("trackhunter.s3db")).SaveDatasourceConfigurations(new List<TrackDatasourceConfig>(stores), 0);
+            App = new ApplicationLogic((status, initialised) => { }, new TestEnvironment(AppData.Path), new ConsoleMediaPlayer(), null);
+            App.ShowNotificationMessageEvent += (title, message) => Notifications.Add(message);
+            App.ShowMessageEvent += (title, message, type, buttons) => Notifications.Add(title + ": " + message);
+        }
+
+        public TempFolder ServerData { get; } = new TempFolder();
+
+        public TempFolder AppData { get; } = new TempFolder();
+
+        public ApplicationLogic App { get; }
+
+        public List<string> Notifications { get; } = new List<string>();
+
+        /// <summary>
+        /// Starts a background job and waits until it has finished.
+        /// </summary>
+        public void RunJob(Action start)
+        {
+            start();
+            while (BackgroundJobManager.IsProcessing(false))
+            {
+                Thread.Sleep(20);
+            }
+        }
+
+        public void Dispose()
+        {
+            _server.Dispose();
+            AppData.Dispose();
+            ServerData.Dispose();
+        }
+    }
+}
