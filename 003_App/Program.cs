@@ -74,6 +74,140 @@ namespace App
             Add("popular", "popular <genre>,...", words => RunJob(() => _app.GetPopularTracks(string.Join(" ", words).Split(',').Select(genre => genre.Trim()).ToList())));
             Add("chart", "chart <id>", words => RunJob(() => _app.GetChartTracks(words.FirstOrDefault() ?? "")));
             Add("playlist", "playlist", words => PrintList(TrackListType.Playlist));
+            Add("filter", "filter list | filter add <include|exclude> <key> <type> <value> | filter remove <key> <type> <value> | filter test <key> <type> <value>", Filter);
+            Add("sources", "sources", words => PrintSources());
+            Add("source", "source <store> search|recheck on|off", SetSource);
+            Add("genres", "genres [<store> on|off]", Genres);
+            Add("stats", "stats", words => PrintStats());
+        }
+
+        private static void Filter(string[] words)
+        {
+            var filters = _app.GetFilterManager();
+            if (words.Length == 0 || words[0] == "list")
+            {
+                foreach (var rule in filters.GetFilters())
+                {
+                    Console.WriteLine($"{rule.GetActionString()} {rule.Key} {rule.Type} {rule.Value}");
+                }
+                Console.WriteLine($"{filters.GetFilters().Count} filters");
+                return;
+            }
+
+            var add = words[0] == "add";
+            var at = add ? 2 : 1;
+            if (words.Length < at + 3)
+            {
+                Console.WriteLine("Usage: " + Commands["filter"].Key);
+                return;
+            }
+            var key = (FilterKey)Enum.Parse(typeof(FilterKey), words[at], true);
+            var type = (FilterType)Enum.Parse(typeof(FilterType), words[at + 1], true);
+            var value = string.Join(" ", words.Skip(at + 2));
+            switch (words[0])
+            {
+                case "add":
+                    var rule = new TrackFilter(key, type, value, words[1] == "include");
+                    if (filters.FilterExists(rule))
+                    {
+                        Console.WriteLine("Filter exists");
+                    }
+                    else if (!filters.AddFilter(rule, true))
+                    {
+                        Console.WriteLine("No room for more filters");
+                    }
+                    else
+                    {
+                        filters.Persist();
+                        Console.WriteLine("Filter added");
+                    }
+                    break;
+                case "remove":
+                    filters.RemoveFilter(key, value, type, true);
+                    filters.Persist();
+                    Console.WriteLine($"{filters.GetFilters().Count} filters");
+                    break;
+                default:
+                    Console.WriteLine($"The filter would drop {FilterManager.TestFilter(new TrackFilter(key, type, value, false), _app.GetTrackList(TrackListType.Playlist))} playlist tracks");
+                    break;
+            }
+        }
+
+        private static void PrintSources()
+        {
+            var datasources = _app.GetDatasourceManager();
+            foreach (var datasource in datasources.GetAllRegisteredDatasources())
+            {
+                SerializableDictionary<string, bool> genres;
+                datasources.GetSupressedGenres().TryGetValue(datasource.GetName(), out genres);
+                var selected = genres == null ? "" : string.Join(", ", genres.Where(genre => !genre.Value).Select(genre => genre.Key));
+                Console.WriteLine($"{datasource.GetName()}: search {OnOff(datasource.UseForSearching())}, recheck {OnOff(datasource.UseForRecheckingPrices())}, latest {OnOff(datasource.CanGetLatest)}, genres [{selected}]");
+            }
+        }
+
+        private static string OnOff(bool on)
+        {
+            return on ? "on" : "off";
+        }
+
+        private static void SetSource(string[] words)
+        {
+            if (words.Length < 3 || (words[words.Length - 2] != "search" && words[words.Length - 2] != "recheck"))
+            {
+                Console.WriteLine("Usage: " + Commands["source"].Key);
+                return;
+            }
+            var store = string.Join(" ", words.Take(words.Length - 2));
+            var settings = _app.GetDatasourceManager().GetDatasourceUserSettings();
+            if (!settings.DatasourceSettings.ContainsKey(store))
+            {
+                settings.DatasourceSettings.Add(store, new SerializableDictionary<string, bool>());
+            }
+            settings.DatasourceSettings[store][words[words.Length - 2] == "search" ? "UseWhenSearching" : "UseWhenRecheckingPrices"] = words[words.Length - 1] == "on";
+            _app.GetDatasourceManager().SetDatasourceUserSettings(settings);
+            PrintSources();
+        }
+
+        private static void Genres(string[] words)
+        {
+            var datasources = _app.GetDatasourceManager();
+            if (words.Length >= 2)
+            {
+                var store = string.Join(" ", words.Take(words.Length - 1));
+                if (!datasources.GetSupressedGenres().ContainsKey(store))
+                {
+                    Console.WriteLine("No genres for " + store);
+                    return;
+                }
+                if (words[words.Length - 1] == "on")
+                {
+                    datasources.UnsupressAllGenres(store);
+                }
+                else
+                {
+                    datasources.SupressAllGenres(store);
+                }
+                datasources.Persist();
+            }
+            foreach (var store in datasources.GetSupressedGenres())
+            {
+                Console.WriteLine($"{store.Key}: {string.Join(", ", store.Value.Select(genre => genre.Key + " " + OnOff(!genre.Value)))}");
+            }
+        }
+
+        private static void PrintStats()
+        {
+            var history = StatsHelper.GetListenHistoryData();
+            Console.WriteLine($"Listened tracks: {history.ListeningTrackCount} (oldest {history.OldestTrack:yyyy-MM-dd}, most recent {history.MostRecentTrack:yyyy-MM-dd})");
+            foreach (var fetch in StatsHelper.GetLastFetchTimesData())
+            {
+                Console.WriteLine($"Last fetch: {fetch.FriendlyKey} {StatsHelper.GetFriendlyAgeString(fetch.LastFetchDate)} ago");
+            }
+            Console.WriteLine($"Last sync: {StatsHelper.GetLastAutoSyncTime()}");
+            foreach (var source in _app.GetPlaylistSourcesCounts())
+            {
+                Console.WriteLine($"Playlist tracks from {source.Key}: {source.Value}");
+            }
         }
 
         private static int Days(string[] words)

@@ -50,8 +50,10 @@ namespace Tests
         public void Dispose()
         {
             _server.Dispose();
-            AppData.Dispose();
             ServerData.Dispose();
+            // The core's static parts (sync, jobs) keep this program's database until another
+            // program replaces them, so its folder goes when the test run ends.
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => AppData.Dispose();
         }
     }
 }

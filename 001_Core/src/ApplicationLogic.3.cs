@@ -43,6 +43,11 @@ namespace Core
             return _datasourceManager;
         }
 
+        public FilterManager GetFilterManager()
+        {
+            return _filterManager;
+        }
+
         /// <summary>
         /// Every store's genres, by name; a name that two stores share is kept once.
         /// </summary>

@@ -1,6 +1,5 @@
-using System.Linq;
 using System.IO;
-using App;
+using System.Linq;
 using Core;
 using Xunit;
 
@@ -11,19 +10,14 @@ namespace Tests.Core
         [Fact]
         public void SetupKeepsTheCountryCurrencyAndStoreConfigurationsFromTheServer()
         {
-            using (var serverData = new TempFolder())
-            using (var appData = new TempFolder())
+            using (var program = new RunningApp(data =>
             {
-                File.WriteAllText(serverData.File("geolocation.json"), "{\"CountryCode\":\"DE\"}");
-                File.WriteAllText(serverData.File("rates.json"), "{\"EUR\":1.0,\"USD\":1.1}");
-                File.WriteAllText(serverData.File("configurations.json"), "[{\"ConfigurationVersion\":3,\"DatasourceType\":\"Html\",\"Name\":\"Demo\"}]");
-                using (var server = StubServer.Server.Start(TestEnvironment.FreePort(), serverData.Path))
-                {
-                    ApiUtils.ServerUrl = server.Url;
-                    new ApplicationLogic((status, initialised) => { }, new TestEnvironment(appData.Path), new ConsoleMediaPlayer(), null);
-                }
-
-                var storage = new DataAccessManager(appData.File("trackhunter.s3db"));
+                File.WriteAllText(data.File("geolocation.json"), "{\"CountryCode\":\"DE\"}");
+                File.WriteAllText(data.File("rates.json"), "{\"EUR\":1.0,\"USD\":1.1}");
+                File.WriteAllText(data.File("configurations.json"), "[{\"ConfigurationVersion\":3,\"DatasourceType\":\"Html\",\"Name\":\"Demo\"}]");
+            }))
+            {
+                var storage = new DataAccessManager(program.AppData.File("trackhunter.s3db"));
                 var settings = storage.LoadApplicationSettings();
                 Assert.Equal("DE", settings.GeoLocationCountryCode);
                 Assert.Equal("EUR", settings.CurrencyCode);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using APICommon.Common;
 using Core;
 using Xunit;
@@ -10,7 +11,10 @@ namespace Tests.Core
     {
         private static DatasourceManager NewManager(string databasePath)
         {
-            return new DatasourceManager(new List<TrackDatasource> { new TrackDatasourceiTunes() }, new DataAccessManager(databasePath), new DLL_Settings());
+            var pages = StoreConfigurations.Store("Pages", "Html");
+            pages.AvailableGenres = new Dictionary<string, string> { { "House", "house" }, { "Techno", "techno" } };
+            pages.BaseDatasourceURLs = new List<string> { "http://pages.example/__GenreString__" };
+            return new DatasourceManager(new List<TrackDatasource> { new TrackDatasourceiTunes(), new TrackDatasourceHtml(pages) }, new DataAccessManager(databasePath), new DLL_Settings());
         }
 
         [Fact]
@@ -30,9 +34,27 @@ namespace Tests.Core
                 var reloaded = NewManager(folder.File("db.s3db"));
                 Assert.Equal(fetched, reloaded.GetLastFetchTimes()["Excludehttp://store.example/house"]);
                 Assert.False(reloaded.GetDatasourceSettings()["iTunes"]["UseWhenSearching"]);
-                Assert.Empty(reloaded.GetRegisteredDatasourcesForSearching());
-                Assert.Equal(new[] { "iTunes" }, reloaded.GetSupressedGenres().Keys);
+                Assert.Equal(new[] { "Pages" }, reloaded.GetRegisteredDatasourcesForSearching().Select(datasource => datasource.GetName()));
+                Assert.Equal(new[] { "iTunes", "Pages" }, reloaded.GetSupressedGenres().Keys);
                 Assert.False(reloaded.GetSupressedGenres()["iTunes"]["Pop"]);
+            }
+        }
+
+        [Fact]
+        public void GenreSelectionSurvivesANewManager()
+        {
+            using (var folder = new TempFolder())
+            {
+                var manager = NewManager(folder.File("db.s3db"));
+                Assert.Equal(0, manager.GetTotalDataChunks());
+                manager.UnsupressAllGenres("Pages");
+                manager.GetSupressedGenres()["Pages"]["Techno"] = true;
+                manager.Persist();
+
+                var reloaded = NewManager(folder.File("db.s3db"));
+                Assert.Equal(new[] { "house" }, reloaded.GetAllSelectedGenres());
+                Assert.Equal(new[] { "Pages" }, reloaded.GetAllSelectedDatasourceNames());
+                Assert.Equal(1, reloaded.GetTotalDataChunks());
             }
         }
     }
