@@ -74,6 +74,12 @@ namespace App
             Add("popular", "popular <genre>,...", words => RunJob(() => _app.GetPopularTracks(string.Join(" ", words).Split(',').Select(genre => genre.Trim()).ToList())));
             Add("chart", "chart <id>", words => RunJob(() => _app.GetChartTracks(words.FirstOrDefault() ?? "")));
             Add("playlist", "playlist", words => PrintList(TrackListType.Playlist));
+            Add("artist", "artist <name>", words => RunJob(() => _app.GetMoreByArtist(string.Join(" ", words))));
+            Add("label", "label <name>", words => RunJob(() => _app.GetMoreByPublishingLabel(string.Join(" ", words))));
+            Add("like", "like <n>", words => Console.WriteLine(_app.AddTrackToShortlist(PlaylistTrack(words)) ? "Added to the shortlist" : "Already on the shortlist"));
+            Add("shortlist", "shortlist", words => PrintList(TrackListType.Shortlist));
+            Add("recheck", "recheck", words => RunJob(() => _app.RecheckPrices()));
+            Add("prices", "prices <n>", words => PrintPrices(PlaylistTrack(words)));
             Add("filter", "filter list | filter add <include|exclude> <key> <type> <value> | filter remove <key> <type> <value> | filter test <key> <type> <value>", Filter);
             Add("sources", "sources", words => PrintSources());
             Add("source", "source <store> search|recheck on|off", SetSource);
@@ -224,6 +230,23 @@ namespace App
             while (BackgroundJobManager.IsProcessing(false))
             {
                 Thread.Sleep(100);
+            }
+        }
+
+        private static DLL_Track PlaylistTrack(string[] words)
+        {
+            return _app.GetTrackList(TrackListType.Playlist)[int.Parse(words[0]) - 1];
+        }
+
+        private static void PrintPrices(DLL_Track track)
+        {
+            var settings = _app.GetApplicationSettings();
+            var datasources = _app.GetDatasourceManager();
+            Console.WriteLine($"{track.Artist} - {track.Title}");
+            foreach (var price in datasources.GetOrderedAccuratePricesForTrack(track, settings.bPreferredFormatIsLossless, settings.CurrencyCode))
+            {
+                var source = track.Sources.FirstOrDefault(s => s.Source == price.Key.Source);
+                Console.WriteLine($"  {price.Key.Source} {price.Key.Format}: {datasources.BuildAccuratePriceString(price.Key, settings.bPreferredFormatIsLossless, settings.CurrencyCode)}  {(source == null ? "" : datasources.BuildSeeItOnURL(source))}");
             }
         }
 

@@ -416,9 +416,64 @@ namespace Core
             throw new NotImplementedException();
         }
 
-        private void DoSearchForTracks(SearchCriteria searchCriteria, bool isPriceRecheck)
+        private void DoSearchForTracks(SearchCriteria searchCriteria, bool useVoteUrl)
         {
-            throw new NotImplementedException();
+            BackgroundJobManager.StartJob(() => BackgroundSearchForTracks(searchCriteria, useVoteUrl), "SearchForTracks",
+                "Searching for " + string.Join(" ", new[] { searchCriteria.Artist, searchCriteria.Title, searchCriteria.Label }.Where(part => !string.IsNullOrEmpty(part))) + "..", true);
+        }
+
+        /// <summary>
+        /// Searches every store used for searching, page by page up to its MaxSearchPagesToFetch,
+        /// keeps at most MaxSearchResults tracks and pushes them to the playlist. A store that
+        /// can't be fetched is logged and the others go on.
+        /// </summary>
+        private void BackgroundSearchForTracks(SearchCriteria searchCriteria, bool useVoteUrl)
+        {
+            var found = new List<DLL_Track>();
+            var datasources = _datasourceManager.GetRegisteredDatasourcesForSearching();
+            var storesSearched = 0;
+            foreach (var datasource in datasources)
+            {
+                try
+                {
+                    var url = datasource.BuildTrackSearchURL(searchCriteria, 1, useVoteUrl);
+                    for (var page = 1; url != null && page <= Math.Max(1, datasource.MaxSearchPagesToFetch) && found.Count < MaxSearchResults && !BackgroundJobManager.StopIsPending(); page++)
+                    {
+                        var result = datasource.ExtractTrackDataFromResponse(url, APICommon.FetchApplication.ContentFetcher.FetchContent(url), datasource.IgnoreGenreWhenSearching, true);
+                        found.AddRange(result.GetTracksFound());
+                        url = result.GetNextPageUrl();
+                    }
+                }
+                catch (ContentFetchException ex)
+                {
+                    LogWriter.Error($"Search at [{datasource.GetName()}] failed [{ex.Message}]");
+                }
+
+                if (SearchTracksProgressEvent != null)
+                    SearchTracksProgressEvent(100.0 * ++storesSearched / datasources.Count);
+            }
+
+            var pushResult = PushTracksToPlaylist(found.Take(MaxSearchResults).ToList());
+            _appSettings.LastSearch = searchCriteria;
+            SaveApplicationSettings();
+            NotifyUserOfTrackFetchResult(pushResult.TracksAdded.Count, pushResult.TracksUpdated.Count, 0, 0, 0);
+            FinishBackgroundJob();
+        }
+
+        /// <summary>
+        /// Puts a copy of the playlist track on the shortlist; false when the shortlist has it.
+        /// </summary>
+        public bool AddTrackToShortlist(DLL_Track playlistTrack)
+        {
+            if (_shortlistManager.IsTrackInList(playlistTrack))
+            {
+                return false;
+            }
+
+            _shortlistManager.AddTrack(ObjectCopier.Clone(playlistTrack));
+            if (TrackLikedEvent != null)
+                TrackLikedEvent();
+            return true;
         }
 
         private void CleanupPreloads(int progressStart, int progressSpan)
