@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Configuration;
 using System.Threading;
 using APICommon.Common;
 using Core;
@@ -26,7 +27,7 @@ namespace App
             }
 
             SubscribeStaticEvents();
-            _app = new ApplicationLogic((status, helperInitialised) => Console.WriteLine("Loading: " + status), new EnvironmentSettings(args[0]), new ConsoleMediaPlayer(), null);
+            _app = new ApplicationLogic((status, helperInitialised) => Console.WriteLine("Loading: " + status), new EnvironmentSettings(args[0]), new ConsoleMediaPlayer(TimeSpan.FromSeconds(int.Parse(ConfigurationManager.AppSettings["PlayerSecondsPerTrack"]))), null);
             SubscribeEvents();
             Console.WriteLine("Setup complete");
 
@@ -80,6 +81,17 @@ namespace App
             Add("shortlist", "shortlist", words => PrintList(TrackListType.Shortlist));
             Add("recheck", "recheck", words => RunJob(() => _app.RecheckPrices()));
             Add("prices", "prices <n>", words => PrintPrices(PlaylistTrack(words)));
+            Add("next", "next", words => { _app.PlayNextPlaylistTrack(); PrintPlaying(); });
+            Add("prev", "prev", words => { _app.PlayPreviousPlaylistTrack(); PrintPlaying(); });
+            Add("playing", "playing", words => PrintPlaying());
+            Add("preload", "preload [playlist|shortlist]", words => RunJob(() =>
+            {
+                if (words.Length == 0)
+                    _app.PreloadTracks();
+                else
+                    _app.PreloadTracks(words[0] == "shortlist" ? TrackListType.Shortlist : TrackListType.Playlist);
+            }));
+            Add("housekeeping", "housekeeping", words => { _app.Housekeeping(); Console.WriteLine("Housekeeping done"); });
             Add("filter", "filter list | filter add <include|exclude> <key> <type> <value> | filter remove <key> <type> <value> | filter test <key> <type> <value>", Filter);
             Add("sources", "sources", words => PrintSources());
             Add("source", "source <store> search|recheck on|off", SetSource);
@@ -231,6 +243,12 @@ namespace App
             {
                 Thread.Sleep(100);
             }
+        }
+
+        private static void PrintPlaying()
+        {
+            var track = _app.GetPlayingPlaylistTrack();
+            Console.WriteLine(track == null ? "Nothing is playing" : $"Playing {_app.GetTrackList(TrackListType.Playlist).IndexOf(track) + 1}. {track.Artist} - {track.Title}{(track.IsPreloaded() ? " (preloaded)" : "")}");
         }
 
         private static DLL_Track PlaylistTrack(string[] words)

@@ -22,7 +22,7 @@ namespace Tests
             _server = StubServer.Server.Start(TestEnvironment.FreePort(), ServerData.Path);
             ApiUtils.ServerUrl = _server.Url;
             new DataAccessManager(AppData.File("trackhunter.s3db")).SaveDatasourceConfigurations(new List<TrackDatasourceConfig>(stores), 0);
-            App = new ApplicationLogic((status, initialised) => { }, new TestEnvironment(AppData.Path), new ConsoleMediaPlayer(), null);
+            App = new ApplicationLogic((status, initialised) => { }, new TestEnvironment(AppData.Path), new ConsoleMediaPlayer(TimeSpan.FromHours(1)), null);
             App.ShowNotificationMessageEvent += (title, message) => Notifications.Add(message);
             App.ShowMessageEvent += (title, message, type, buttons) => Notifications.Add(title + ": " + message);
         }

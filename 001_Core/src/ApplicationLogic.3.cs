@@ -20,6 +20,8 @@ namespace Core
         private static string _platformIdentifier;
         private static string _detailedVersionInformation;
         private int _playlistSkipBuffer;
+        private bool _continuousPlay;
+        private IMediaPlayer _continuousPlayer;
 
         #region Accessors
 
@@ -476,14 +478,44 @@ namespace Core
             return true;
         }
 
+        /// <summary>
+        /// Deletes the preloaded previews that no list's track holds any more.
+        /// </summary>
         private void CleanupPreloads(int progressStart, int progressSpan)
         {
-            throw new NotImplementedException();
+            var held = new HashSet<string>(GetTrackList(TrackListType.Playlist).Concat(GetTrackList(TrackListType.Shortlist))
+                .Where(track => !string.IsNullOrEmpty(track.PreloadedFile)).Select(track => Path.GetFullPath(track.PreloadedFile)));
+            DeleteFilesNotHeld(_envSettings.PreloadDirectory, held, progressStart, progressSpan);
         }
 
+        /// <summary>
+        /// Deletes the cover art that no list's track shows any more.
+        /// </summary>
         private void CleanupCoverArt(int progressStart, int progressSpan)
         {
-            throw new NotImplementedException();
+            var folder = Path.Combine(ConfigurationHelper.sConfigurationPath, "covers");
+            var held = new HashSet<string>(GetTrackList(TrackListType.Playlist).Concat(GetTrackList(TrackListType.Shortlist))
+                .Where(track => !string.IsNullOrEmpty(track.CoverURL)).Select(track => Path.Combine(folder, TrackDatasource.CoverArtFileName(track.CoverURL))));
+            DeleteFilesNotHeld(folder, held, progressStart, progressSpan);
+        }
+
+        /// <summary>
+        /// With a span of 0 or more, progress runs from start to start + span through
+        /// CleanupProgressEvent.
+        /// </summary>
+        private void DeleteFilesNotHeld(string folder, HashSet<string> heldFiles, int progressStart, int progressSpan)
+        {
+            var files = Directory.Exists(folder) ? Directory.GetFiles(folder) : new string[0];
+            for (var i = 0; i < files.Length; i++)
+            {
+                if (!heldFiles.Contains(Path.GetFullPath(files[i])))
+                {
+                    LogWriter.Debug("Deleting [" + files[i] + "]");
+                    File.Delete(files[i]);
+                }
+                if (progressSpan >= 0 && CleanupProgressEvent != null)
+                    CleanupProgressEvent(progressStart + progressSpan * (i + 1.0) / files.Length);
+            }
         }
 
         private void FinishBackgroundJob()
@@ -627,9 +659,34 @@ namespace Core
 
         #region Playback
 
+        /// <summary>
+        /// With continuous play, the end of a track plays the next one, and in fast listening
+        /// the next one plays after iFastPreviewSeconds.
+        /// </summary>
         private void SetContinuousPlay(IMediaPlayer mediaPlayer, bool continuousPlay)
         {
-            throw new NotImplementedException();
+            _continuousPlay = continuousPlay;
+            if (_continuousPlayer != mediaPlayer)
+            {
+                if (_continuousPlayer != null)
+                    _continuousPlayer.PlaybackEndedEvent -= HandlePlaybackEnded;
+                _continuousPlayer = mediaPlayer;
+                mediaPlayer.PlaybackEndedEvent += HandlePlaybackEnded;
+            }
+
+            RecalculatePlaylistSkipBuffer();
+            _fastListenTimer.Enabled = false;
+            _fastListenTimer.Enabled = continuousPlay && IsFastListenEnabled();
+        }
+
+        private void HandlePlaybackEnded()
+        {
+            if (_continuousPlay && _activeTracklist == TrackListType.Playlist && _playlistSkipBuffer > 0)
+            {
+                if (PlayNextTrackEvent != null)
+                    PlayNextTrackEvent();
+                _playNextTrackTimer.Enabled = true;
+            }
         }
 
         private void SetActiveTrackList(TrackListType trackListType)

@@ -24,7 +24,7 @@ namespace Core
         private const string Schema =
             "CREATE TABLE IF NOT EXISTS KeyValues (Key TEXT PRIMARY KEY, Value TEXT NOT NULL);" +
             "CREATE TABLE IF NOT EXISTS Filters (Id INTEGER PRIMARY KEY AUTOINCREMENT, FilterKey TEXT NOT NULL, FilterType TEXT NOT NULL, Value TEXT NOT NULL, Inclusive INTEGER NOT NULL);" +
-            "CREATE TABLE IF NOT EXISTS ListTracks (Id INTEGER PRIMARY KEY AUTOINCREMENT, ListType INTEGER NOT NULL, Data TEXT NOT NULL);" +
+            "CREATE TABLE IF NOT EXISTS ListTracks (Id INTEGER NOT NULL, ListType INTEGER NOT NULL, Data TEXT NOT NULL, PRIMARY KEY (Id, ListType));" +
             "CREATE TABLE IF NOT EXISTS History (TrackKey TEXT PRIMARY KEY, ListenedAt TEXT NOT NULL);" +
             "CREATE TABLE IF NOT EXISTS Actions (Id INTEGER PRIMARY KEY AUTOINCREMENT, Action TEXT NOT NULL, Time TEXT NOT NULL);" +
             "CREATE TABLE IF NOT EXISTS SyncQueue (Id INTEGER PRIMARY KEY AUTOINCREMENT, ChangeType TEXT NOT NULL, Data TEXT NOT NULL, Sent INTEGER NOT NULL DEFAULT 0);";
@@ -374,15 +374,19 @@ namespace Core
         }
 
         /// <summary>
-        /// Adds the track to the list and gives it its Id.
+        /// Adds the track to the list. A track without an Id gets a new one; a track keeps its Id
+        /// on every list that holds it.
         /// </summary>
         public void AddTrackToList(DLL_Track track, TrackListType trackListType)
         {
-            Execute("INSERT INTO ListTracks (ListType, Data) VALUES (@type, @data)", "@type", (int)trackListType, "@data", ToXml(track));
-            using (var command = Command("SELECT last_insert_rowid()"))
+            if (track.Id == 0)
             {
-                track.Id = (long)command.ExecuteScalar();
+                using (var command = Command("SELECT IFNULL(MAX(Id), 0) + 1 FROM ListTracks"))
+                {
+                    track.Id = (long)command.ExecuteScalar();
+                }
             }
+            Execute("INSERT INTO ListTracks (Id, ListType, Data) VALUES (@id, @type, @data)", "@id", track.Id, "@type", (int)trackListType, "@data", ToXml(track));
         }
 
         /// <summary>
@@ -391,7 +395,7 @@ namespace Core
         public List<DLL_Track> LoadTracksInList(TrackListType trackListType)
         {
             var tracks = new List<DLL_Track>();
-            using (var command = Command("SELECT Id, Data FROM ListTracks WHERE ListType = @type ORDER BY Id", "@type", (int)trackListType))
+            using (var command = Command("SELECT Id, Data FROM ListTracks WHERE ListType = @type ORDER BY rowid", "@type", (int)trackListType))
             using (var reader = command.ExecuteReader())
             {
                 while (reader.Read())

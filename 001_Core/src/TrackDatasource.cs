@@ -488,13 +488,21 @@ namespace Core
         /// </summary>
         public string DownloadTrackCoverArt(DLL_Track track, string targetPath)
         {
-            var file = Path.Combine(targetPath, ((uint)track.CoverURL.GetHashCode()).ToString("x8") + Path.GetExtension(new Uri(track.CoverURL).AbsolutePath));
+            var file = Path.Combine(targetPath, CoverArtFileName(track.CoverURL));
             if (!File.Exists(file))
             {
                 Directory.CreateDirectory(targetPath);
                 ContentFetcher.DownloadFile(track.CoverURL, file);
             }
             return file;
+        }
+
+        /// <summary>
+        /// The name of the file that holds the cover at the URL.
+        /// </summary>
+        internal static string CoverArtFileName(string coverUrl)
+        {
+            return ((uint)coverUrl.GetHashCode()).ToString("x8") + Path.GetExtension(new Uri(coverUrl).AbsolutePath);
         }
 
         /// <summary>

@@ -1,7 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
 using APICommon.Common;
+using APICommon.FetchApplication;
 using Core.MediaPlayer;
+using log4net;
 
 namespace Core
 {
@@ -11,6 +16,7 @@ namespace Core
     /// </summary>
     public class TrackListManager
     {
+        private static readonly ILog LogWriter = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private readonly ConfigurationHelper _configHelper;
         private readonly IMediaPlayer _mediaPlayer;
         private readonly TrackHistoryManager _trackHistoryManager;
@@ -71,14 +77,65 @@ namespace Core
             _index.AddTrackToIndex(track);
         }
 
+        /// <summary>
+        /// The tracks with a preview that is not on disk yet.
+        /// </summary>
         public List<DLL_Track> GetNonPreloadedTracks()
         {
-            throw new NotImplementedException();
+            return _tracks.Where(track => !track.IsPreloaded() && !string.IsNullOrEmpty(track.GetPreviewURL())).ToList();
         }
 
+        /// <summary>
+        /// Downloads the track's preview into the preload folder and keeps the file on the track;
+        /// false when it can't be fetched or is larger than its store allows.
+        /// </summary>
         public bool PreloadTrack(DLL_Track track)
         {
-            throw new NotImplementedException();
+            var url = PlayableUrl(track);
+            if (url == null)
+            {
+                return false;
+            }
+
+            Directory.CreateDirectory(_preloadDirectory);
+            var file = Path.Combine(_preloadDirectory, "preview-" + track.Id + Path.GetExtension(new Uri(url).AbsolutePath));
+            try
+            {
+                ContentFetcher.DownloadFile(url, file);
+            }
+            catch (ContentFetchException ex)
+            {
+                LogWriter.Warn("Failed preloading [" + url + "] " + ex.Message);
+                return false;
+            }
+
+            var maxBytes = _datasourceManager.GetMaxPreviewSizeFromPreviewURL(url);
+            if (maxBytes > 0 && new FileInfo(file).Length > maxBytes)
+            {
+                LogWriter.Warn($"Preview [{url}] is larger than [{maxBytes}] bytes, not kept");
+                File.Delete(file);
+                return false;
+            }
+
+            track.PreloadedFile = file;
+            return true;
+        }
+
+        /// <summary>
+        /// The track's preview URL, resolved or given its session where it needs it; null when
+        /// it has none.
+        /// </summary>
+        private string PlayableUrl(DLL_Track track)
+        {
+            if (string.IsNullOrEmpty(track.GetPreviewURL()))
+            {
+                return null;
+            }
+            if (DatasourceManager.UrlNeedsResolving(track.GetPreviewURL()) && !_datasourceManager.ResolveExtendedTrackData(track))
+            {
+                return null;
+            }
+            return DatasourceManager.UrlNeedsSession(track.GetPreviewURL()) ? DatasourceManager.GetSessionPreviewUrl(track.GetPreviewURL()) : track.GetPreviewURL();
         }
 
         public IMediaPlayer GetPlayer()
@@ -93,12 +150,65 @@ namespace Core
 
         public void PlayPreviousTrack()
         {
-            throw new NotImplementedException();
+            if (_playingIndex <= 0)
+            {
+                RaiseNotification("This is the first track");
+                return;
+            }
+            _playingIndex--;
+            Play(_tracks[_playingIndex], false);
         }
 
+        /// <summary>
+        /// Plays the track after the playing one (or the playing one again, to replay), passing
+        /// over tracks by the playing track's artist or mixes of the same title when asked, and
+        /// marks the track that played before as listened when asked. False when the track can't
+        /// play; true at the end of the list. Fast listening is timed by the caller.
+        /// </summary>
         public bool PlayNextTrack(bool fastListen, bool replay, bool skipTracksBySameArtist, bool skipMixesOfSameTrack, bool dontStream, bool markPrevious)
         {
-            throw new NotImplementedException();
+            var previous = GetPlayingTrack();
+            var next = replay ? Math.Max(_playingIndex, 0) : _playingIndex + 1;
+            while (!replay && previous != null && next < _tracks.Count
+                && (skipTracksBySameArtist && string.Equals(_tracks[next].Artist, previous.Artist, StringComparison.OrdinalIgnoreCase)
+                    || skipMixesOfSameTrack && string.Equals(TrackComparisonManager.TransformTitleToAlternativeSearchTitle(_tracks[next].Title), TrackComparisonManager.TransformTitleToAlternativeSearchTitle(previous.Title), StringComparison.OrdinalIgnoreCase)))
+            {
+                next++;
+            }
+
+            if (markPrevious && !replay && previous != null && _trackHistoryManager != null)
+            {
+                _trackHistoryManager.AddTrackToHistory(previous);
+            }
+            if (next >= _tracks.Count)
+            {
+                RaiseNotification("End of the " + _trackListType.ToString().ToLower());
+                return true;
+            }
+
+            _playingIndex = next;
+            return Play(_tracks[next], dontStream);
+        }
+
+        private bool Play(DLL_Track track, bool dontStream)
+        {
+            if (track.IsPreloaded())
+            {
+                return _mediaPlayer.Play(track.PreloadedFile);
+            }
+            if (dontStream)
+            {
+                LogWriter.Info("Not streaming [" + track.Title + "], it is not preloaded");
+                return false;
+            }
+            var url = PlayableUrl(track);
+            return url != null && _mediaPlayer.Play(url);
+        }
+
+        private void RaiseNotification(string message)
+        {
+            if (NotificationMessageEvent != null)
+                NotificationMessageEvent(NotificationMessage.General, message);
         }
     }
 }

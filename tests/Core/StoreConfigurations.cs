@@ -34,13 +34,14 @@ namespace Tests.Core
                 Price = Html(".//span[@class='price']"),
                 Genre = Html(".//span[@class='genre']"),
                 Link = Html(".//a", "href"),
+                Preview = Html(".//audio", "src"),
                 NextPageUrl = Html("//a[@class='next']", "href")
             };
         }
 
-        public static string TrackRow(string artist, string title, string date, string price = "€1.49")
+        public static string TrackRow(string artist, string title, string date, string price = "€1.49", string preview = null)
         {
-            return $"<div class='track'><span class='artist'>{artist}</span><span class='title'>{title}</span><span class='date'>{date}</span><span class='price'>{price}</span><span class='genre'>House</span><a href='/t/{title}'>more</a></div>";
+            return $"<div class='track'><span class='artist'>{artist}</span><span class='title'>{title}</span><span class='date'>{date}</span><span class='price'>{price}</span><span class='genre'>House</span><a href='/t/{title}'>more</a>{(preview == null ? "" : $"<audio src='{preview}'></audio>")}</div>";
         }
 
         public static TrackDatasourceConfig Store(string name, string type)
