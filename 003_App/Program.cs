@@ -92,6 +92,13 @@ namespace App
                     _app.PreloadTracks(words[0] == "shortlist" ? TrackListType.Shortlist : TrackListType.Playlist);
             }));
             Add("housekeeping", "housekeeping", words => { _app.Housekeeping(); Console.WriteLine("Housekeeping done"); });
+            Add("facebook", "facebook url|login <redirect url>|logout|share", Facebook);
+            Add("premium", "premium", words => Console.WriteLine($"Premium: {_app.IsPremium}, extended permissions: {_app.HasExtendedPermissions()}"));
+            Add("devices", "devices", words => _app.GetAccountDevices());
+            Add("device", "device remove <instance id>", words => Console.WriteLine(words.Length == 2 && words[0] == "remove" && _app.RemoveDeviceFromAccount(words[1]) ? "Device removed" : "No device removed"));
+            Add("credentials", "credentials <wallet> [<user> <password>|remove]", Credentials);
+            Add("spotify", "spotify", words => RunJob(() => _app.PreviewShortlistInSpotify()));
+            Add("fix", "fix <code>", words => RunJob(() => Console.WriteLine(_app.ApplyFix(words.FirstOrDefault()) ? "Fix started" : "No fix started")));
             Add("filter", "filter list | filter add <include|exclude> <key> <type> <value> | filter remove <key> <type> <value> | filter test <key> <type> <value>", Filter);
             Add("sources", "sources", words => PrintSources());
             Add("source", "source <store> search|recheck on|off", SetSource);
@@ -245,6 +252,44 @@ namespace App
             }
         }
 
+        private static void Facebook(string[] words)
+        {
+            var facebook = _app.GetFacebookManager();
+            switch (words.FirstOrDefault())
+            {
+                case "url":
+                    Console.WriteLine(facebook.GetLoginUrl());
+                    break;
+                case "login":
+                    Console.WriteLine(words.Length == 2 && _app.HandleFacebookLoginRedirect(words[1]) ? "Logged in as " + facebook.GetUsersName() : "Not logged in");
+                    break;
+                case "logout":
+                    _app.DisconnectFacebook();
+                    Console.WriteLine("Logged out");
+                    break;
+                case "share":
+                    facebook.ShareTrackhunterWithDialog();
+                    break;
+                default:
+                    Console.WriteLine($"Facebook: connected {facebook.IsConnected()}, logged in {facebook.IsLoggedIn()}");
+                    break;
+            }
+        }
+
+        private static void Credentials(string[] words)
+        {
+            if (words.Length == 3)
+            {
+                _app.UpdateManagedCredentials(words[0], words[1], words[2]);
+            }
+            else if (words.Length == 2 && words[1] == "remove")
+            {
+                _app.RemoveManagedCredentials(words[0]);
+            }
+            var credentials = _app.GetManagedCredentialsData(words.FirstOrDefault());
+            Console.WriteLine(credentials == null ? "No store uses that wallet" : $"{credentials.WalletKey} ({credentials.WalletInfo.StoreName}): {(credentials.Username.Length == 0 ? "no login kept" : "user " + credentials.Username)}");
+        }
+
         private static void PrintPlaying()
         {
             var track = _app.GetPlayingPlaylistTrack();
@@ -309,7 +354,14 @@ namespace App
             _app.PreloadsChangedEvent += () => Console.WriteLine("Preloads changed");
             _app.OpenWebDialogEvent += spec => Console.WriteLine($"Web dialog: {spec.Title} {spec.Action} {spec.URL}");
             _app.AccountConnectionStateChanged += connected => Console.WriteLine("Account connected: " + connected);
-            _app.GetAccountDevicesEndedEvent += (code, devices) => Console.WriteLine($"Devices: {devices.Count} (code {code})");
+            _app.GetAccountDevicesEndedEvent += (code, devices) =>
+            {
+                Console.WriteLine($"Devices: {devices.Count} (code {code})");
+                foreach (var device in devices)
+                {
+                    Console.WriteLine($"  {device.ApplicationInstanceId} last used {device.LastUsed:u}");
+                }
+            };
             _app.FixActionEvent += (code, message) => Console.WriteLine($"Fix {code}: {message}");
         }
     }

@@ -17,11 +17,22 @@ namespace Tests
         private readonly StubServer.Server _server;
 
         public RunningApp(Action<TempFolder> writeServerData, params TrackDatasourceConfig[] stores)
+            : this(writeServerData, null, stores)
+        {
+        }
+
+        /// <summary>
+        /// The database may be seeded before the program starts, as an earlier run would leave it.
+        /// </summary>
+        public RunningApp(Action<TempFolder> writeServerData, Action<DataAccessManager> seedDatabase, params TrackDatasourceConfig[] stores)
         {
             writeServerData?.Invoke(ServerData);
             _server = StubServer.Server.Start(TestEnvironment.FreePort(), ServerData.Path);
             ApiUtils.ServerUrl = _server.Url;
-            new DataAccessManager(AppData.File("trackhunter.s3db")).SaveDatasourceConfigurations(new List<TrackDatasourceConfig>(stores), 0);
+            global::Core.ThirdPartyAPI.SpotifyAPIManager.ApiUrl = _server.Url + "spotify/";
+            var storage = new DataAccessManager(AppData.File("trackhunter.s3db"));
+            storage.SaveDatasourceConfigurations(new List<TrackDatasourceConfig>(stores), 0);
+            seedDatabase?.Invoke(storage);
             App = new ApplicationLogic((status, initialised) => { }, new TestEnvironment(AppData.Path), new ConsoleMediaPlayer(TimeSpan.FromHours(1)), null);
             App.ShowNotificationMessageEvent += (title, message) => Notifications.Add(message);
             App.ShowMessageEvent += (title, message, type, buttons) => Notifications.Add(title + ": " + message);

@@ -55,14 +55,45 @@ namespace Core
             return Call<List<APICommon.TrackDatasourceConfig.TrackDatasourceConfig>>("configurations");
         }
 
+        /// <summary>
+        /// Raises GetAccountDevicesEndedEvent with the profile's devices (code 0), or with none and
+        /// code -1 when the server can't be asked.
+        /// </summary>
         public static void GetAccountDevicesData(string profileId, string applicationInstanceId)
         {
-            throw new NotImplementedException();
+            var code = 0;
+            List<APICommon.Devices.ProfileDevicesDataModel> devices;
+            try
+            {
+                devices = Call<List<APICommon.Devices.ProfileDevicesDataModel>>($"devices?profile={Uri.EscapeDataString(profileId)}&instance={Uri.EscapeDataString(applicationInstanceId)}");
+            }
+            catch (Exception ex) when (ex is WebException || ex is JsonException)
+            {
+                LogWriter.Warn(APICommon.Common.ErrorHandler.ExtractExceptionInfo(ex, "Failed getting the account's devices"));
+                code = -1;
+                devices = new List<APICommon.Devices.ProfileDevicesDataModel>();
+            }
+
+            if (GetAccountDevicesEndedEvent != null)
+                GetAccountDevicesEndedEvent(code, devices);
+        }
+
+        private class RemoveDeviceAnswer
+        {
+            public bool Removed { get; set; }
         }
 
         public static bool RemoveDeviceFromAccount(string profileId, string applicationInstanceId)
         {
-            throw new NotImplementedException();
+            try
+            {
+                return Call<RemoveDeviceAnswer>("devices/remove", new { ProfileId = profileId, ApplicationInstanceId = applicationInstanceId }).Removed;
+            }
+            catch (Exception ex) when (ex is WebException || ex is JsonException)
+            {
+                LogWriter.Warn(APICommon.Common.ErrorHandler.ExtractExceptionInfo(ex, "Failed removing a device"));
+                return false;
+            }
         }
 
         /// <summary>

@@ -341,7 +341,58 @@ namespace Core
 
         private bool IsConnectedToSpotify(bool showMessage)
         {
-            throw new NotImplementedException();
+            var connected = _spotifyManager.IsConnected();
+            if (!connected && showMessage)
+            {
+                RaiseShowMessageEvent("Spotify", "Connect a Spotify account to preview the shortlist there.", MessageType.Exclamation, MessageButtons.Ok);
+            }
+            return connected;
+        }
+
+        public FacebookManager GetFacebookManager()
+        {
+            return _facebookManager;
+        }
+
+        /// <summary>
+        /// Takes the URL that the Facebook login dialog redirected to: a cancel does nothing; a
+        /// likely login is performed, kept and used to sign in to the app's server. A failed login
+        /// is shown as a message. True when the login succeeded.
+        /// </summary>
+        public bool HandleFacebookLoginRedirect(string redirectUrl)
+        {
+            if (_facebookManager.URLIsFacebookCancelLoginUrl(redirectUrl) || !_facebookManager.LoginIsLikely(redirectUrl))
+            {
+                return false;
+            }
+
+            var result = _facebookManager.PerformLogin(redirectUrl);
+            if (!result.LoginSuccessful)
+            {
+                RaiseShowMessageEvent("Facebook", "MissingEmail".Equals(result.ErrorCode)
+                    ? "The login needs your e-mail address: please allow it and log in again."
+                    : "The Facebook login failed.", MessageType.Error, MessageButtons.Ok);
+                return false;
+            }
+
+            _facebookManager.SaveState();
+            _lastApiLoginFailTime = DateTime.MinValue;
+            DoTrackhunterLoginUsingAnyThirdPartyAPI();
+            SetAutoSyncTimer(IsAutoSyncActive());
+            return true;
+        }
+
+        /// <summary>
+        /// Forgets the Facebook login and signs out of the app's server.
+        /// </summary>
+        public void DisconnectFacebook()
+        {
+            _facebookManager.ClearLogin();
+            _facebookManager.SaveState();
+            TrackhunterApiLoginManager.Logout();
+            SetAutoSyncTimer(false);
+            if (AccountConnectionStateChanged != null)
+                AccountConnectionStateChanged(false);
         }
 
         /// <summary>

@@ -25,6 +25,7 @@ namespace Core
             "CREATE TABLE IF NOT EXISTS KeyValues (Key TEXT PRIMARY KEY, Value TEXT NOT NULL);" +
             "CREATE TABLE IF NOT EXISTS Filters (Id INTEGER PRIMARY KEY AUTOINCREMENT, FilterKey TEXT NOT NULL, FilterType TEXT NOT NULL, Value TEXT NOT NULL, Inclusive INTEGER NOT NULL);" +
             "CREATE TABLE IF NOT EXISTS ListTracks (Id INTEGER NOT NULL, ListType INTEGER NOT NULL, Data TEXT NOT NULL, PRIMARY KEY (Id, ListType));" +
+            "CREATE TABLE IF NOT EXISTS Credentials (WalletKey TEXT PRIMARY KEY, Username TEXT NOT NULL, Password TEXT NOT NULL);" +
             "CREATE TABLE IF NOT EXISTS History (TrackKey TEXT PRIMARY KEY, ListenedAt TEXT NOT NULL);" +
             "CREATE TABLE IF NOT EXISTS Actions (Id INTEGER PRIMARY KEY AUTOINCREMENT, Action TEXT NOT NULL, Time TEXT NOT NULL);" +
             "CREATE TABLE IF NOT EXISTS SyncQueue (Id INTEGER PRIMARY KEY AUTOINCREMENT, ChangeType TEXT NOT NULL, Data TEXT NOT NULL, Sent INTEGER NOT NULL DEFAULT 0);";
@@ -37,6 +38,7 @@ namespace Core
         private const string DatasourceConfigurationsKey = "DatasourceConfigurations";
         private const string DatasourceConfigurationsVersionKey = "DatasourceConfigurationsVersion";
         private const string ExchangeRatesKey = "ExchangeRates";
+        private const string SpotifyStateKey = "SpotifyState";
         private const string ExchangeRatesTimeKey = "ExchangeRatesTime";
 
         private readonly string _databasePath;
@@ -257,6 +259,38 @@ namespace Core
         {
             SaveValue(ExchangeRatesKey, exchangeRates);
             SaveValue(ExchangeRatesTimeKey, fetched.ToString("o"));
+        }
+
+        public APICommon.Authentication.CredentialsModel LoadCredentials(string walletKey)
+        {
+            using (var command = Command("SELECT Username, Password FROM Credentials WHERE WalletKey = @key", "@key", walletKey))
+            using (var reader = command.ExecuteReader())
+            {
+                return reader.Read() ? new APICommon.Authentication.CredentialsModel { Username = reader.GetString(0), Password = reader.GetString(1) } : null;
+            }
+        }
+
+        public void SaveCredentials(string walletKey, string username, string password)
+        {
+            Execute("INSERT OR REPLACE INTO Credentials (WalletKey, Username, Password) VALUES (@key, @user, @password)", "@key", walletKey, "@user", username, "@password", password);
+        }
+
+        public void RemoveCredentials(string walletKey)
+        {
+            Execute("DELETE FROM Credentials WHERE WalletKey = @key", "@key", walletKey);
+        }
+
+        /// <summary>
+        /// The stored Spotify login's access token; null when none is stored.
+        /// </summary>
+        public string LoadSpotifyAccessToken()
+        {
+            return LoadValue<string>(SpotifyStateKey);
+        }
+
+        public void SaveSpotifyAccessToken(string accessToken)
+        {
+            SaveValue(SpotifyStateKey, accessToken);
         }
 
         public void AddToHistory(string trackKey, DateTime listenedAt)

@@ -2,5 +2,7 @@ namespace Core
 {
     public enum FixActionCode
     {
+        Succeeded,
+        Failed
     }
 }

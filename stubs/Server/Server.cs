@@ -3,7 +3,10 @@
 // (configurations.json), sign-in with a third-party identity (any identity is accepted;
 // premium and extended permissions are always false), the chat-user check (chat-users.json),
 // the caller's country (geolocation.json), exchange rates (rates.json), and pages of the popular
-// tracks of genres and of a chart's tracks from its catalogue (catalogue.json, charts.json).
+// tracks of genres and of a chart's tracks from its catalogue (catalogue.json, charts.json),
+// each profile's devices (the instances that signed in to it), and under /spotify/ a stand-in
+// for the Spotify Web API: tracks found in the catalogue by artist and title, and playlists,
+// kept in memory.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -21,6 +24,8 @@ namespace StubServer
         private readonly HttpListener _listener = new HttpListener();
         private readonly string _dataFolder;
         private readonly Thread _thread;
+        private readonly Dictionary<string, Dictionary<string, DateTime>> _devices = new Dictionary<string, Dictionary<string, DateTime>>();
+        private readonly List<JObject> _spotifyPlaylists = new List<JObject>();
 
         private Server(int port, string dataFolder)
         {
@@ -109,11 +114,22 @@ namespace StubServer
                     return DataFile("configurations.json") ?? "[]";
                 case "login":
                     var identity = JObject.Parse(body);
+                    var profileId = ProfileId((string)identity["Provider"], (string)identity["ThirdPartyId"]);
+                    if (!_devices.ContainsKey(profileId))
+                    {
+                        _devices.Add(profileId, new Dictionary<string, DateTime>());
+                    }
+                    _devices[profileId][(string)identity["ApplicationInstanceId"]] = DateTime.UtcNow;
+                    return JsonConvert.SerializeObject(new { ProfileId = profileId, IsPremium = false, HasExtendedPermissions = false });
+                case "devices":
+                    Dictionary<string, DateTime> devices;
+                    _devices.TryGetValue(query["profile"] ?? "", out devices);
+                    return JsonConvert.SerializeObject((devices ?? new Dictionary<string, DateTime>()).Select(entry => new { ApplicationInstanceId = entry.Key, LastUsed = entry.Value }));
+                case "devices/remove":
+                    var device = JObject.Parse(body);
                     return JsonConvert.SerializeObject(new
                     {
-                        ProfileId = ProfileId((string)identity["Provider"], (string)identity["ThirdPartyId"]),
-                        IsPremium = false,
-                        HasExtendedPermissions = false
+                        Removed = _devices.ContainsKey((string)device["ProfileId"] ?? "") && _devices[(string)device["ProfileId"]].Remove((string)device["ApplicationInstanceId"] ?? "")
                     });
                 case "chat/user":
                     var chatUsers = JsonConvert.DeserializeObject<List<string>>(DataFile("chat-users.json") ?? "[]");
@@ -129,6 +145,10 @@ namespace StubServer
                         .OrderByDescending(track => (int?)track["Popularity"] ?? 0);
                     return Page(popular, query);
                 default:
+                    if (path.StartsWith("spotify/"))
+                    {
+                        return Spotify(path.Substring("spotify/".Length), query, body);
+                    }
                     if (path.StartsWith("charts/"))
                     {
                         var chart = JObject.Parse(DataFile("charts.json") ?? "{}")[path.Substring("charts/".Length)];
@@ -136,6 +156,52 @@ namespace StubServer
                     }
                     return null;
             }
+        }
+
+        /// <summary>
+        /// The Spotify stand-in; every call needs an access token.
+        /// </summary>
+        private string Spotify(string path, System.Collections.Specialized.NameValueCollection query, string body)
+        {
+            if (string.IsNullOrEmpty(query["access_token"]))
+            {
+                throw new UnauthorizedAccessException("No access token");
+            }
+
+            if (path == "search")
+            {
+                var catalogue = JArray.Parse(DataFile("catalogue.json") ?? "[]");
+                var index = catalogue.ToList().FindIndex(track => string.Equals((string)track["Artist"], query["artist"], StringComparison.OrdinalIgnoreCase)
+                    && string.Equals((string)track["Title"], query["title"], StringComparison.OrdinalIgnoreCase));
+                return JsonConvert.SerializeObject(new { Id = index < 0 ? null : "spotify-track-" + index });
+            }
+            if (path == "playlists")
+            {
+                if (body.Length == 0)
+                {
+                    return JsonConvert.SerializeObject(_spotifyPlaylists);
+                }
+                var playlist = JObject.Parse(body);
+                playlist["Id"] = "spotify-playlist-" + (_spotifyPlaylists.Count + 1);
+                playlist["Tracks"] = new JArray();
+                _spotifyPlaylists.Add(playlist);
+                return playlist.ToString();
+            }
+
+            var found = _spotifyPlaylists.FirstOrDefault(p => path == "playlists/" + p["Id"] + "/tracks");
+            if (found == null)
+            {
+                return null;
+            }
+            if (body.Length > 0)
+            {
+                foreach (var trackId in JArray.Parse(body))
+                {
+                    ((JArray)found["Tracks"]).Add(trackId);
+                }
+                return JsonConvert.SerializeObject(new { Added = true });
+            }
+            return found["Tracks"].ToString();
         }
 
         private static string GenreKey(string genre)

@@ -1,10 +1,11 @@
-using System;
+using System.Linq;
 using APICommon.Authentication;
 
 namespace Core.Authentication
 {
     /// <summary>
-    /// The store logins that the app keeps for the user.
+    /// The store logins that the app keeps for the user in the database, by the wallet key that
+    /// a store's configuration names.
     /// </summary>
     public static class CredentialsManager
     {
@@ -17,22 +18,26 @@ namespace Core.Authentication
 
         public static CredentialsModel GetCredentials(string walletKey)
         {
-            throw new NotImplementedException();
+            return _dataAccessManager.LoadCredentials(walletKey);
         }
 
+        /// <summary>
+        /// The store whose configuration names the wallet key; null when none does.
+        /// </summary>
         public static WalletInfo GetWalletInfo(string walletKey)
         {
-            throw new NotImplementedException();
+            var configuration = _dataAccessManager.LoadDatasourceConfigurations().FirstOrDefault(c => c.WalletKey == walletKey);
+            return configuration == null ? null : new WalletInfo { StoreName = configuration.Name };
         }
 
         public static void UpdateCredentials(string walletKey, string username, string password)
         {
-            throw new NotImplementedException();
+            _dataAccessManager.SaveCredentials(walletKey, username, password);
         }
 
         public static void RemoveCredentials(string walletKey)
         {
-            throw new NotImplementedException();
+            _dataAccessManager.RemoveCredentials(walletKey);
         }
     }
 }

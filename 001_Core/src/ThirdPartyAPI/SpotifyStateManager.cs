@@ -1,7 +1,7 @@
 namespace Core.ThirdPartyAPI
 {
     /// <summary>
-    /// Keeps the Spotify login state in the database.
+    /// The Spotify login as a connect leaves it in the database: its access token.
     /// </summary>
     public class SpotifyStateManager
     {
@@ -10,6 +10,11 @@ namespace Core.ThirdPartyAPI
         public SpotifyStateManager(DataAccessManager dataAccessManager)
         {
             _dataAccessManager = dataAccessManager;
+        }
+
+        public string GetAccessToken()
+        {
+            return _dataAccessManager.LoadSpotifyAccessToken();
         }
     }
 }

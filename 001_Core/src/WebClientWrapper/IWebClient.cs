@@ -5,5 +5,7 @@ namespace Core.WebClientWrapper
         string DownloadString(string url);
 
         byte[] DownloadData(string url);
+
+        string UploadString(string url, string data);
     }
 }

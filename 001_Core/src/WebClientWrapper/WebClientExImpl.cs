@@ -13,6 +13,15 @@ namespace Core.WebClientWrapper
             }
         }
 
+        public string UploadString(string url, string data)
+        {
+            using (var client = new WebClient { Encoding = Encoding.UTF8 })
+            {
+                client.Headers[HttpRequestHeader.ContentType] = "application/json";
+                return client.UploadString(url, data);
+            }
+        }
+
         public byte[] DownloadData(string url)
         {
             using (var client = new WebClient())

@@ -5,5 +5,6 @@ namespace APICommon.Authentication
     /// </summary>
     public class WalletInfo
     {
+        public string StoreName { get; set; }
     }
 }

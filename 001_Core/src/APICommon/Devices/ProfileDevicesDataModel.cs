@@ -4,6 +4,8 @@ namespace APICommon.Devices
 {
     public class ProfileDevicesDataModel
     {
+        public string ApplicationInstanceId { get; set; }
+
         public DateTime LastUsed { get; set; }
     }
 }

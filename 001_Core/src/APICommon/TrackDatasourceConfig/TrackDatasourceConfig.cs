@@ -62,6 +62,11 @@ namespace APICommon.TrackDatasourceConfig
 
         public bool CartRequiresLogin { get; set; }
 
+        /// <summary>
+        /// The key under which the user's login to the store is kept, where the store needs one.
+        /// </summary>
+        public string WalletKey { get; set; }
+
         public string CartLoggedInString { get; set; }
 
         public bool CartIsMultiItemCapable { get; set; }
