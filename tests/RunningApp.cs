@@ -25,6 +25,11 @@ namespace Tests
         /// The database may be seeded before the program starts, as an earlier run would leave it.
         /// </summary>
         public RunningApp(Action<TempFolder> writeServerData, Action<DataAccessManager> seedDatabase, params TrackDatasourceConfig[] stores)
+            : this(writeServerData, seedDatabase, 3600, stores)
+        {
+        }
+
+        public RunningApp(Action<TempFolder> writeServerData, Action<DataAccessManager> seedDatabase, int autoSyncPollIntervalSeconds, params TrackDatasourceConfig[] stores)
         {
             writeServerData?.Invoke(ServerData);
             _server = StubServer.Server.Start(TestEnvironment.FreePort(), ServerData.Path);
@@ -33,7 +38,7 @@ namespace Tests
             var storage = new DataAccessManager(AppData.File("trackhunter.s3db"));
             storage.SaveDatasourceConfigurations(new List<TrackDatasourceConfig>(stores), 0);
             seedDatabase?.Invoke(storage);
-            App = new ApplicationLogic((status, initialised) => { }, new TestEnvironment(AppData.Path), new ConsoleMediaPlayer(TimeSpan.FromHours(1)), null);
+            App = new ApplicationLogic((status, initialised) => { }, new TestEnvironment(AppData.Path) { AutoSyncPollIntervalSeconds = autoSyncPollIntervalSeconds }, new ConsoleMediaPlayer(TimeSpan.FromHours(1)), null);
             App.ShowNotificationMessageEvent += (title, message) => Notifications.Add(message);
             App.ShowMessageEvent += (title, message, type, buttons) => Notifications.Add(title + ": " + message);
         }

@@ -35,7 +35,7 @@ namespace Tests
         public int ExchangeRateStaleThesholdDays => 1;
         public int MaxGetLatestDays => 30;
         public int MinGetLatestDays => 1;
-        public int AutoSyncPollIntervalSeconds => 3600;
+        public int AutoSyncPollIntervalSeconds { get; set; } = 3600;
         public bool OverrideOfflineContentRightsRestriction => false;
         public string ApplicationDataPath { get; }
         public string ApplicationInstallPath => Path.GetDirectoryName(typeof(TestEnvironment).Assembly.Location);

@@ -443,7 +443,7 @@ namespace Core
 
         private void AutoSyncTimerElapsed(object sender, ElapsedEventArgs e)
         {
-            throw new NotImplementedException();
+            DoAutoSync();
         }
 
         private void HousekeepingTimerElapsed(object sender, ElapsedEventArgs e)
@@ -464,9 +464,77 @@ namespace Core
             return TrackhunterApiLoginManager.IsLoggedIn;
         }
 
+        /// <summary>
+        /// Exchanges the queued changes with the app's server while signed in, and applies the
+        /// changes that the profile's other devices made.
+        /// </summary>
         private void DoAutoSync()
         {
-            throw new NotImplementedException();
+            if (IsAutoSyncActive() && AutoSync.AutoSyncManager.Poll(_appSettings.ProfileId, ApplicationInstanceId, ApplySyncChanges))
+            {
+                _appSettings.LastAutoSync = DateTime.Now;
+                SaveApplicationSettings();
+            }
+        }
+
+        /// <summary>
+        /// Filter changes go through FilterManager without being queued again, shortlist tracks
+        /// are added or take the new prices, and a fetch time is kept where it is later.
+        /// </summary>
+        private void ApplySyncChanges(List<AutoSync.SyncChange> changes)
+        {
+            foreach (var change in changes)
+            {
+                if (change.ChangeType.StartsWith("Filters"))
+                {
+                    var filters = DataAccessManager.FromXml<List<TrackFilter>>(change.Data);
+                    switch ((APICommon.ActionTracking.SyncUpdateFilterActionType)Enum.Parse(typeof(APICommon.ActionTracking.SyncUpdateFilterActionType), change.ChangeType.Substring("Filters".Length)))
+                    {
+                        case APICommon.ActionTracking.SyncUpdateFilterActionType.Insert:
+                            _filterManager.AddFilters(filters.Where(filter => !_filterManager.FilterExists(filter)).ToList(), false);
+                            break;
+                        case APICommon.ActionTracking.SyncUpdateFilterActionType.Update:
+                            _filterManager.UpdateFilters(filters, false);
+                            break;
+                        case APICommon.ActionTracking.SyncUpdateFilterActionType.Delete:
+                            _filterManager.RemoveFilters(filters, false);
+                            break;
+                        default:
+                            _filterManager.RemoveFilters(false);
+                            break;
+                    }
+                    _filterManager.Persist();
+                }
+                else if (change.ChangeType == "Tracks" + TrackListType.Shortlist)
+                {
+                    foreach (var track in DataAccessManager.FromXml<List<DLL_Track>>(change.Data))
+                    {
+                        var existing = _shortlistManager.GetTrackListItemThatMatches(track);
+                        if (existing == null)
+                        {
+                            track.Id = 0;
+                            _shortlistManager.AddTrack(track);
+                            continue;
+                        }
+                        track.Prices.ForEach(existing.AddPrice);
+                        track.Sources.ForEach(source => existing.AddSource(source.Source, source.URL));
+                        _dataAccessManager.UpdateTrackInList(existing, TrackListType.Shortlist, "AutoSync");
+                    }
+                }
+                else if (change.ChangeType == "LastFetchTimes")
+                {
+                    var fetchTimes = _datasourceManager.GetLastFetchTimes();
+                    foreach (var fetchTime in DataAccessManager.FromXml<SerializableDictionary<string, DateTime>>(change.Data))
+                    {
+                        DateTime known;
+                        if (!fetchTimes.TryGetValue(fetchTime.Key, out known) || known < fetchTime.Value)
+                        {
+                            fetchTimes[fetchTime.Key] = fetchTime.Value;
+                        }
+                    }
+                    _datasourceManager.Persist();
+                }
+            }
         }
 
         private void DoSearchForTracks(SearchCriteria searchCriteria, bool useVoteUrl)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
 using System.Xml;
 using APICommon.Common;
@@ -15,7 +16,8 @@ namespace Core
     /// <summary>
     /// The program's SQLite database. Filters and the tracks of the lists are rows; what is kept
     /// whole (settings, login states, fetch times, genre choices) is XML in a key/value table.
-    /// The schema is made on first open.
+    /// The schema is made on first open. One call runs at a time, as timers and background jobs
+    /// share the connection.
     /// </summary>
     public class DataAccessManager : IDataAccessManager
     {
@@ -106,7 +108,7 @@ namespace Core
             }
         }
 
-        private static string ToXml<T>(T value)
+        internal static string ToXml<T>(T value)
         {
             using (var writer = new StringWriter())
             {
@@ -118,7 +120,7 @@ namespace Core
             }
         }
 
-        private static T FromXml<T>(string xml)
+        internal static T FromXml<T>(string xml)
         {
             using (var reader = XmlReader.Create(new StringReader(xml)))
             {
@@ -140,6 +142,7 @@ namespace Core
             Execute("INSERT OR REPLACE INTO KeyValues (Key, Value) VALUES (@key, @value)", "@key", key, "@value", ToXml(value));
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void OptimiseDatabase()
         {
             Execute("VACUUM");
@@ -148,6 +151,7 @@ namespace Core
         /// <summary>
         /// Puts a new, empty database in place of the file.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void ResetToNewDatabase()
         {
             if (_connection != null)
@@ -164,6 +168,7 @@ namespace Core
         /// Defaults when none are stored. A database that could not be opened throws a
         /// SqliteException with the Corrupt code.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public DLL_Settings LoadApplicationSettings()
         {
             if (_connection == null)
@@ -173,6 +178,7 @@ namespace Core
             return LoadValue<DLL_Settings>(ApplicationSettingsKey) ?? new DLL_Settings();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void SaveApplicationSettings(DLL_Settings settings)
         {
             SaveValue(ApplicationSettingsKey, settings);
@@ -181,46 +187,55 @@ namespace Core
         /// <summary>
         /// A new state when none is stored or the database could not be opened.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public FacebookState LoadFacebookState()
         {
             return (_connection == null ? null : LoadValue<FacebookState>(FacebookStateKey)) ?? new FacebookState();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void SaveFacebookState(FacebookState facebookState)
         {
             SaveValue(FacebookStateKey, facebookState);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public SerializableDictionary<string, DateTime> LoadLastFetchTimes()
         {
             return LoadValue<SerializableDictionary<string, DateTime>>(LastFetchTimesKey) ?? new SerializableDictionary<string, DateTime>();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void SaveLastFetchTimes(SerializableDictionary<string, DateTime> lastFetchTimes)
         {
             SaveValue(LastFetchTimesKey, lastFetchTimes);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public SerializableDictionary<string, SerializableDictionary<string, bool>> LoadSupressedGenres()
         {
             return LoadValue<SerializableDictionary<string, SerializableDictionary<string, bool>>>(SupressedGenresKey) ?? new SerializableDictionary<string, SerializableDictionary<string, bool>>();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void SaveSupressedGenres(SerializableDictionary<string, SerializableDictionary<string, bool>> supressedGenres)
         {
             SaveValue(SupressedGenresKey, supressedGenres);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public SerializableDictionary<string, SerializableDictionary<string, bool>> LoadDatasourceSettings()
         {
             return LoadValue<SerializableDictionary<string, SerializableDictionary<string, bool>>>(DatasourceSettingsKey) ?? new SerializableDictionary<string, SerializableDictionary<string, bool>>();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void SaveDatasourceSettings(SerializableDictionary<string, SerializableDictionary<string, bool>> datasourceSettings)
         {
             SaveValue(DatasourceSettingsKey, datasourceSettings);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public List<TrackDatasourceConfig> LoadDatasourceConfigurations()
         {
             return LoadValue<List<TrackDatasourceConfig>>(DatasourceConfigurationsKey) ?? new List<TrackDatasourceConfig>();
@@ -229,18 +244,21 @@ namespace Core
         /// <summary>
         /// The version of the server's store configurations that are stored; 0 when none are.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public long LoadDatasourceConfigurationsVersion()
         {
             var version = LoadValue<string>(DatasourceConfigurationsVersionKey);
             return version == null ? 0 : long.Parse(version);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void SaveDatasourceConfigurations(List<TrackDatasourceConfig> configurations, long version)
         {
             SaveValue(DatasourceConfigurationsKey, configurations);
             SaveValue(DatasourceConfigurationsVersionKey, version.ToString());
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public SerializableDictionary<string, double> LoadExchangeRates()
         {
             return LoadValue<SerializableDictionary<string, double>>(ExchangeRatesKey) ?? new SerializableDictionary<string, double>();
@@ -249,18 +267,21 @@ namespace Core
         /// <summary>
         /// When the stored rates were fetched; DateTime.MinValue when none are stored.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public DateTime LoadExchangeRatesTime()
         {
             var time = LoadValue<string>(ExchangeRatesTimeKey);
             return time == null ? DateTime.MinValue : DateTime.Parse(time, null, System.Globalization.DateTimeStyles.RoundtripKind);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void SaveExchangeRates(SerializableDictionary<string, double> exchangeRates, DateTime fetched)
         {
             SaveValue(ExchangeRatesKey, exchangeRates);
             SaveValue(ExchangeRatesTimeKey, fetched.ToString("o"));
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public APICommon.Authentication.CredentialsModel LoadCredentials(string walletKey)
         {
             using (var command = Command("SELECT Username, Password FROM Credentials WHERE WalletKey = @key", "@key", walletKey))
@@ -270,11 +291,13 @@ namespace Core
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void SaveCredentials(string walletKey, string username, string password)
         {
             Execute("INSERT OR REPLACE INTO Credentials (WalletKey, Username, Password) VALUES (@key, @user, @password)", "@key", walletKey, "@user", username, "@password", password);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void RemoveCredentials(string walletKey)
         {
             Execute("DELETE FROM Credentials WHERE WalletKey = @key", "@key", walletKey);
@@ -283,21 +306,25 @@ namespace Core
         /// <summary>
         /// The stored Spotify login's access token; null when none is stored.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public string LoadSpotifyAccessToken()
         {
             return LoadValue<string>(SpotifyStateKey);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void SaveSpotifyAccessToken(string accessToken)
         {
             SaveValue(SpotifyStateKey, accessToken);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void AddToHistory(string trackKey, DateTime listenedAt)
         {
             Execute("INSERT OR REPLACE INTO History (TrackKey, ListenedAt) VALUES (@key, @time)", "@key", trackKey, "@time", listenedAt.ToString("o"));
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool IsInHistory(string trackKey)
         {
             using (var command = Command("SELECT COUNT(*) FROM History WHERE TrackKey = @key", "@key", trackKey))
@@ -310,6 +337,7 @@ namespace Core
         /// How many tracks the history holds, and when the first and the last were listened to
         /// (DateTime.MinValue for an empty history).
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public Tuple<int, DateTime, DateTime> GetHistorySummary()
         {
             using (var command = Command("SELECT COUNT(*), MIN(ListenedAt), MAX(ListenedAt) FROM History"))
@@ -323,6 +351,7 @@ namespace Core
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public int RemoveHistoryBefore(DateTime time)
         {
             using (var command = Command("DELETE FROM History WHERE ListenedAt < @time", "@time", time.ToString("o")))
@@ -331,6 +360,7 @@ namespace Core
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void SaveAction(string action, DateTime time)
         {
             Execute("INSERT INTO Actions (Action, Time) VALUES (@action, @time)", "@action", action, "@time", time.ToString("o"));
@@ -339,6 +369,7 @@ namespace Core
         /// <summary>
         /// Removes the actions recorded before the time and returns how many there were.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public int RemoveActionsBefore(DateTime time)
         {
             using (var command = Command("DELETE FROM Actions WHERE Time < @time", "@time", time.ToString("o")))
@@ -347,6 +378,7 @@ namespace Core
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public List<TrackFilter> LoadFilters()
         {
             var filters = new List<TrackFilter>();
@@ -368,6 +400,7 @@ namespace Core
         /// <summary>
         /// Replaces the stored rules with these.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void SaveFilters(List<TrackFilter> filters)
         {
             using (var transaction = _connection.BeginTransaction())
@@ -385,12 +418,41 @@ namespace Core
         /// <summary>
         /// Queues a change for sync and returns the length of the queue.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public int AddToSyncQueue<T>(string changeType, T change)
         {
             Execute("INSERT INTO SyncQueue (ChangeType, Data) VALUES (@type, @data)", "@type", changeType, "@data", ToXml(change));
             return GetSyncQueueLength();
         }
 
+        /// <summary>
+        /// The changes not sent yet, oldest first.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
+        public List<AutoSync.SyncChange> LoadSyncQueue()
+        {
+            var changes = new List<AutoSync.SyncChange>();
+            using (var command = Command("SELECT Id, ChangeType, Data FROM SyncQueue WHERE Sent = 0 ORDER BY Id"))
+            using (var reader = command.ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    changes.Add(new AutoSync.SyncChange { Id = reader.GetInt64(0), ChangeType = reader.GetString(1), Data = reader.GetString(2) });
+                }
+            }
+            return changes;
+        }
+
+        /// <summary>
+        /// Marks the changes up to this one as sent.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
+        public void MarkSyncQueueSent(long lastSentId)
+        {
+            Execute("UPDATE SyncQueue SET Sent = 1 WHERE Id <= @id", "@id", lastSentId);
+        }
+
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public int GetSyncQueueLength()
         {
             using (var command = Command("SELECT COUNT(*) FROM SyncQueue WHERE Sent = 0"))
@@ -402,6 +464,7 @@ namespace Core
         /// <summary>
         /// Drops the queued changes that were sent.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void RemoveSentFromSyncQueue()
         {
             Execute("DELETE FROM SyncQueue WHERE Sent = 1");
@@ -411,6 +474,7 @@ namespace Core
         /// Adds the track to the list. A track without an Id gets a new one; a track keeps its Id
         /// on every list that holds it.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void AddTrackToList(DLL_Track track, TrackListType trackListType)
         {
             if (track.Id == 0)
@@ -426,6 +490,7 @@ namespace Core
         /// <summary>
         /// The tracks of a list in the order they were added, each with its Id.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public List<DLL_Track> LoadTracksInList(TrackListType trackListType)
         {
             var tracks = new List<DLL_Track>();
@@ -446,6 +511,7 @@ namespace Core
             return tracks;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void UpdateTrackInList(DLL_Track track, TrackListType trackListType, string reason)
         {
             LogWriter.Debug($"Updating track [{track.Id}] in [{trackListType}] for [{reason}]");

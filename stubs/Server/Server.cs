@@ -6,7 +6,8 @@
 // tracks of genres and of a chart's tracks from its catalogue (catalogue.json, charts.json),
 // each profile's devices (the instances that signed in to it), and under /spotify/ a stand-in
 // for the Spotify Web API: tracks found in the catalogue by artist and title, and playlists,
-// kept in memory.
+// kept in memory. Sync keeps each profile's changes and hands each device those that the
+// profile's other devices sent since it last asked.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -26,6 +27,8 @@ namespace StubServer
         private readonly Thread _thread;
         private readonly Dictionary<string, Dictionary<string, DateTime>> _devices = new Dictionary<string, Dictionary<string, DateTime>>();
         private readonly List<JObject> _spotifyPlaylists = new List<JObject>();
+        private readonly Dictionary<string, List<JObject>> _syncChanges = new Dictionary<string, List<JObject>>();
+        private readonly Dictionary<string, int> _syncDelivered = new Dictionary<string, int>();
 
         private Server(int port, string dataFolder)
         {
@@ -138,6 +141,23 @@ namespace StubServer
                     return DataFile("geolocation.json");
                 case "rates":
                     return DataFile("rates.json");
+                case "sync":
+                    var sync = JObject.Parse(body);
+                    var profile = (string)sync["ProfileId"];
+                    var instance = (string)sync["ApplicationInstanceId"];
+                    if (!_syncChanges.ContainsKey(profile))
+                    {
+                        _syncChanges.Add(profile, new List<JObject>());
+                    }
+                    var log = _syncChanges[profile];
+                    foreach (JObject change in sync["Changes"])
+                    {
+                        log.Add(new JObject { ["Origin"] = instance, ["ChangeType"] = change["ChangeType"], ["Data"] = change["Data"] });
+                    }
+                    int delivered;
+                    _syncDelivered.TryGetValue(profile + "/" + instance, out delivered);
+                    _syncDelivered[profile + "/" + instance] = log.Count;
+                    return JsonConvert.SerializeObject(new { Changes = log.Skip(delivered).Where(change => (string)change["Origin"] != instance) });
                 case "popular":
                     var genres = new HashSet<string>(query["genres"].Split(',').Select(GenreKey));
                     var popular = JArray.Parse(DataFile("catalogue.json") ?? "[]")

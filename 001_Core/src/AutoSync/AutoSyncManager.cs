@@ -1,15 +1,18 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Net;
 using System.Reflection;
 using APICommon.ActionTracking;
 using APICommon.Common;
 using log4net;
+using Newtonsoft.Json;
 
 namespace Core.AutoSync
 {
     /// <summary>
     /// Queues in the database the changes that are synced with the user's other devices through
-    /// the app's server. Until Initialise nothing is queued.
+    /// the app's server, and exchanges them with it. Until Initialise nothing is queued.
     /// </summary>
     public static class AutoSyncManager
     {
@@ -72,6 +75,50 @@ namespace Core.AutoSync
         public static void RecordUpdateFilters(List<TrackFilter> filters, SyncUpdateFilterActionType actionType)
         {
             Record("Filters" + actionType, filters);
+        }
+
+        private class SyncAnswer
+        {
+            public List<SyncChange> Changes { get; set; } = new List<SyncChange>();
+        }
+
+        /// <summary>
+        /// Sends the queue to the server, which answers with the changes that the profile's other
+        /// devices sent since this one's last poll; those are handed to apply. The queue is
+        /// emptied once the server has it. False, with AutoSyncPollError raised and the queue
+        /// kept, when the server can't be reached.
+        /// </summary>
+        internal static bool Poll(string profileId, string applicationInstanceId, Action<List<SyncChange>> apply)
+        {
+            if (AutoSyncPollStarted != null)
+                AutoSyncPollStarted();
+
+            var queue = _dataAccessManager.LoadSyncQueue();
+            SyncAnswer answer;
+            try
+            {
+                answer = ApiUtils.Call<SyncAnswer>("sync", new { ProfileId = profileId, ApplicationInstanceId = applicationInstanceId, Changes = queue });
+            }
+            catch (Exception ex) when (ex is WebException || ex is JsonException)
+            {
+                LogWriter.Warn(ErrorHandler.ExtractExceptionInfo(ex, "Sync failed"));
+                if (AutoSyncPollError != null)
+                    AutoSyncPollError(ex.Message);
+                return false;
+            }
+
+            if (queue.Count > 0)
+            {
+                _dataAccessManager.MarkSyncQueueSent(queue.Max(change => change.Id));
+                Cleanup();
+                if (LocalQueueChanged != null)
+                    LocalQueueChanged(_dataAccessManager.GetSyncQueueLength());
+            }
+            apply(answer.Changes);
+
+            if (AutoSyncPollFinished != null)
+                AutoSyncPollFinished();
+            return true;
         }
 
         private static void Record<T>(string changeType, T change)
