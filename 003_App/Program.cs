@@ -48,7 +48,14 @@ namespace App
                 KeyValuePair<string, Action<string[]>> command;
                 if (Commands.TryGetValue(words[0], out command))
                 {
-                    command.Value(words.Skip(1).ToArray());
+                    try
+                    {
+                        command.Value(words.Skip(1).ToArray());
+                    }
+                    catch (Exception ex) when (ex is FormatException || ex is ArgumentException || ex is IndexOutOfRangeException)
+                    {
+                        Console.WriteLine("Usage: " + command.Key);
+                    }
                 }
                 else
                 {

@@ -14,6 +14,7 @@ namespace Tests
     /// </summary>
     internal sealed class RunningApp : IDisposable
     {
+        private static RunningApp _previous;
         private readonly StubServer.Server _server;
 
         public RunningApp(Action<TempFolder> writeServerData, params TrackDatasourceConfig[] stores)
@@ -41,6 +42,11 @@ namespace Tests
             App = new ApplicationLogic((status, initialised) => { }, new TestEnvironment(AppData.Path) { AutoSyncPollIntervalSeconds = autoSyncPollIntervalSeconds }, new ConsoleMediaPlayer(TimeSpan.FromHours(1)), null);
             App.ShowNotificationMessageEvent += (title, message) => Notifications.Add(message);
             App.ShowMessageEvent += (title, message, type, buttons) => Notifications.Add(title + ": " + message);
+
+            // The core's static parts (sync, jobs) keep a program's database until the next
+            // program replaces them, so a program's data folder goes when the next one has started.
+            _previous?.AppData.Dispose();
+            _previous = this;
         }
 
         public TempFolder ServerData { get; } = new TempFolder();
@@ -67,9 +73,6 @@ namespace Tests
         {
             _server.Dispose();
             ServerData.Dispose();
-            // The core's static parts (sync, jobs) keep this program's database until another
-            // program replaces them, so its folder goes when the test run ends.
-            AppDomain.CurrentDomain.ProcessExit += (sender, e) => AppData.Dispose();
         }
     }
 }
