@@ -62,12 +62,14 @@ namespace Core
             AlbumItem = null;
             AlbumItemRewritten = null;
             var scrapeConfig = Configuration.HtmlScrapeConfig;
-            var result = ExtractTrackDataFromResponse(scrapeConfig, sourceUrl, oResponseData, ignoreGenre, isSearch);
+            var page = LoadPage(oResponseData, scrapeConfig.TrackRows.DataType);
+            var result = ExtractTracks(scrapeConfig, sourceUrl, page, isSearch);
 
             string nextPageUrlText = null;
             if (scrapeConfig.NextPageUrl != null)
             {
-                nextPageUrlText = ReadValue(LoadPage(oResponseData, scrapeConfig.NextPageUrl.DataType), scrapeConfig.NextPageUrl, "NextPage");
+                var nextPageSource = scrapeConfig.NextPageUrl.DataType == scrapeConfig.TrackRows.DataType ? page : LoadPage(oResponseData, scrapeConfig.NextPageUrl.DataType);
+                nextPageUrlText = ReadValue(nextPageSource, scrapeConfig.NextPageUrl, "NextPage");
             }
             var nextPageUrl = BuildNextPageURL(sourceUrl, nextPageUrlText, result.OlderTrackFound(), result.GetNoOfRawTracksFound(),
                 isSearch ? Configuration.MaxSearchPagesToFetch : MaxPagesToFetchOnGetLatest);
@@ -81,11 +83,19 @@ namespace Core
         /// </summary>
         public TrackFetchResult ExtractTrackDataFromResponse(TrackDataScrapeConfig scrapeConfig, string sourceUrl, string oResponseData, bool ignoreGenre, bool isSearch)
         {
+            return ExtractTracks(scrapeConfig, sourceUrl, LoadPage(oResponseData, scrapeConfig.TrackRows.DataType), isSearch);
+        }
+
+        /// <summary>
+        /// The tracks of a page already loaded as HTML or JSON.
+        /// </summary>
+        private TrackFetchResult ExtractTracks(TrackDataScrapeConfig scrapeConfig, string sourceUrl, object page, bool isSearch)
+        {
             var tracks = new List<DLL_Track>();
             var noOfRawTracks = 0;
             var olderTrackFound = false;
 
-            foreach (var row in FindRows(LoadPage(oResponseData, scrapeConfig.TrackRows.DataType), scrapeConfig.TrackRows))
+            foreach (var row in FindRows(page, scrapeConfig.TrackRows))
             {
                 noOfRawTracks++;
                 DateTime releaseDate;
