@@ -516,8 +516,7 @@ namespace Core
                             _shortlistManager.AddTrack(track);
                             continue;
                         }
-                        track.Prices.ForEach(existing.AddPrice);
-                        track.Sources.ForEach(source => existing.AddSource(source.Source, source.URL));
+                        AddPricesAndSources(existing, track);
                         _dataAccessManager.UpdateTrackInList(existing, TrackListType.Shortlist, "AutoSync");
                     }
                 }
@@ -735,14 +734,7 @@ namespace Core
                 }
 
                 var before = PricesSourcesAndGenres(existing);
-                foreach (var price in track.Prices)
-                {
-                    existing.AddPrice(price);
-                }
-                foreach (var source in track.Sources)
-                {
-                    existing.AddSource(source.Source, source.URL);
-                }
+                AddPricesAndSources(existing, track);
                 Utils.AddGenresToTrack(existing, track.Genres);
                 if (before != PricesSourcesAndGenres(existing))
                 {
@@ -756,6 +748,15 @@ namespace Core
             if (result.TracksUpdated.Count > 0 && TracksUpdatedOnPlaylistEvent != null)
                 TracksUpdatedOnPlaylistEvent(result.TracksUpdated.Select(track => track.Id).ToArray());
             return result;
+        }
+
+        /// <summary>
+        /// The list's track takes the found track's prices and store pages.
+        /// </summary>
+        private static void AddPricesAndSources(DLL_Track listTrack, DLL_Track foundTrack)
+        {
+            foundTrack.Prices.ForEach(listTrack.AddPrice);
+            foundTrack.Sources.ForEach(source => listTrack.AddSource(source.Source, source.URL));
         }
 
         private static string PricesSourcesAndGenres(DLL_Track track)
