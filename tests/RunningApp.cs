@@ -58,13 +58,19 @@ namespace Tests
         public List<string> Notifications { get; } = new List<string>();
 
         /// <summary>
-        /// Starts a background job and waits until it has finished.
+        /// Starts a background job and waits until it has finished; one still running after a
+        /// minute fails the test.
         /// </summary>
         public void RunJob(Action start)
         {
             start();
+            var deadline = DateTime.Now.AddMinutes(1);
             while (BackgroundJobManager.IsProcessing(false))
             {
+                if (DateTime.Now > deadline)
+                {
+                    throw new TimeoutException("The job did not end");
+                }
                 Thread.Sleep(20);
             }
         }

@@ -314,7 +314,8 @@ namespace Core
         /// <summary>
         /// Fetches the current genre's next page (its first, or GenreMoreURL) with the dates
         /// filled into __FROMDATE__ and __TODATE__, and keeps the page's next page while the
-        /// genre has more and the page limit allows; otherwise moves on to the next genre.
+        /// genre has more and the page limit allows; otherwise, or when the page can't be
+        /// fetched, moves on to the next genre.
         /// </summary>
         public List<DLL_Track> GetTrackDataChunk(DateTime fromDate, DateTime toDate)
         {
@@ -323,7 +324,17 @@ namespace Core
                 .Replace("__FROMDATE__", FormatDate(fromDate))
                 .Replace("__TODATE__", FormatDate(toDate));
 
-            var result = ExtractTrackDataFromResponse(url, ContentFetcher.FetchContent(url), false, false);
+            TrackFetchResult result;
+            try
+            {
+                result = ExtractTrackDataFromResponse(url, ContentFetcher.FetchContent(url), false, false);
+            }
+            catch (ContentFetchException)
+            {
+                // A page that can't be fetched ends its genre, so the job goes on to the next.
+                NextChunk();
+                throw;
+            }
             _pagesFetchedInGenre++;
 
             var nextPageUrl = result.GetNextPageUrl();

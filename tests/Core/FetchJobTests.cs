@@ -45,6 +45,25 @@ namespace Tests.Core
         }
 
         [Fact]
+        public void LatestEndsAGenreWhosePageCantBeFetchedAndGoesOnToTheNext()
+        {
+            var pages = new TempFolder();
+            File.WriteAllText(pages.File("techno-1.html"), StoreConfigurations.TrackRow("Dee", "D", DateTime.Today.ToString("yyyy-MM-dd")));
+            var store = StoreConfigurations.Store("Pages", "Html");
+            store.AvailableGenres = new Dictionary<string, string> { { "House", "house" }, { "Techno", "techno" } };
+            store.BaseDatasourceURLs = new List<string> { "file://" + pages.Path + "/__GenreString__-1.html" };
+
+            using (pages)
+            using (var program = new RunningApp(null, store))
+            {
+                program.App.GetDatasourceManager().UnsupressAllGenres();
+                program.RunJob(() => program.App.GetLatestTracks(FilterMode.Exclude));
+                Assert.Equal("1 new tracks, 0 updated, 0 already listened to, 0 filtered out, 0 on compilations", program.Notifications.Last());
+                Assert.Equal(new[] { "D" }, program.App.GetTrackList(TrackListType.Playlist).Select(t => t.Title));
+            }
+        }
+
+        [Fact]
         public void PopularPagesThroughEveryTrackOfTheGenre()
         {
             var catalogue = Enumerable.Range(1, 250).Select(i => new DLL_Track("Track " + i, "Artist " + i, "", "Label", new[] { i % 2 == 0 ? "House" : "Deep House" }, DateTime.Today, null, null)).ToList();
