@@ -233,7 +233,7 @@ namespace Core
             if (path.StartsWith(AlbumPathPrefix, StringComparison.Ordinal))
             {
                 path = path.Substring(AlbumPathPrefix.Length);
-                source = AlbumItemRewritten ?? AlbumItem;
+                source = AlbumItem is JsonValue ? AlbumItem : AlbumItemRewritten ?? AlbumItem;
             }
 
             string value;

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using APICommon.TrackDatasourceConfig;
 using Core;
 using Xunit;
@@ -70,6 +71,27 @@ namespace Tests.Core
             var result = new TrackDatasourceHtmlFromJsonBlob(store).ExtractTrackDataFromResponse("http://store.example/new", TrackRow("Anna", "One", Today), false, false);
 
             Assert.Equal("One/", Titles(result));
+        }
+
+        [Fact]
+        public void JsonAlbumsReadTheirOwnAlbumFieldsAfterASearchOfHtmlAlbums()
+        {
+            var store = AlbumStore("HtmlFromJsonBlob", new TrackDataAlbumScrapeConfig
+            {
+                RootAlbumsJsonBlob = Html("//script[@id='blob']"),
+                RootAlbumsArrayPath = Json("albums"),
+                AlbumBasedTrackInfoUrl = Json("tracks"),
+                SearchRootAlbumsArrayPath = Html("//div[@class='album']"),
+                SearchAlbumBasedTrackInfoUrl = Html(".//p")
+            });
+            store.HtmlScrapeConfig.Label = Json("album:label");
+            var datasource = new TrackDatasourceHtmlFromJsonBlob(store);
+
+            var searchPage = "<div class='album'><p>" + WebUtility.HtmlEncode(TrackRow("Dee", "Four", Today)) + "</p></div>";
+            Assert.Equal("Four/", Titles(datasource.ExtractTrackDataFromResponse("http://store.example/search", searchPage, false, true)));
+
+            var page = "<script id='blob'>{\"albums\":[{\"label\":\"Blue\",\"tracks\":\"" + TrackRow("Anna", "One", Today) + "\"}]}</script>";
+            Assert.Equal("One/Blue", Titles(datasource.ExtractTrackDataFromResponse("http://store.example/new", page, false, false)));
         }
 
         [Fact]
