@@ -173,7 +173,7 @@ namespace App
                 SerializableDictionary<string, bool> genres;
                 datasources.GetSupressedGenres().TryGetValue(datasource.GetName(), out genres);
                 var selected = genres == null ? "" : string.Join(", ", genres.Where(genre => !genre.Value).Select(genre => genre.Key));
-                Console.WriteLine($"{datasource.GetName()}: search {OnOff(datasource.UseForSearching())}, recheck {OnOff(datasource.UseForRecheckingPrices())}, latest {OnOff(datasource.CanGetLatest)}, genres [{selected}]");
+                Console.WriteLine($"{datasource.GetName()}: search {OnOff(datasource.UseForSearching())}, recheck {OnOff(datasources.GetRegisteredDatasourcesForRecheckingPrices(true).Contains(datasource))}, latest {OnOff(datasource.CanGetLatest)}, genres [{selected}]");
             }
         }
 
@@ -293,7 +293,7 @@ namespace App
             {
                 _app.RemoveManagedCredentials(words[0]);
             }
-            var credentials = _app.GetManagedCredentialsData(words.FirstOrDefault());
+            var credentials = _app.GetManagedCredentialsData(words[0]);
             Console.WriteLine(credentials == null ? "No store uses that wallet" : $"{credentials.WalletKey} ({credentials.WalletInfo.StoreName}): {(credentials.Username.Length == 0 ? "no login kept" : "user " + credentials.Username)}");
         }
 

@@ -727,11 +727,11 @@ namespace Core
                 // having a default price, we can still have a price established by another source.
                 foreach (var trackPrice in track.Prices)
                 {
-                    if (!lossless && trackPrice.Format.ToLower().Contains("mp3"))
+                    if (!lossless && (trackPrice.Format ?? "").ToLower().Contains("mp3"))
                     {
                         return trackPrice;
                     }
-                    if (lossless && trackPrice.Format.ToLower().Contains("wav"))
+                    if (lossless && (trackPrice.Format ?? "").ToLower().Contains("wav"))
                     {
                         return trackPrice;
                     }

@@ -30,6 +30,7 @@ namespace Tests.Core
                 track.AddPrice(poundPrice);
 
                 Assert.Same(poundPrice, manager.GetCheapestAccuratePrice(track, false, "USD", false));
+                Assert.Null(manager.GetCheapestAccuratePrice(new DLL_Track { Prices = { new DLL_TrackPrice { Source = "Gone", Price = 0.50 } } }, false, "USD", false));
                 Assert.Equal("$1.32", manager.BuildAccuratePriceString(euroPrice, false, "USD"));
                 Assert.Equal("$1.24", manager.BuildAccuratePriceString(poundPrice, false, "USD"));
                 Assert.Equal("$2.64", manager.BuildAccuratePriceString(euroPrice, true, "USD"));
