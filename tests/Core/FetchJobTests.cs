@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using APICommon.Common;
+using APICommon.TrackDatasourceConfig;
 using Core;
 using Newtonsoft.Json;
 using Xunit;
@@ -11,6 +12,17 @@ namespace Tests.Core
 {
     public class FetchJobTests
     {
+        /// <summary>
+        /// A store whose House and Techno genres start at house-1.html and techno-1.html.
+        /// </summary>
+        private static TrackDatasourceConfig HouseAndTechnoStore(TempFolder pages)
+        {
+            var store = StoreConfigurations.Store("Pages", "Html");
+            store.AvailableGenres = new Dictionary<string, string> { { "House", "house" }, { "Techno", "techno" } };
+            store.BaseDatasourceURLs = new List<string> { "file://" + pages.Path + "/__GenreString__-1.html" };
+            return store;
+        }
+
         [Fact]
         public void LatestAddsNewTracksThenUpdatesChangedOnesAndDropsListenedOnes()
         {
@@ -24,12 +36,8 @@ namespace Tests.Core
                 File.WriteAllText(pages.File("techno-2.html"), StoreConfigurations.TrackRow("Eve", "E", today));
             }
             WritePages("€1.49");
-            var store = StoreConfigurations.Store("Pages", "Html");
-            store.AvailableGenres = new Dictionary<string, string> { { "House", "house" }, { "Techno", "techno" } };
-            store.BaseDatasourceURLs = new List<string> { "file://" + pages.Path + "/__GenreString__-1.html" };
-
             using (pages)
-            using (var program = new RunningApp(null, store))
+            using (var program = new RunningApp(null, HouseAndTechnoStore(pages)))
             {
                 program.App.GetDatasourceManager().UnsupressAllGenres();
                 program.RunJob(() => program.App.GetLatestTracks(FilterMode.Exclude));
@@ -49,12 +57,8 @@ namespace Tests.Core
         {
             var pages = new TempFolder();
             File.WriteAllText(pages.File("techno-1.html"), StoreConfigurations.TrackRow("Dee", "D", DateTime.Today.ToString("yyyy-MM-dd")));
-            var store = StoreConfigurations.Store("Pages", "Html");
-            store.AvailableGenres = new Dictionary<string, string> { { "House", "house" }, { "Techno", "techno" } };
-            store.BaseDatasourceURLs = new List<string> { "file://" + pages.Path + "/__GenreString__-1.html" };
-
             using (pages)
-            using (var program = new RunningApp(null, store))
+            using (var program = new RunningApp(null, HouseAndTechnoStore(pages)))
             {
                 program.App.GetDatasourceManager().UnsupressAllGenres();
                 program.RunJob(() => program.App.GetLatestTracks(FilterMode.Exclude));
