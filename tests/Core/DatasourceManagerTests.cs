@@ -11,9 +11,7 @@ namespace Tests.Core
     {
         private static DatasourceManager NewManager(string databasePath)
         {
-            var pages = StoreConfigurations.Store("Pages", "Html");
-            pages.AvailableGenres = new Dictionary<string, string> { { "House", "house" }, { "Techno", "techno" } };
-            pages.BaseDatasourceURLs = new List<string> { "http://pages.example/__GenreString__" };
+            var pages = StoreConfigurations.HouseAndTechno("http://pages.example/__GenreString__");
             return new DatasourceManager(new List<TrackDatasource> { new TrackDatasourceiTunes(), new TrackDatasourceHtml(pages) }, new DataAccessManager(databasePath), new DLL_Settings());
         }
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using APICommon.Common;
-using APICommon.TrackDatasourceConfig;
 using Core;
 using Newtonsoft.Json;
 using Xunit;
@@ -12,17 +11,6 @@ namespace Tests.Core
 {
     public class FetchJobTests
     {
-        /// <summary>
-        /// A store whose House and Techno genres start at house-1.html and techno-1.html.
-        /// </summary>
-        private static TrackDatasourceConfig HouseAndTechnoStore(TempFolder pages)
-        {
-            var store = StoreConfigurations.Store("Pages", "Html");
-            store.AvailableGenres = new Dictionary<string, string> { { "House", "house" }, { "Techno", "techno" } };
-            store.BaseDatasourceURLs = new List<string> { "file://" + pages.Path + "/__GenreString__-1.html" };
-            return store;
-        }
-
         [Fact]
         public void LatestAddsNewTracksThenUpdatesChangedOnesAndDropsListenedOnes()
         {
@@ -37,7 +25,7 @@ namespace Tests.Core
             }
             WritePages("€1.49");
             using (pages)
-            using (var program = new RunningApp(null, HouseAndTechnoStore(pages)))
+            using (var program = new RunningApp(null, StoreConfigurations.HouseAndTechno("file://" + pages.Path + "/__GenreString__-1.html")))
             {
                 program.App.GetDatasourceManager().UnsupressAllGenres();
                 program.RunJob(() => program.App.GetLatestTracks(FilterMode.Exclude));
@@ -58,7 +46,7 @@ namespace Tests.Core
             var pages = new TempFolder();
             File.WriteAllText(pages.File("techno-1.html"), StoreConfigurations.TrackRow("Dee", "D", DateTime.Today.ToString("yyyy-MM-dd")));
             using (pages)
-            using (var program = new RunningApp(null, HouseAndTechnoStore(pages)))
+            using (var program = new RunningApp(null, StoreConfigurations.HouseAndTechno("file://" + pages.Path + "/__GenreString__-1.html")))
             {
                 program.App.GetDatasourceManager().UnsupressAllGenres();
                 program.RunJob(() => program.App.GetLatestTracks(FilterMode.Exclude));

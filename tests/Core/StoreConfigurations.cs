@@ -61,5 +61,16 @@ namespace Tests.Core
                 HtmlScrapeConfig = HtmlRows()
             };
         }
+
+        /// <summary>
+        /// A store named Pages whose House and Techno genres fill __GenreString__ of the URL.
+        /// </summary>
+        public static TrackDatasourceConfig HouseAndTechno(string baseUrl)
+        {
+            var store = Store("Pages", "Html");
+            store.AvailableGenres = new Dictionary<string, string> { { "House", "house" }, { "Techno", "techno" } };
+            store.BaseDatasourceURLs = new List<string> { baseUrl };
+            return store;
+        }
     }
 }
