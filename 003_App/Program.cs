@@ -168,12 +168,13 @@ namespace App
         private static void PrintSources()
         {
             var datasources = _app.GetDatasourceManager();
+            var rechecked = datasources.GetRegisteredDatasourcesForRecheckingPrices(true);
             foreach (var datasource in datasources.GetAllRegisteredDatasources())
             {
                 SerializableDictionary<string, bool> genres;
                 datasources.GetSupressedGenres().TryGetValue(datasource.GetName(), out genres);
                 var selected = genres == null ? "" : string.Join(", ", genres.Where(genre => !genre.Value).Select(genre => genre.Key));
-                Console.WriteLine($"{datasource.GetName()}: search {OnOff(datasource.UseForSearching())}, recheck {OnOff(datasources.GetRegisteredDatasourcesForRecheckingPrices(true).Contains(datasource))}, latest {OnOff(datasource.CanGetLatest)}, genres [{selected}]");
+                Console.WriteLine($"{datasource.GetName()}: search {OnOff(datasource.UseForSearching())}, recheck {OnOff(rechecked.Contains(datasource))}, latest {OnOff(datasource.CanGetLatest)}, genres [{selected}]");
             }
         }
 
