@@ -178,8 +178,8 @@ namespace Core
                     }
 
                     var catNoString = GetAttributeValue(releaseInformation, "./div[@class='foot']/div[@class='playaddalltoplayer']/a[1]", catNoAttribute);
-                    // A missing anchor or attribute gives null here and throws.
-                    catNoString = catNoString.Replace(catNoPrefix, "").Replace(catNoSuffix, "");
+                    // A missing anchor or attribute gives null here, which the number check skips.
+                    catNoString = catNoString?.Replace(catNoPrefix, "").Replace(catNoSuffix, "");
 
                     if (!StringHelper.StringIsNumber(catNoString))
                     {

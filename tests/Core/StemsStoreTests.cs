@@ -36,7 +36,7 @@ namespace Tests.Core
                 store.Initialise();
 
                 var today = DateTime.Today.ToString("dd-MM-yyyy");
-                var listing = Release("House", today, "<a href='javascript:playRelease(101);'>p</a>") + Release("Techno", today, "<a href='javascript:playRelease(102);'>p</a>");
+                var listing = Release("House", today, "") + Release("House", today, "<a href='javascript:playRelease(101);'>p</a>") + Release("Techno", today, "<a href='javascript:playRelease(102);'>p</a>");
                 var latest = store.ExtractTrackDataFromResponse("http://wpp.example/stems?page=1", listing, false, false);
 
                 var track = latest.GetTracksFound().Single();
