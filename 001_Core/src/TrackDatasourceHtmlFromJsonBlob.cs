@@ -173,7 +173,7 @@ namespace Core
                                 if (Configuration.DrillDownMatchSource != null &&
                                     Configuration.DrillDownScrapeConfig != null &&
                                     Configuration.DrillDownMatchValue != null &&
-                                    GetValueFromConfiguredPath(htmlNode, Configuration.DrillDownMatchSource, "DrillDownTest").Equals(Configuration.DrillDownMatchValue))
+                                    string.Equals(GetValueFromConfiguredPath(htmlNode, Configuration.DrillDownMatchSource, "DrillDownTest"), Configuration.DrillDownMatchValue))
                                 {
                                     destination = "drilldown";
                                 }

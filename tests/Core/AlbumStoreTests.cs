@@ -128,7 +128,7 @@ namespace Tests.Core
                 store.DrillDownScrapeConfig = new TrackDataScrapeConfig { TrackRows = Html("//li"), Artist = Html(".//b"), Title = Html(".//i"), ReleaseDate = Html(".//u"), Price = Html(".//s") };
                 var datasource = new TrackDatasourceHtmlFromJsonBlob(store);
 
-                var page = "<div class='album'><span class='kind'>single</span><a href='single.html'>A</a></div><div class='album'><span class='kind'>various</span><a href='various.html'>B</a></div><a class='next' href='page2.html'>next</a>";
+                var page = "<div class='album'><a href='single.html'>A</a></div><div class='album'><span class='kind'>various</span><a href='various.html'>B</a></div><a class='next' href='page2.html'>next</a>";
                 var latest = datasource.ExtractTrackDataFromResponse("file://" + folder.File("page1.html"), page, false, false);
                 Assert.Equal("One/,Two/,Three/", Titles(latest));
                 Assert.Equal("file://" + folder.File("page2.html"), latest.GetNextPageUrl());
