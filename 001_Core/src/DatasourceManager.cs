@@ -947,8 +947,9 @@ namespace Core
 
         public List<DLL_Track> GetPopularTracksChunk(FilterMode filterMode, List<string> genres)
         {
-            // This repeats GetNextChunk but always uses the default window and never persists
-            // fetch times; the genres argument is not read.
+            // This repeats GetNextChunk but always uses the default window and leaves the fetch
+            // times alone, so a later latest fetch still starts from its own; the genres argument
+            // is not read.
             LogWriter.Debug("GetNextChunk()");
 
             while (_datasourceCursor < _datasources.Count && (_datasourceCursor == -1 || (!_datasources[_datasourceCursor].ChunksToFetch() || !_datasources[_datasourceCursor].CanGetLatest)))
@@ -967,8 +968,6 @@ namespace Core
 
                 if (url != null)
                 {
-                    var uniqueNameForLastFetchTimeLookup = filterMode + url;
-
                     var maxDateTime = DateTime.Now.AddDays(0 - ApplicationLogic.MinGetLatestDays);
                     if (lastFetchFromDate > maxDateTime)
                     {
@@ -1025,21 +1024,6 @@ namespace Core
                         LogWriter.Error("ContentFetchException [" + e.Message + "]");
                         throw;
                     }
-
-                    //Update the fetch times - but only if this has finished the genre we are working on
-                    //if the _datasources[_datasourceCursor].GenreHasMore() - there is more to come from this
-                    //genre so don't log it as accomplished yet.
-                    if (!_datasources[_datasourceCursor].GenreHasMore())
-                    {
-                        if (!_lastFetchTimes.ContainsKey(uniqueNameForLastFetchTimeLookup))
-                        {
-                            _lastFetchTimes.Add(uniqueNameForLastFetchTimeLookup, toDate);
-                        }
-                        else
-                        {
-                            _lastFetchTimes[uniqueNameForLastFetchTimeLookup] = toDate;
-                        }
-                    }
                 }
                 else
                 {
@@ -1056,8 +1040,8 @@ namespace Core
 
         public List<DLL_Track> GetTracksFromChartChunk(FilterMode filterMode, string dj)
         {
-            // Same walk as GetNextChunk. Fetch times are updated in memory only and are not saved
-            // here; the dj argument is not read.
+            // Same walk as GetNextChunk, but with the default window and the fetch times left
+            // alone; the dj argument is not read.
             LogWriter.Debug("GetNextChunk()");
 
             while (_datasourceCursor < _datasources.Count && (_datasourceCursor == -1 || (!_datasources[_datasourceCursor].ChunksToFetch() || !_datasources[_datasourceCursor].CanGetLatest)))
@@ -1076,8 +1060,6 @@ namespace Core
 
                 if (url != null)
                 {
-                    var uniqueNameForLastFetchTimeLookup = filterMode + url;
-
                     var maxDateTime = DateTime.Now.AddDays(0 - ApplicationLogic.MinGetLatestDays);
                     if (lastFetchFromDate > maxDateTime)
                     {
@@ -1135,21 +1117,6 @@ namespace Core
                     {
                         LogWriter.Error("ContentFetchException [" + e.Message + "]");
                         throw;
-                    }
-
-                    //Update the fetch times - but only if this has finished the genre we are working on
-                    //if the _datasources[_datasourceCursor].GenreHasMore() - there is more to come from this
-                    //genre so don't log it as accomplished yet.
-                    if (!_datasources[_datasourceCursor].GenreHasMore())
-                    {
-                        if (!_lastFetchTimes.ContainsKey(uniqueNameForLastFetchTimeLookup))
-                        {
-                            _lastFetchTimes.Add(uniqueNameForLastFetchTimeLookup, toDate);
-                        }
-                        else
-                        {
-                            _lastFetchTimes[uniqueNameForLastFetchTimeLookup] = toDate;
-                        }
                     }
                 }
                 else

@@ -45,5 +45,40 @@ namespace Tests.Core
                 Assert.Equal(new[] { "Excludefile://" + folder.Path + "/house-1.html", "Excludefile://" + folder.Path + "/techno-1.html" }, manager.GetLastFetchTimes().Keys.OrderBy(k => k));
             }
         }
+
+        [Fact]
+        public void PopularAndChartWalksLeaveTheLatestFetchTimesSoLatestStillFindsTracksOfTheLastDays()
+        {
+            ApplicationLogic.MaxGetLatestDays = 30;
+            ApplicationLogic.MinGetLatestDays = 0;
+            using (var folder = new TempFolder())
+            {
+                File.WriteAllText(folder.File("house-1.html"), StoreConfigurations.TrackRow("Anna", "two days old", DateTime.Today.AddDays(-2).ToString("yyyy-MM-dd")));
+                var store = StoreConfigurations.Store("Pages", "Html");
+                store.AvailableGenres = new Dictionary<string, string> { { "House", "house" } };
+                store.BaseDatasourceURLs = new List<string> { "file://" + folder.Path + "/__GenreString__-1.html" };
+                var manager = new DatasourceManager(new List<TrackDatasource> { new TrackDatasourceHtml(store) }, new DataAccessManager(folder.File("db.s3db")), new DLL_Settings());
+                manager.UnsupressAllGenres();
+
+                manager.ResetAllCursors();
+                while (manager.ChunksToFetch())
+                {
+                    manager.GetPopularTracksChunk(FilterMode.Exclude, null);
+                }
+                manager.ResetAllCursors();
+                while (manager.ChunksToFetch())
+                {
+                    manager.GetTracksFromChartChunk(FilterMode.Exclude, null);
+                }
+
+                var titles = new List<string>();
+                manager.ResetAllCursors();
+                while (manager.ChunksToFetch())
+                {
+                    titles.AddRange(manager.GetNextChunk(FilterMode.Exclude, -1).Select(t => t.Title));
+                }
+                Assert.Equal(new[] { "two days old" }, titles);
+            }
+        }
     }
 }
