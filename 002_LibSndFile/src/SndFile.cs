@@ -25,12 +25,17 @@ namespace LibSndFile
         /// <summary>
         /// Syncs before closing so buffered writes reach the file first. The assert fires when the
         /// close result is nonzero, and it is compiled in because DEBUG is defined at the top of
-        /// this file.
+        /// this file. The handle is cleared once closed, so a second call does nothing.
         /// </summary>
         unsafe void Close()
         {
+            if (sndfileHandle == null)
+            {
+                return;
+            }
             Module1.sf_write_sync(sndfileHandle);
             int errorNumber = Module1.sf_close(sndfileHandle);
+            sndfileHandle = null;
             Debug.Assert(errorNumber == 0, "sf_close has returned a non null value:"+errorNumber);
         }
 

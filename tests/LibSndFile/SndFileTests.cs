@@ -71,6 +71,32 @@ namespace Tests.LibSndFile
         }
 
         [Fact]
+        public void DisposingTwiceLeavesAFileOpenedSinceThenReadable()
+        {
+            var path = Path.GetTempFileName();
+            try
+            {
+                WriteAndReadBack(path, SndFileSubFormat.PCM_16, new short[] { 1, 2 });
+                for (var round = 0; round < 5; round++)
+                {
+                    var disposed = new SndFile(path, FileAccess.Read, new SndFileInfo());
+                    disposed.Dispose();
+                    using (var opened = new SndFile(path, FileAccess.Read, new SndFileInfo()))
+                    {
+                        disposed.Dispose();
+                        var samples = new short[2];
+                        Assert.Equal(2, opened.Read(samples, 0, 2));
+                        Assert.Equal(new short[] { 1, 2 }, samples);
+                    }
+                }
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
         public void OpeningAMissingFileThrowsSndFileException()
         {
             var error = Assert.Throws<SndFileException>(() => new SndFile(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".wav"), FileAccess.Read, new SndFileInfo()));
