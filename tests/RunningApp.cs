@@ -39,7 +39,8 @@ namespace Tests
             var storage = new DataAccessManager(AppData.File("trackhunter.s3db"));
             storage.SaveDatasourceConfigurations(new List<TrackDatasourceConfig>(stores), 0);
             seedDatabase?.Invoke(storage);
-            App = new ApplicationLogic((status, initialised) => { }, new TestEnvironment(AppData.Path) { AutoSyncPollIntervalSeconds = autoSyncPollIntervalSeconds }, new ConsoleMediaPlayer(TimeSpan.FromHours(1)), null);
+            Environment = new TestEnvironment(AppData.Path) { AutoSyncPollIntervalSeconds = autoSyncPollIntervalSeconds };
+            App = new ApplicationLogic((status, initialised) => { }, Environment, new ConsoleMediaPlayer(TimeSpan.FromHours(1)), null);
             App.ShowNotificationMessageEvent += (title, message) => Notifications.Add(message);
             App.ShowMessageEvent += (title, message, type, buttons) => Notifications.Add(title + ": " + message);
 
@@ -54,6 +55,8 @@ namespace Tests
         public TempFolder AppData { get; } = new TempFolder();
 
         public ApplicationLogic App { get; }
+
+        public TestEnvironment Environment { get; }
 
         public List<string> Notifications { get; } = new List<string>();
 

@@ -15,6 +15,7 @@ namespace Tests
         public TestEnvironment(string dataFolder)
         {
             ApplicationDataPath = dataFolder;
+            PreloadDirectory = Path.Combine(dataFolder, "preloads");
         }
 
         /// <summary>
@@ -41,7 +42,7 @@ namespace Tests
         public string ApplicationInstallPath => Path.GetDirectoryName(typeof(TestEnvironment).Assembly.Location);
         public string ApplicationReportPath => Path.Combine(ApplicationDataPath, "reports");
         public string TempAppUpdateFilePath => Path.Combine(ApplicationDataPath, "update.tmp");
-        public string PreloadDirectory => Path.Combine(ApplicationDataPath, "preloads");
+        public string PreloadDirectory { get; set; }
         public Dictionary<string, object> LockedAppSettings { get; } = new Dictionary<string, object>();
         public List<string> LegacyCleanupPaths { get; } = new List<string>();
     }

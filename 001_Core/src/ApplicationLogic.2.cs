@@ -428,6 +428,8 @@ namespace Core
             if (string.IsNullOrEmpty(_envSettings.PreloadDirectory))
             {
                 LogWriter.Warn("NOT Preloading, no preload directory set");
+                FinishBackgroundJob();
+                RaisePreloadFinishedEvent();
                 return;
             }
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Core;
 using Xunit;
 
@@ -65,6 +66,20 @@ namespace Tests.Core
                 ApplicationLogic.MinDiskSpaceAllowedInMB = 0;
                 program.RunJob(() => program.App.PreloadTracks());
                 Assert.Equal(3, program.App.GetTrackList(TrackListType.Playlist).Count(track => track.IsPreloaded()));
+            }
+        }
+
+        [Fact]
+        public void PreloadingWithNoPreloadFolderSetEndsAndSaysItHasFinished()
+        {
+            using (var program = new RunningApp(null))
+            {
+                program.Environment.PreloadDirectory = "";
+                var finished = new ManualResetEventSlim();
+                program.App.PreloadFinishedEvent += () => finished.Set();
+                program.RunJob(() => program.App.PreloadTracks());
+
+                Assert.True(finished.Wait(TimeSpan.FromSeconds(10)));
             }
         }
 
