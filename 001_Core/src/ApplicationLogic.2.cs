@@ -823,6 +823,7 @@ namespace Core
                         {
                             trackToCheck.Prices.Remove(price);
                         }
+                        shortlistTrackToUpdate.Prices.RemoveAll(price => string.IsNullOrEmpty(price.Format));
                         
                         _dataAccessManager.UpdateTrackInList(trackToCheck, TrackListType.Shortlist, "RecheckPrices");
                     }
