@@ -13,12 +13,12 @@ namespace LibSndFile
         /// </summary>
         public unsafe SndFile(string path, FileAccess access, SndFileInfo info)
         {
-            var mode = access == FileAccess.Read ? Module1.SFM_READ : access == FileAccess.Write ? Module1.SFM_WRITE : Module1.SFM_RDWR;
-            var nativeInfo = new Module1.SF_INFO { samplerate = info.SamplesPerSecond, channels = info.Channels, format = info.Format };
-            sndfileHandle = Module1.sf_open(path, mode, ref nativeInfo);
+            var mode = access == FileAccess.Read ? NativeMethods.SFM_READ : access == FileAccess.Write ? NativeMethods.SFM_WRITE : NativeMethods.SFM_RDWR;
+            var nativeInfo = new NativeMethods.SF_INFO { samplerate = info.SamplesPerSecond, channels = info.Channels, format = info.Format };
+            sndfileHandle = NativeMethods.sf_open(path, mode, ref nativeInfo);
             if (sndfileHandle == null)
             {
-                throw new SndFileException { ErrorCode = Module1.sf_error(null) };
+                throw new SndFileException { ErrorCode = NativeMethods.sf_error(null) };
             }
 
             info.SamplesPerSecond = nativeInfo.samplerate;

@@ -33,8 +33,8 @@ namespace LibSndFile
             {
                 return;
             }
-            Module1.sf_write_sync(sndfileHandle);
-            int errorNumber = Module1.sf_close(sndfileHandle);
+            NativeMethods.sf_write_sync(sndfileHandle);
+            int errorNumber = NativeMethods.sf_close(sndfileHandle);
             sndfileHandle = null;
             Debug.Assert(errorNumber == 0, "sf_close has returned a non null value:"+errorNumber);
         }
@@ -109,13 +109,13 @@ namespace LibSndFile
         /// </summary>
         public unsafe int Read(double* samples, int countOfSamples)
         {
-            int countOfSamplesRead  = (int)Module1.sf_read_double(this.sndfileHandle, samples, countOfSamples);
+            int countOfSamplesRead  = (int)NativeMethods.sf_read_double(this.sndfileHandle, samples, countOfSamples);
             // Any nonzero library error becomes a SndFileException carrying that code, so a failed
             // read never returns a count.
-            var sf_Error_NoError = Module1.sf_error(this.sndfileHandle);
-            if (sf_Error_NoError != 0)
+            var errorCode = NativeMethods.sf_error(this.sndfileHandle);
+            if (errorCode != 0)
             {
-                throw new SndFileException { ErrorCode = sf_Error_NoError };
+                throw new SndFileException { ErrorCode = errorCode };
             }
             return countOfSamplesRead;
         }
@@ -125,11 +125,11 @@ namespace LibSndFile
         /// </summary>
         public unsafe int Read(float* samples, int countOfSamples)
         {
-            int countOfSamplesRead = (int)Module1.sf_read_float(this.sndfileHandle, samples, countOfSamples);
-            var sf_Error_NoError = Module1.sf_error(this.sndfileHandle);
-            if (sf_Error_NoError != 0)
+            int countOfSamplesRead = (int)NativeMethods.sf_read_float(this.sndfileHandle, samples, countOfSamples);
+            var errorCode = NativeMethods.sf_error(this.sndfileHandle);
+            if (errorCode != 0)
             {
-                throw new SndFileException { ErrorCode = sf_Error_NoError };
+                throw new SndFileException { ErrorCode = errorCode };
             }
             return countOfSamplesRead;
         }
@@ -139,11 +139,11 @@ namespace LibSndFile
         /// </summary>
         public unsafe int Read(int* samples, int countOfSamples)
         {
-            int countOfSamplesRead = (int)Module1.sf_read_int(this.sndfileHandle, samples, countOfSamples);
-            var sf_Error_NoError = Module1.sf_error(this.sndfileHandle);
-            if (sf_Error_NoError != 0)
+            int countOfSamplesRead = (int)NativeMethods.sf_read_int(this.sndfileHandle, samples, countOfSamples);
+            var errorCode = NativeMethods.sf_error(this.sndfileHandle);
+            if (errorCode != 0)
             {
-                throw new SndFileException { ErrorCode = sf_Error_NoError };
+                throw new SndFileException { ErrorCode = errorCode };
             }
             return countOfSamplesRead;
         }
@@ -153,11 +153,11 @@ namespace LibSndFile
         /// </summary>
         public unsafe int Read(short* samples, int countOfSamples)
         {
-            int countOfSamplesRead = (int)Module1.sf_read_short(this.sndfileHandle, samples, countOfSamples);
-            var sf_Error_NoError = Module1.sf_error(this.sndfileHandle);
-            if (sf_Error_NoError != 0)
+            int countOfSamplesRead = (int)NativeMethods.sf_read_short(this.sndfileHandle, samples, countOfSamples);
+            var errorCode = NativeMethods.sf_error(this.sndfileHandle);
+            if (errorCode != 0)
             {
-                throw new SndFileException { ErrorCode = sf_Error_NoError };
+                throw new SndFileException { ErrorCode = errorCode };
             }
             return countOfSamplesRead;
         }
@@ -221,11 +221,11 @@ namespace LibSndFile
         /// </summary>
         public unsafe int Write(double* samples, int countOfSamples)
         {
-            int countOfSamplesWritten = (int)Module1.sf_write_double(this.sndfileHandle, samples, countOfSamples);
-            var sf_Error_NoError = Module1.sf_error(this.sndfileHandle);
-            if (sf_Error_NoError != 0)
+            int countOfSamplesWritten = (int)NativeMethods.sf_write_double(this.sndfileHandle, samples, countOfSamples);
+            var errorCode = NativeMethods.sf_error(this.sndfileHandle);
+            if (errorCode != 0)
             {
-                throw new SndFileException { ErrorCode = sf_Error_NoError };
+                throw new SndFileException { ErrorCode = errorCode };
             }
             return countOfSamplesWritten;
         }
@@ -235,11 +235,11 @@ namespace LibSndFile
         /// </summary>
         public unsafe int Write(float* samples, int countOfSamples)
         {
-            int countOfSamplesWritten  = (int)Module1.sf_write_float(this.sndfileHandle, samples, countOfSamples);
-            var sf_Error_NoError = Module1.sf_error(this.sndfileHandle);
-            if (sf_Error_NoError != 0)
+            int countOfSamplesWritten  = (int)NativeMethods.sf_write_float(this.sndfileHandle, samples, countOfSamples);
+            var errorCode = NativeMethods.sf_error(this.sndfileHandle);
+            if (errorCode != 0)
             {
-                throw new SndFileException { ErrorCode = sf_Error_NoError };
+                throw new SndFileException { ErrorCode = errorCode };
             }
             return countOfSamplesWritten;
         }
@@ -249,11 +249,11 @@ namespace LibSndFile
         /// </summary>
         public unsafe int Write(int* samples, int countOfSamples)
         {
-            int countOfSamplesWritten  = (int)Module1.sf_write_int(this.sndfileHandle, samples, countOfSamples);
-            var sf_Error_NoError = Module1.sf_error(this.sndfileHandle);
-            if (sf_Error_NoError != 0)
+            int countOfSamplesWritten  = (int)NativeMethods.sf_write_int(this.sndfileHandle, samples, countOfSamples);
+            var errorCode = NativeMethods.sf_error(this.sndfileHandle);
+            if (errorCode != 0)
             {
-                throw new SndFileException { ErrorCode = sf_Error_NoError };
+                throw new SndFileException { ErrorCode = errorCode };
             }
             return countOfSamplesWritten;
         }
@@ -263,11 +263,11 @@ namespace LibSndFile
         /// </summary>
         public unsafe int Write(short* samples, int countOfSamples)
         {
-            int countOfSamplesWritten =(int)Module1.sf_write_short(this.sndfileHandle, samples, countOfSamples);
-            var sf_Error_NoError = Module1.sf_error(this.sndfileHandle);
-            if (sf_Error_NoError != 0)
+            int countOfSamplesWritten =(int)NativeMethods.sf_write_short(this.sndfileHandle, samples, countOfSamples);
+            var errorCode = NativeMethods.sf_error(this.sndfileHandle);
+            if (errorCode != 0)
             {
-                throw new SndFileException { ErrorCode = sf_Error_NoError };
+                throw new SndFileException { ErrorCode = errorCode };
             }
             return countOfSamplesWritten;
         }

@@ -6,7 +6,7 @@ namespace LibSndFile
     /// The entry points of the native libsndfile (Debian's libsndfile1), named by its soname so
     /// that Mono finds it on every architecture. sf_count_t is 64-bit.
     /// </summary>
-    public static unsafe class Module1
+    public static unsafe class NativeMethods
     {
         private const string LibraryName = "libsndfile.so.1";
 
