@@ -274,18 +274,11 @@ namespace LibSndFile
 
 
         /// <summary>
-        /// Close runs whether or not disposing is true. U1 marshals the flag as a one-byte boolean.
+        /// Close runs whether or not disposing is true.
         /// </summary>
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
-            if (disposing == true)
-            {
-                Close();
-            }
-            else
-            {
-                this.Close();
-            }
+            Close();
         }
 
 
