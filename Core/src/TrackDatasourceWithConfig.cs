@@ -1,6 +1,4 @@
 using APICommon.FetchApplication;
-using Core.Constructs;
-using Core.Database;
 
 namespace Core
 {
