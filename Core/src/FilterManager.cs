@@ -122,10 +122,9 @@ namespace Core
         {
             // Total cap on stored rules. A batch is rejected whole if it would cross the cap. For
             // example, 498 existing plus 3 new is refused.
-            int MAX_FILTERS = 500;
-            bool roomForFilters = _filters.Count + newFilterCount <= MAX_FILTERS;
+            bool roomForFilters = _filters.Count + newFilterCount <= ApplicationLogic.MaxFilters;
 
-            LogWriter.Debug(string.Format(@"IsRoomForNewFilters ExistingCount[{0}] NewFilterCount[{1}] Max[{2}] Room?[{3}]", _filters.Count, newFilterCount, MAX_FILTERS, roomForFilters));
+            LogWriter.Debug(string.Format(@"IsRoomForNewFilters ExistingCount[{0}] NewFilterCount[{1}] Max[{2}] Room?[{3}]", _filters.Count, newFilterCount, ApplicationLogic.MaxFilters, roomForFilters));
 
             return roomForFilters;
         }
