@@ -624,7 +624,7 @@ namespace Core
                         {
                             // The lossless check happens only for the first source that matches by
                             // name.
-                            return "Not in this format";
+                            return ApplicationLogic.FormatNotAvailableLabel;
                         }
                     }
                     return datasource.BuildAccuratePriceString(baseTrackPrice, lossless, targetCurrency);

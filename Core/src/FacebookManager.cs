@@ -266,7 +266,7 @@ namespace Core
 
         private string BuildBasicDataUrl()
         {
-            return "https://graph.facebook.com/v2.12/me?fields=id%2Cemail%2Cname%2Cpicture&access_token=" + _facebookState.GetAccessToken();
+            return FacebookGraphUrlRoot + "me?fields=id%2Cemail%2Cname%2Cpicture&access_token=" + _facebookState.GetAccessToken();
         }
 
         public string DisplayName

@@ -96,7 +96,7 @@ namespace Core
 
                     // A missing genre becomes "Unspecified"; searches keep every genre while other
                     // fetches keep only active ones.
-                    foreach (var raw in (rawGenre ?? "Unspecified").Split(new[] { ',' }))
+                    foreach (var raw in (rawGenre ?? ApplicationLogic.EmptyGenreLabel).Split(new[] { ',' }))
                     {
                         if ((isSearch) || (ActiveGenres.Contains(raw)))
                         {
