@@ -54,7 +54,7 @@ namespace Core
 
                 LogWriter.Debug("Getting album items");
 
-                TrackDataItemConfig trackFetchConfig;
+                TrackDataItemConfig nextPageUrlConfig;
                 string nextPageUrlText;
 
                 // Sources that are not album based fall through to the plain HTML scraper with the
@@ -70,19 +70,19 @@ namespace Core
                     {
                         rootAlbumsArrayPathInfo = AlbumScrapeConfig.SearchRootAlbumsArrayPath;
                         albumBasedTrackInfoPathInfo = AlbumScrapeConfig.SearchAlbumBasedTrackInfoUrl;
-                        trackFetchConfig = AlbumScrapeConfig.SearchRootAlbumsNextPageUrl;
+                        nextPageUrlConfig = AlbumScrapeConfig.SearchRootAlbumsNextPageUrl;
                     }
                     else
                     {
                         rootAlbumsArrayPathInfo = AlbumScrapeConfig.RootAlbumsArrayPath;
                         albumBasedTrackInfoPathInfo = AlbumScrapeConfig.AlbumBasedTrackInfoUrl;
-                        trackFetchConfig = AlbumScrapeConfig.RootAlbumsNextPageUrl;
+                        nextPageUrlConfig = AlbumScrapeConfig.RootAlbumsNextPageUrl;
                     }
 
                     IAlbumCollection albumCollection;
 
                     var albumItemsJsonString = string.Empty;
-                    var albumItemsJson = new HtmlAgilityPack.HtmlDocument();
+                    var albumItemsHtml = new HtmlAgilityPack.HtmlDocument();
 
                     // GetValueFromConfiguredPath creates a json string from JsonValue objects etc.
                     // So we'll work with the string rather than raw objects..
@@ -123,8 +123,8 @@ namespace Core
                     }
                     else
                     {
-                        albumItemsJson.LoadHtml(oResponseData);
-                        albumCollection = new AlbumCollection(albumItemsJson.DocumentNode.SelectNodes(rootAlbumsArrayPathInfo.ElementPath));
+                        albumItemsHtml.LoadHtml(oResponseData);
+                        albumCollection = new AlbumCollection(albumItemsHtml.DocumentNode.SelectNodes(rootAlbumsArrayPathInfo.ElementPath));
                     }
 
                     // An empty or null collection skips the loop; the next page URL is still built
@@ -177,11 +177,11 @@ namespace Core
                     // Our next URL fetch may be extracted from either json format or from raw html
                     if (rootAlbumsArrayPathInfo.DataType.Equals("json"))
                     {
-                        nextPageUrlText = GetValueFromConfiguredPath(jsonData, trackFetchConfig, "NextPage");
+                        nextPageUrlText = GetValueFromConfiguredPath(jsonData, nextPageUrlConfig, "NextPage");
                     }
                     else
                     {
-                        nextPageUrlText = GetValueFromConfiguredPath(albumItemsJson.DocumentNode, trackFetchConfig, "NextPage");
+                        nextPageUrlText = GetValueFromConfiguredPath(albumItemsHtml.DocumentNode, nextPageUrlConfig, "NextPage");
                     }
                 }
                 else

@@ -55,7 +55,7 @@ namespace Core
 
                 LogWriter.Debug("Getting track items");
 
-                TrackDataItemConfig trackFetchConfig;
+                TrackDataItemConfig nextPageUrlConfig;
 
                 // First get the blob we're going to work on..
                 string blobJson = null;
@@ -87,7 +87,7 @@ namespace Core
                 if(Configuration.IsAlbumBased)
                 {
                     object albumsArray = null;
-                    var albumsIndex = 0;
+                    var albumCount = 0;
 
                     TrackDataItemConfig rootAlbumsArrayPathInfo;
                     TrackDataItemConfig albumBasedTrackInfoPathInfo;
@@ -98,13 +98,13 @@ namespace Core
                     {
                         rootAlbumsArrayPathInfo = AlbumScrapeConfig.SearchRootAlbumsArrayPath;
                         albumBasedTrackInfoPathInfo = AlbumScrapeConfig.SearchAlbumBasedTrackInfoUrl;
-                        trackFetchConfig = AlbumScrapeConfig.SearchRootAlbumsNextPageUrl;
+                        nextPageUrlConfig = AlbumScrapeConfig.SearchRootAlbumsNextPageUrl;
                     }
                     else
                     {
                         rootAlbumsArrayPathInfo = AlbumScrapeConfig.RootAlbumsArrayPath;
                         albumBasedTrackInfoPathInfo = AlbumScrapeConfig.AlbumBasedTrackInfoUrl;
-                        trackFetchConfig = AlbumScrapeConfig.RootAlbumsNextPageUrl;
+                        nextPageUrlConfig = AlbumScrapeConfig.RootAlbumsNextPageUrl;
                     }
 
                     if (rootAlbumsArrayPathInfo.DataType.Equals("json"))
@@ -117,7 +117,7 @@ namespace Core
 
                         if (albumsArray != null)
                         {
-                            albumsIndex = (albumsArray as JsonArray).Count;
+                            albumCount = (albumsArray as JsonArray).Count;
                         }
                     }
                     else
@@ -130,15 +130,15 @@ namespace Core
 
                         if (albumsArray != null)
                         {
-                            albumsIndex = (albumsArray as HtmlNodeCollection).Count;
+                            albumCount = (albumsArray as HtmlNodeCollection).Count;
                         }
                     }
 
                     if (albumsArray != null)
                     {
-                        LogWriter.Debug("Album items extracted [" + albumsIndex + "]");
+                        LogWriter.Debug("Album items extracted [" + albumCount + "]");
 
-                        for (var i = 0; i < albumsIndex; i++)
+                        for (var i = 0; i < albumCount; i++)
                         {
                             // Only HTML albums can switch to drilldown; JSON albums always use the
                             // standard track scrape config.
@@ -205,7 +205,7 @@ namespace Core
                             // Only the last album's flag survives; the loop breaks on true, so a
                             // true value always reaches the page decision.
                             olderTrackFound = albumTrackResults.OlderTrackFound();
-                            noOfRawTracks += (albumTrackResults).GetNoOfRawTracksFound();
+                            noOfRawTracks += albumTrackResults.GetNoOfRawTracksFound();
 
                             if (olderTrackFound)
                             { break; }
@@ -220,7 +220,7 @@ namespace Core
                 string nextPageUrlText;
 
                 // The next page link is always read from the HTML document, never from the blob.
-                nextPageUrlText = GetValueFromConfiguredPath(doc.DocumentNode, trackFetchConfig, "NextPage");
+                nextPageUrlText = GetValueFromConfiguredPath(doc.DocumentNode, nextPageUrlConfig, "NextPage");
 
                 var defaultPageFetchCount = MaxPagesToFetchOnGetLatest;
                 if (isSearch)

@@ -82,9 +82,9 @@ namespace Core
                         linkUrl = BaseDatasourceDomain + linkUrl;
                     }
 
-                    //Step 6: Artist
+                    //Step 6: Label
                     //String selection statement according to type of page!
-                    var artist = GetHtmlNodeValue(releaseInformation,
+                    var label = GetHtmlNodeValue(releaseInformation,
                         "./div[@class='col_1']/div[@class='col_1_topDiv']/div[@class='text']/a[3]");
 
                     //Step 7: Get the genres
@@ -230,7 +230,7 @@ namespace Core
                         // all unwanted characters using Track Comparison Manager and add them to the
                         // return list
                         var track = TrackComparisonManager.TransformRawTrackToStandardFormat(
-                            new DLL_Track(title, trackArtist, "", artist, genres.ToArray(), rdate, previewUrl, coverUrl));
+                            new DLL_Track(title, trackArtist, "", label, genres.ToArray(), rdate, previewUrl, coverUrl));
                         
                         // add a price for each..
                         foreach (var p in prices)

@@ -47,14 +47,14 @@ namespace Core
         /// </summary>
         public override string BuildTrackSearchURL(SearchCriteria searchCriteria, int page, bool useVoteUrl)
         {
-            string artist = searchCriteria.Title ?? "";
+            string title = searchCriteria.Title ?? "";
             // Strip off standard terms
-            artist = artist.Replace("(Original Mix)", "");
+            title = title.Replace("(Original Mix)", "");
             // Each casing is listed separately because Replace is case-sensitive. Other casings
             // stay in the term.
-            artist = artist.Replace("(original mix)", "");
-            artist = artist.Replace("(Original mix)", "");
-            artist = artist.Replace("(Original)", "");
+            title = title.Replace("(original mix)", "");
+            title = title.Replace("(Original mix)", "");
+            title = title.Replace("(Original)", "");
 
             string searchTerm = "";
             string searchAttribute = "";
@@ -64,9 +64,9 @@ namespace Core
                 searchTerm += searchCriteria.Artist;
                 searchAttribute = "artistTerm";
             }
-            else if (!string.IsNullOrEmpty(artist))
+            else if (!string.IsNullOrEmpty(title))
             {
-                searchTerm += artist;
+                searchTerm += title;
                 searchAttribute = "songTerm";
             }
             else if (!string.IsNullOrEmpty(searchCriteria.Label))
