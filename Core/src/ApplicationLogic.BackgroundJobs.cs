@@ -88,23 +88,23 @@ namespace Core
                     // If fetching fails this stays empty, so the listening-history, resolve and
                     // push stages still run, but on no tracks. The chunk is then reported as an
                     // Error.
-                    var filteredOutNulls = new List<DLL_Track>();
+                    var tracksToProcess = new List<DLL_Track>();
                     var stageFailure = false;
                     try
                     {
                         var tracksChunk = _datasourceManager.GetNextChunk(filterMode, daysFrom);
                         fetchedDatasource = _datasourceManager.GetCurrentDatasourceName();
 
-                        var filteredOutTracks = _filterManager.FilterTracks(tracksChunk, filterMode, false);
+                        var tracksPassingFilters = _filterManager.FilterTracks(tracksChunk, filterMode, false);
                         // The filter returns the tracks it keeps, so the count dropped is input
                         // minus output. For example, 50 fetched and 42 kept adds 8 to
                         // totalFilteredOut.
-                        totalFilteredOut = totalFilteredOut + (tracksChunk.Count - filteredOutTracks.Count);
+                        totalFilteredOut = totalFilteredOut + (tracksChunk.Count - tracksPassingFilters.Count);
 
-                        filteredOutNulls = _appSettings.ExcludeTracksOnCompilations ? RemoveTracksOnCompilations(filteredOutTracks) : filteredOutTracks;
+                        tracksToProcess = _appSettings.ExcludeTracksOnCompilations ? RemoveTracksOnCompilations(tracksPassingFilters) : tracksPassingFilters;
                         // This counts only the tracks removed by the compilation exclusion, on top
                         // of those the filter already dropped.
-                        totalExcluded = totalExcluded + filteredOutTracks.Count - filteredOutNulls.Count;
+                        totalExcluded = totalExcluded + tracksPassingFilters.Count - tracksToProcess.Count;
                     }
                     catch (ContentFetchException cfe)
                     {
@@ -114,7 +114,7 @@ namespace Core
                     
 
                     stage = 2;
-                    var processTracksResult = RemoveOrMarkTracksInListeningHistory(filteredOutNulls, true);
+                    var processTracksResult = RemoveOrMarkTracksInListeningHistory(tracksToProcess, true);
                     var filteredTracks = processTracksResult.TracksAfterProcessing;
 
                     // Extended data is resolved only for tracks not already in the playlist.
@@ -309,10 +309,10 @@ namespace Core
                     LogWriter.Error("Exception raised [" + ex.Message + "]");
                 }
 
-                var pushResult = RemoveOrMarkTracksInListeningHistory(filteredTracks, true);
-                LogWriter.Debug($"Processed Tracks for Listening History ListenedCount[{pushResult.NoOfTracksListened}]");
-                var tracksAfterProcessing = pushResult.TracksAfterProcessing;
-                var tracksListenedTo = pushResult.NoOfTracksListened;
+                var processTracksResult = RemoveOrMarkTracksInListeningHistory(filteredTracks, true);
+                LogWriter.Debug($"Processed Tracks for Listening History ListenedCount[{processTracksResult.NoOfTracksListened}]");
+                var tracksAfterProcessing = processTracksResult.TracksAfterProcessing;
+                var tracksListenedTo = processTracksResult.NoOfTracksListened;
 
 
                 var processResult = PushTracksToPlaylist(tracksAfterProcessing);
