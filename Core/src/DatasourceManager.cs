@@ -672,7 +672,7 @@ namespace Core
             // The starting amount is a sentinel, but the null check below also accepts the first
             // priced entry whatever its amount.
             var cheapestAmount = 32000.0;
-            DLL_TrackPrice cheapestTrackPirce = null;
+            DLL_TrackPrice cheapestTrackPrice = null;
 
             foreach (var trackPrice in track.Prices)
             {
@@ -706,9 +706,9 @@ namespace Core
                     if (datasource != null)
                     {
                         // Amount looks good
-                        if (cheapestTrackPirce == null || amount < cheapestAmount)
+                        if (cheapestTrackPrice == null || amount < cheapestAmount)
                         {
-                            cheapestTrackPirce = trackPrice;
+                            cheapestTrackPrice = trackPrice;
                             cheapestAmount = amount;
                             LogWriter.Debug("Cheapest");
                         }
@@ -716,9 +716,9 @@ namespace Core
                 }
             }
 
-            if (cheapestTrackPirce != null)
+            if (cheapestTrackPrice != null)
             {
-                LogWriter.Info("Cheapest: Source[" + cheapestTrackPirce.Source + "] BasePrice[" + cheapestTrackPirce.Price + "]");
+                LogWriter.Info("Cheapest: Source[" + cheapestTrackPrice.Source + "] BasePrice[" + cheapestTrackPrice.Price + "]");
             }
             else
             {
@@ -738,7 +738,7 @@ namespace Core
                 }
             }
 
-            return cheapestTrackPirce;
+            return cheapestTrackPrice;
         }
 
         public bool ChunksToFetch()
@@ -1199,14 +1199,14 @@ namespace Core
         private static string ExtractDatasourceNameFromPreviewUrl(string url)
         {
             var location = url.IndexOf("RESOLVE[", StringComparison.Ordinal);
-            var location2 = url.IndexOf("]:", StringComparison.Ordinal);
-            if (location > -1 && location2 > -1)
+            var separatorLocation = url.IndexOf("]:", StringComparison.Ordinal);
+            if (location > -1 && separatorLocation > -1)
             {
                 // The name starts 8 characters after the opening marker and its length is the
                 // index of "]:" minus 8; for "RESOLVE[Foo]:x" the marker is at 0 and "]:" at 11,
                 // giving Substring(8, 3) = "Foo". This length only holds when the marker sits at
                 // index 0, which UrlNeedsResolving ensures for callers that check it first.
-                var datasourceName = url.Substring(location + 8, location2 - 8);
+                var datasourceName = url.Substring(location + 8, separatorLocation - 8);
                 LogWriter.Debug("Extracted datasource [" + datasourceName + "] from URL [" + url + "]");
                 return datasourceName;
             }
@@ -1218,13 +1218,13 @@ namespace Core
         private static string ExtractSessionSourceNameFromPreviewUrl(string url)
         {
             var location = url.IndexOf("SESSION[", StringComparison.Ordinal);
-            var location2 = url.IndexOf("]:", StringComparison.Ordinal);
-            if (location > -1 && location2 > -1)
+            var separatorLocation = url.IndexOf("]:", StringComparison.Ordinal);
+            if (location > -1 && separatorLocation > -1)
             {
                 // Same arithmetic as the resolve case, since "SESSION[" is also 8 characters long;
                 // for "SESSION[Ab]:u" this gives Substring(8, 2) = "Ab". The marker must be at
                 // index 0 for the length to be right.
-                var sourceName = url.Substring(location + 8, location2 - 8);
+                var sourceName = url.Substring(location + 8, separatorLocation - 8);
                 LogWriter.Debug("Extracted session source [" + sourceName + "] from URL [" + url + "]");
                 return sourceName;
             }
@@ -1235,18 +1235,18 @@ namespace Core
 
         private static string ExtractFollowUrlFromPreviewUrl(string url)
         {
-            var location2 = url.IndexOf("]:", StringComparison.Ordinal);
-            var followUrl = url.Substring(location2 + 2);
+            var separatorLocation = url.IndexOf("]:", StringComparison.Ordinal);
+            var followUrl = url.Substring(separatorLocation + 2);
 
             return followUrl;
         }
 
         private static string ExtractSessionUrlFromPreviewUrl(string url, string sessionKey)
         {
-            var location2 = url.IndexOf("]:", StringComparison.Ordinal);
+            var separatorLocation = url.IndexOf("]:", StringComparison.Ordinal);
             // The placeholder token in the stored URL is replaced by the live session key, so
             // stored URLs never carry a key themselves.
-            var sessionUrl = url.Substring(location2 + 2).Replace("__SESSION-KEY__", sessionKey);
+            var sessionUrl = url.Substring(separatorLocation + 2).Replace("__SESSION-KEY__", sessionKey);
 
             return sessionUrl;
         }
