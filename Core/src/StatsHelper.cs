@@ -99,7 +99,6 @@ namespace Core
                 var clearList = new List<string>();
                 foreach (var fromDateStat in _trackhunterApp.GetDataSourceLastFetchTimes())
                 {
-                    double days = (DateTime.Now - fromDateStat.Value).TotalDays;
                     string cleanKey = MassageLastFetchKey(fromDateStat.Key);
                     if (cleanKey.Length > 0)
                     {
