@@ -13,8 +13,8 @@ namespace Core
 
         /// <summary>
         /// Copies the source configuration into the datasource's own settings; the base
-        /// parameterless constructor is not chained, so everything needed later must be assigned
-        /// here.
+        /// parameterless constructor runs first, so the base's defaults stand where nothing is
+        /// assigned here.
         /// </summary>
         internal TrackDatasourceWithConfig(APICommon.TrackDatasourceConfig.TrackDatasourceConfig configuration)
         {
