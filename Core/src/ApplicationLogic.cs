@@ -76,7 +76,7 @@ namespace Core
         private bool _fastListenModeEnabled;
         private bool _installUpdateOnExit;
         private double _foregroundJobProgress;
-        private double _foregoundJobProgressBarStep;
+        private double _foregroundJobProgressBarStep;
         private bool _trackFailedToPlay;
         private bool _debugModeEnabled;
         private bool _skippingCurrentTrack;
